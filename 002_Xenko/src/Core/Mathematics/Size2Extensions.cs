@@ -1,0 +1,31 @@
+using System;
+using Xenko.Core.Mathematics;
+
+namespace Xenko.Core.Mathematics
+{
+    /// <summary>
+    /// Provides extension methods for <see cref="Size2"/>.
+    /// </summary>
+    public static class Size2Extensions
+    {
+        /// <summary>
+        /// Scales the first size so it fits into the second.
+        /// </summary>
+        /// <param name="a">The size to fit.</param>
+        /// <param name="b">The size to fit into.</param>
+        public static Size2 Fit(in Size2 a, in Size2 b)
+        {
+            // Sizes that already fit are returned unchanged; only shrinking happens here, never
+            // enlarging.
+            if (a.Width > b.Width || a.Height > b.Height)
+            {
+                // The smaller ratio keeps both sides within bounds, e.g. 400x200 into 100x100
+                // gives factor 0.25, result 100x50.
+                var factor = Math.Min((float)b.Width / a.Width, (float)b.Height / a.Height);
+                return new Size2((int)Math.Round(a.Width * factor), (int)Math.Round(a.Height * factor));
+            }
+
+            return a;
+        }
+    }
+}

@@ -1,0 +1,13 @@
+namespace System.Diagnostics;
+
+public static class StopwatchExtensions
+{
+    public static CoreMedia.CMTime ElapsedCMTime(this Stopwatch stopwatch)
+    {
+        // Ticks times 1e6/Frequency gives microseconds, matching the timescale of 1,000,000 per
+        // second; e.g. 3e9 ticks at 1e9 Hz is 3e6/1e6 = 3 s.
+        return new CoreMedia.CMTime((long)(stopwatch.ElapsedTicks * TicksPerMicroseconds), 1000000);
+    }
+
+    public static readonly double TicksPerMicroseconds = 1e6 / Stopwatch.Frequency;
+}

@@ -1,0 +1,18 @@
+using System.Diagnostics;
+
+namespace System.Diagnostics
+{
+    public static class StopwatchExtensions
+    {
+        /// <summary>
+        /// Microseconds per stopwatch tick; e.g. a frequency of 10,000,000 gives 0.1.
+        /// </summary>
+        public static readonly double TicksPerMicroseconds = 1000000.0 / Stopwatch.Frequency;
+
+        public static long ElapsedMicroseconds(Stopwatch stopwatch)
+        {
+            // Truncates, unlike the rounding in TimeSpanExtensions.
+            return (long)(stopwatch.ElapsedTicks * TicksPerMicroseconds);
+        }
+    }
+}

@@ -1,0 +1,23 @@
+using System.Runtime.ExceptionServices;
+
+namespace System
+{
+    public static class DisposableExtensions
+    {
+        /// <summary>
+        /// Lets the empty catch also swallow corrupted-state exceptions raised by Dispose on
+        /// runtimes that honour this attribute.
+        /// </summary>
+        [HandleProcessCorruptedStateExceptions]
+        public static void DisposeSafe(IDisposable disposable)
+        {
+            try
+            {
+                disposable?.Dispose();
+            }
+            catch
+            {
+            }
+        }
+    }
+}

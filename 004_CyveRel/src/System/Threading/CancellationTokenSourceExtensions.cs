@@ -1,0 +1,19 @@
+namespace System.Threading
+{
+    public static class CancellationTokenSourceExtensions
+    {
+        /// <summary>
+        /// Exceptions from cancellation callbacks or a disposed source are discarded.
+        /// </summary>
+        public static void CancelSafe(CancellationTokenSource cancellationTokenSource)
+        {
+            try
+            {
+                cancellationTokenSource?.Cancel();
+            }
+            catch
+            {
+            }
+        }
+    }
+}

@@ -1,0 +1,10 @@
+namespace CyveRel.Net;
+
+public enum ConnectionStatus
+{
+    Disconnected,
+    ConnectingToServer,
+    ConnectedToServer,
+    ConnectingToPeer,
+    ConnectedToPeer,
+}

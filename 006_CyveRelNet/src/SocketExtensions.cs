@@ -1,0 +1,36 @@
+using System;
+using System.Net;
+using System.Net.Sockets;
+
+namespace CyveRel.Net
+{
+    public static class SocketExtensions
+    {
+        public static IPEndPoint GetLocalIPEndPoint(this Socket socket)
+        {
+            try
+            {
+                return socket.LocalEndPoint as IPEndPoint;
+            }
+            catch { }
+            return null;
+        }
+
+        public static unsafe void SetTcpKeepAlive(this Socket socket, int interval)
+        {
+            // https://stackoverflow.com/questions/30278094/programmatically-change-tcp-keep-alive-settings-for-connected-socket/
+            if (Environment.OSVersion.Platform == PlatformID.Win32NT)
+            {
+                socket.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.KeepAlive, true);
+                byte[] num = new byte[3 * sizeof(int)];
+                fixed (byte* numPtr = num)
+                {
+                    *(int*)numPtr = 1;
+                    *(((int*)numPtr) + 1) = interval;
+                    *(((int*)numPtr) + 2) = 1000;
+                }
+                socket.IOControl(unchecked((int)IOControlCode.KeepAliveValues), num, null);
+            }
+        }
+    }
+}

@@ -1,0 +1,21 @@
+using System;
+
+namespace System.ServiceModel
+{
+    public static class HttpBinding
+    {
+        static HttpBinding()
+        {
+            // Transport security means HTTPS with no client credentials; sends time out after 20
+            // seconds.
+            var basicBinding = new BasicHttpBinding(BasicHttpSecurityMode.Transport);
+            basicBinding.SendTimeout = TimeSpan.FromSeconds(20);
+            // Receive timeout is unbounded, so it never limits the client.
+            basicBinding.ReceiveTimeout = TimeSpan.MaxValue;
+            Default = basicBinding;
+            Default.Security.Transport.ClientCredentialType = HttpClientCredentialType.None;
+        }
+
+        public static BasicHttpBinding Default { get; }
+    }
+}
