@@ -308,7 +308,7 @@ namespace CyveRel.Mobile
         /// </summary>
         protected override MessageType ReloadMessageType
         {
-            get { return MessageType.SettingsReload; }
+            get { return MessageType.UserSettingsReload; }
         }
 
         /// <summary>
@@ -317,7 +317,7 @@ namespace CyveRel.Mobile
         /// </summary>
         protected override MessageType PropertyChangeMessageType
         {
-            get { return MessageType.SettingsValueChanged; }
+            get { return MessageType.UserSettingsPropertyChanged; }
         }
 
         /// <summary>

@@ -49,7 +49,7 @@ static class DiscoveryManager
             os,
             AssemblyHelper.Version,
             Guid.NewGuid(),
-            NetworkInterfaceHelper.GetPrivateAdapters().ToArray(),
+            NetworkInterfaceHelper.GetPrivateAdapters(false, false).ToArray(),
             false,
             true,
             true,

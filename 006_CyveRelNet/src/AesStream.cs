@@ -95,7 +95,7 @@ namespace CyveRel.Net
                 Array.Copy(_randomBytes, 0, _writeBuffer, dataLength, paddingLength);
             }
             
-            (_encryptor ?? (_encryptor = _aes.CreateEncryptor())).TransformBlock(_writeBuffer, 0, blockLength, _writeBuffer, 0);
+            (_encryptor ?? (_encryptor = CreateTransform(true))).TransformBlock(_writeBuffer, 0, blockLength, _writeBuffer, 0);
 
             _stream.Write(_writeBuffer, 0, blockLength);
         }
@@ -134,7 +134,7 @@ namespace CyveRel.Net
             if (_stream.ReadBytes(_readBuffer, 0, 16) == 0)
                 return;
             
-            (_decryptor ?? (_decryptor = _aes.CreateDecryptor())).TransformBlock(_readBuffer, 0, 16, _readBuffer, 0);
+            (_decryptor ?? (_decryptor = CreateTransform(false))).TransformBlock(_readBuffer, 0, 16, _readBuffer, 0);
 
             _readLength = ReadPayloadLength() + _readPos;
 
@@ -147,6 +147,18 @@ namespace CyveRel.Net
                 _stream.ReadBytes(_readBuffer, 16, remaining);
                 _decryptor.TransformBlock(_readBuffer, 16, remaining, _readBuffer, 16);
             }
+        }
+
+        /// <summary>
+        /// Each chunk is padded here, so the transforms run without padding whatever the Aes says:
+        /// a depadding decryptor would hold back the last block of every chunk.
+        /// </summary>
+        ICryptoTransform CreateTransform(bool encrypt)
+        {
+            using var aes = Aes.Create();
+            aes.Mode = _aes.Mode;
+            aes.Padding = PaddingMode.None;
+            return encrypt ? aes.CreateEncryptor(_aes.Key, _aes.IV) : aes.CreateDecryptor(_aes.Key, _aes.IV);
         }
 
         int ReadPayloadLength()

@@ -5,7 +5,7 @@ namespace CyveRel.Net
 {
     public class ConnectionRequestEventArgs : EventArgs
     {
-        readonly Platform Platform;
+        public Platform Platform { get; }
 
         public ConnectionRequestEventArgs(Platform platform, bool encryptTraffic)
         {

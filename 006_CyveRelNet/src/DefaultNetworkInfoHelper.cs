@@ -12,7 +12,11 @@ namespace CyveRel.Net
 
         DefaultNetworkInfoHelper() { }
 
-        public IEnumerable<NetworkAdapter> GetNetworkAdapters(bool includeIPv6, bool checkSpeed)
+        /// <summary>
+        /// IPv4 adapters that are up; VPN (tunnel, PPP) and virtual (no known hardware type)
+        /// adapters only when asked for.
+        /// </summary>
+        public IEnumerable<NetworkAdapter> GetNetworkAdapters(bool includeVPN, bool includeVirtual)
         {
             var adapters = NetworkInterface.GetAllNetworkInterfaces();
             for (int i = 0; i < adapters.Length; i++)
@@ -24,17 +28,23 @@ namespace CyveRel.Net
                 if (n.OperationalStatus != OperationalStatus.Up)
                     continue;
 
+                if (!includeVPN && (n.NetworkInterfaceType == NetworkInterfaceType.Tunnel || n.NetworkInterfaceType == NetworkInterfaceType.Ppp))
+                    continue;
+
+                if (!includeVirtual && n.NetworkInterfaceType == NetworkInterfaceType.Unknown)
+                    continue;
+
                 foreach (var ipI in n.GetIPProperties().UnicastAddresses)
                 {
                     var ip = ipI.Address;
-                    if ((ip.AddressFamily != AddressFamily.InterNetwork && (!includeIPv6 || ip.AddressFamily != AddressFamily.InterNetworkV6)) || !ipI.IsValid())
+                    if (ip.AddressFamily != AddressFamily.InterNetwork || !ipI.IsValid())
                         continue;
 
                     var s = ip.ToString();
                     if (s == null)
                         continue;
 
-                    yield return new NetworkAdapter(s, n.NetworkInterfaceType == NetworkInterfaceType.Wireless80211, !checkSpeed || n.Speed >= 1000000000);
+                    yield return new NetworkAdapter(s, n.NetworkInterfaceType == NetworkInterfaceType.Wireless80211, n.Speed >= 1000000000);
                 }
             }
         }

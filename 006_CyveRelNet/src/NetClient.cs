@@ -156,7 +156,7 @@ public class NetClient : IDisposable
         Status = ConnectionStatus.ConnectingToServer;
         try
         {
-            // The flag was set by an earlier WSAEADDRINUSE failure; waiting 10 s gives the local
+            // The flag was set by an earlier address-in-use failure; waiting 10 s gives the local
             // port time to be released before binding again.
             if (_delayServerReconnect)
             {
@@ -175,7 +175,7 @@ public class NetClient : IDisposable
         }
         catch (SocketException ex)
         {
-            if (ex.ErrorCode == 10048) // WSAEADDRINUSE
+            if (ex.SocketErrorCode == SocketError.AddressAlreadyInUse)
             {
                 _delayServerReconnect = true;
             }
@@ -184,7 +184,7 @@ public class NetClient : IDisposable
         }
         catch (AggregateException ex)
         {
-            if (ex.GetBaseException() is SocketException socketEx && socketEx.ErrorCode == 10048) // WSAEADDRINUSE
+            if (ex.GetBaseException() is SocketException socketEx && socketEx.SocketErrorCode == SocketError.AddressAlreadyInUse)
             {
                 _delayServerReconnect = true;
             }
@@ -497,13 +497,13 @@ public class NetClient : IDisposable
             try
             {
                 // Retry once after 50 ms, falling back to the last connected endpoint. If that
-                // bind also fails, the socket is returned unbound and only WSAEACCES is reported.
+                // bind also fails, the socket is returned unbound and only access denied is reported.
                 Thread.Sleep(50);
                 client.Client.Bind(lastConnectedEP ?? localEP);
             }
             catch (SocketException socketEx)
             {
-                if (socketEx.ErrorCode == 10013)  // WSAEACCES
+                if (socketEx.SocketErrorCode == SocketError.AccessDenied)
                 {
                     BindAccessError?.Invoke(typeof(NetClient), EventArgs.Empty);
                 }

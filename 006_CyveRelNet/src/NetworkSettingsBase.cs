@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Runtime.CompilerServices;
 
 using Newtonsoft.Json;
 
@@ -57,7 +58,7 @@ public abstract class NetworkSettingsBase<T> : SerializedSettingsBase<T> where T
         _client.Message += OnMessage;
     }
 
-    protected void OnPropertyChanged<TValue>(TValue value, string? propertyName = null)
+    protected void OnPropertyChanged<TValue>(TValue value, [CallerMemberName] string? propertyName = null)
     {
         base.OnPropertyChanged(propertyName);
         if(IsInitialized && _client!.Connected && !_populating)

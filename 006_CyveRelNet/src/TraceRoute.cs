@@ -6,13 +6,14 @@ using System.Net;
 using System.Net.NetworkInformation;
 using System.Runtime.InteropServices;
 using System.Threading.Tasks;
+using CyveRel.Interfaces;
 
 namespace CyveRel.Net;
 
 public static class TraceRoute
 {
     private static readonly Random _random = new();
-    private static readonly IPAddress DestinationIPAddress = IPAddress.Parse("8.8.8.8");
+    private static readonly IPAddress DestinationIPAddress = ServerRegion.Default.GetServerIP();
 
     public static IEnumerable<IPAddress> Get(IPAddress address, int maxTTL = 30)
     {
@@ -103,7 +104,7 @@ public static class TraceRoute
                 var hopCount = 0;
                 foreach(var address in Get(DestinationIPAddress, 2))
                 {
-                    if(!address.IsPrivate()) return hopCount == 0 ? RoutingStatus.Connected : RoutingStatus.NAT;
+                    if(!address.IsPrivate()) return hopCount == 0 ? RoutingStatus.PublicIP : RoutingStatus.NAT;
                     if(address.IsCGNat()) return RoutingStatus.CGNAT;
                     hopCount++;
                 }

@@ -9,7 +9,7 @@ namespace System
         /// runtimes that honour this attribute.
         /// </summary>
         [HandleProcessCorruptedStateExceptions]
-        public static void DisposeSafe(IDisposable disposable)
+        public static void DisposeSafe(this IDisposable disposable)
         {
             try
             {

@@ -8,7 +8,7 @@ namespace System
         /// Read may return fewer bytes than asked, so this loops until count is filled or the
         /// stream reaches its end.
         /// </summary>
-        public static int ReadBytes(Stream stream, byte[] buffer, int offset, int count)
+        public static int ReadBytes(this Stream stream, byte[] buffer, int offset, int count)
         {
             var startOffset = offset;
 
@@ -29,7 +29,7 @@ namespace System
             return offset - startOffset;
         }
 
-        public static void CloseSafe(Stream stream)
+        public static void CloseSafe(this Stream stream)
         {
             try
             {

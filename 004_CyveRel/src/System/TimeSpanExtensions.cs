@@ -4,14 +4,13 @@ namespace System
     {
         public static TimeSpan FromMicroseconds(long value)
         {
-            // Converts microseconds to ticks by dividing by the stopwatch factor, rounding to the
-            // nearest tick.
-            return new TimeSpan((long)Math.Round(value / StopwatchExtensions.TicksPerMicroseconds));
+            // Converts microseconds to TimeSpan ticks (ten to a microsecond).
+            return new TimeSpan(value * (TimeSpan.TicksPerMillisecond / 1000));
         }
 
-        public static long GetTotalMicroseconds(TimeSpan value)
+        public static long GetTotalMicroseconds(this TimeSpan value)
         {
-            return (long)Math.Round(value.Ticks * StopwatchExtensions.TicksPerMicroseconds);
+            return (long)Math.Round(value.Ticks / (double)(TimeSpan.TicksPerMillisecond / 1000));
         }
     }
 }

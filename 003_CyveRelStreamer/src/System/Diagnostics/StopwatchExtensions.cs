@@ -1,6 +1,6 @@
 namespace System.Diagnostics;
 
-public static class StopwatchExtensions
+public static partial class StopwatchExtensions
 {
     public static CoreMedia.CMTime ElapsedCMTime(this Stopwatch stopwatch)
     {

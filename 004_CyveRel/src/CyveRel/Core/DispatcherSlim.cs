@@ -102,7 +102,7 @@ namespace CyveRel.Core
         public Task InvokeAsync(Action action)
         {
             var tsk = new TaskCompletionSource<object>();
-            _operations.Enqueue(DispatcherOperation.Create(action, null));
+            _operations.Enqueue(DispatcherOperation<object>.Create(action, tsk));
             return tsk.Task;
         }
 

@@ -5,7 +5,7 @@ namespace System.Diagnostics
         /// <summary>
         /// Kills at once; null and failures such as an exited process are ignored.
         /// </summary>
-        public static void KillGracefully(Process process)
+        public static void KillGracefully(this Process process)
         {
             try
             {

@@ -5,7 +5,7 @@ namespace System.Threading
         /// <summary>
         /// Exceptions from cancellation callbacks or a disposed source are discarded.
         /// </summary>
-        public static void CancelSafe(CancellationTokenSource cancellationTokenSource)
+        public static void CancelSafe(this CancellationTokenSource cancellationTokenSource)
         {
             try
             {
