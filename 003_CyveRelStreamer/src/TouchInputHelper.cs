@@ -4,7 +4,7 @@ using CoreGraphics;
 using NLog;
 using CyveRel.Interfaces;
 using CyveRel.Streamer.Bindings;
-using Vector2 = Xenko.Core.Mathematics.Vector2;
+using Vector2 = Stride.Core.Mathematics.Vector2;
 
 namespace CyveRel.Streamer
 {

@@ -11,8 +11,13 @@ namespace Xenko.OpenXR
 
         public static bool Failed(this Result result) => result < Result.Success;
 
+        /// <summary>
+        /// Raises OpenXRException for an error; successes pass.
+        /// </summary>
         public static void CheckError(this Result result)
         {
+            if (result.Failed())
+                throw new OpenXRException(result);
         }
     }
 

@@ -509,7 +509,7 @@ namespace Xenko.OpenXR
 			{
 				var createInfo = new ReferenceSpaceCreateInfo
 				{
-					Type = StructureType.ReferencceSpaceCreateInfo,
+					Type = StructureType.ReferenceSpaceCreateInfo,
 					ReferenceSpaceType = ReferenceSpaceType.Local,
 					PoseInReferenceSpace = Pose.Identity,
 				};
@@ -660,7 +660,7 @@ namespace Xenko.OpenXR
 		{
 			var createInfo = new ReferenceSpaceCreateInfo
 			{
-				Type = StructureType.ReferencceSpaceCreateInfo,
+				Type = StructureType.ReferenceSpaceCreateInfo,
 				ReferenceSpaceType = type,
 				PoseInReferenceSpace = Pose.Identity,
 			};

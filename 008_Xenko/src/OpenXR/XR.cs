@@ -696,7 +696,7 @@ namespace Xenko.OpenXR {
             return actionStateFloat.CurrentState;
         }
 
-        private static Xenko.Core.Mathematics.Vector2 GetActionStateVector2F(IntPtr session, IntPtr action) {
+        private static Stride.Core.Mathematics.Vector2 GetActionStateVector2F(IntPtr session, IntPtr action) {
             var actionStateGetInfo = new ActionStateGetInfo() {
                 Type = StructureType.ActionStateGetInfo,
                 Action = action

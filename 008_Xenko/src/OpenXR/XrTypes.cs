@@ -4,12 +4,12 @@ using System.Runtime.InteropServices;
 using System.Text;
 using BodyJointLocation = CyveRel.Interfaces.BodyJointLocation;
 using FovPort = CyveRel.Interfaces.FovPort;
-using SkeletonJoint = CyveRel.Interfaces.SkeletonJoint;
+using SkeletonJoint = Xenko.OpenXR.BodySkeletonJointFB;
 using Pose = Xenko.Core.Mathematics.Pose;
-using Quaternion = Xenko.Core.Mathematics.Quaternion;
-using Vector2 = Xenko.Core.Mathematics.Vector2;
-using Vector3 = Xenko.Core.Mathematics.Vector3;
-using Vector4 = Xenko.Core.Mathematics.Vector4;
+using Quaternion = Stride.Core.Mathematics.Quaternion;
+using Vector2 = Stride.Core.Mathematics.Vector2;
+using Vector3 = Stride.Core.Mathematics.Vector3;
+using Vector4 = Stride.Core.Mathematics.Vector4;
 
 namespace Xenko.OpenXR
 {

@@ -24,5 +24,14 @@ namespace Xenko.Core.Mathematics
             result.Orientation = local.Orientation * parent.Orientation;
             result.Position = position;
         }
+
+        /// <summary>
+        /// The view matrix of a camera at this pose: the inverse of its world transform, the
+        /// position moved back to the origin, then the rotation undone.
+        /// </summary>
+        public readonly void GetViewMatrix(out Matrix viewMatrix)
+        {
+            viewMatrix = Matrix.Translation(-Position) * Matrix.RotationQuaternion(Quaternion.Invert(Orientation));
+        }
     }
 }

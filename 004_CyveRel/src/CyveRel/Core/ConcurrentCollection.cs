@@ -1,6 +1,8 @@
+using System;
+using System.Collections;
 using System.Collections.Generic;
 
-namespace System.Collections.Concurrent
+namespace CyveRel.Core
 {
     /// <summary>
     /// An unordered collection safe for use from several threads; enumeration walks a snapshot, so
