@@ -1985,15 +1985,22 @@ namespace Xenko.OpenXR
 			{
 				if (eventData->ComponentType == SpaceComponentType.Locatable)
 				{
-					var anchor = _spaces.FirstOrDefault(s => s.Uuid.Equals(eventData->Uuid));
-					
-					anchor.Localised = eventData->Enabled;
+					var index = _spaces.FindIndex(s => s.Uuid.Equals(eventData->Uuid));
+					if (index >= 0)
+					{
+						var anchor = _spaces[index];
+						anchor.Localised = eventData->Enabled;
+						_spaces[index] = anchor;
+					}
 				}
 				else if (eventData->ComponentType == SpaceComponentType.Storable)
 				{
-					var anchor = _spaces.FirstOrDefault(s => s.Uuid.Equals(eventData->Uuid));
+					var index = _spaces.FindIndex(s => s.Uuid.Equals(eventData->Uuid));
+					var anchor = index >= 0 ? _spaces[index] : default;
 					
 					anchor.Persistent = eventData->Enabled;
+					if (index >= 0)
+						_spaces[index] = anchor;
 					
 					// Enabling storable saves the anchor and disabling it erases the anchor. The
 					// space handle is passed by address and only needs to live for the call.

@@ -345,12 +345,16 @@ public struct SystemEyeTrackingPropertiesFB
     };
 }
 
+/// <summary>
+/// Read through the properties chain as raw memory, so each XrBool32 gets its own four bytes.
+/// </summary>
+[StructLayout(LayoutKind.Explicit, Size = 24)]
 public struct SystemFaceTrackingProperties2FB
 {
-    public StructureType Type;
-    public IntPtr Next;
-    public bool SupportsVisualFaceTracking;
-    public bool SupportsAudioFaceTracking;
+    [FieldOffset(0)] public StructureType Type;
+    [FieldOffset(8)] public IntPtr Next;
+    [FieldOffset(16)] public bool SupportsVisualFaceTracking;
+    [FieldOffset(20)] public bool SupportsAudioFaceTracking;
 
     public readonly static SystemFaceTrackingProperties2FB Default = new SystemFaceTrackingProperties2FB
     {

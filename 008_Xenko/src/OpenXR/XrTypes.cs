@@ -700,6 +700,9 @@ namespace Xenko.OpenXR
         /// Read Parameters only when IsValid is set.
         /// </summary>
         public bool IsValid;
+        public int RegionConfidencesCapacityInput;
+        public int RegionConfidencesCountOutput;
+        public unsafe float* RegionConfidences;
 
         public static readonly FaceState Default = new FaceState
         {
@@ -821,7 +824,10 @@ namespace Xenko.OpenXR
         public StructureType Type;
         public IntPtr Next;
         public long PredictedDisplayTime;
-        public TimeSpan PredictedDisplayPeriod;
+        /// <summary>
+        /// Nanoseconds, as the runtime writes an XrDuration.
+        /// </summary>
+        public long PredictedDisplayPeriod;
         public bool ShouldRender;
 
         public static readonly FrameState Default = new FrameState
@@ -1126,7 +1132,6 @@ namespace Xenko.OpenXR
     {
         public StructureType Type;
         public IntPtr Next;
-        public IntPtr Passthrough;
         public PassthroughFlagsFB Flags;
 
         public static readonly PassthroughCreateInfoFB Default = new PassthroughCreateInfoFB
