@@ -456,7 +456,7 @@ namespace CyveRel.Streamer
             {
                 switch (Mobile.SharedStreamerSettings.Default.DownloadState)
                 {
-                    case Mobile.DownloadState.Inactive:
+                    case Mobile.DownloadState.None:
                         btnPasteUrl.Hidden = true;
                         btnCancel.Hidden = true;
                         lbDownload.Hidden = true;
@@ -467,7 +467,7 @@ namespace CyveRel.Streamer
                         pbDownload.Indeterminate = false;
                         pbDownload.Hidden = true;
                         break;
-                    case Mobile.DownloadState.Ready:
+                    case Mobile.DownloadState.CanPaste:
                         btnPasteUrl.Hidden = false;
                         btnCancel.Hidden = true;
                         lbDownload.Hidden = true;
@@ -476,7 +476,7 @@ namespace CyveRel.Streamer
                         pbDownload.Indeterminate = false;
                         pbDownload.Hidden = true;
                         break;
-                    case Mobile.DownloadState.Indeterminate:
+                    case Mobile.DownloadState.RetrievingInfo:
                         btnPasteUrl.Hidden = true;
                         btnCancel.Hidden = false;
                         lbDownload.Hidden = false;
@@ -487,7 +487,7 @@ namespace CyveRel.Streamer
                         pbDownload.StartAnimation(null);
                         pbDownload.Hidden = false;
                         break;
-                    case Mobile.DownloadState.Loading:
+                    case Mobile.DownloadState.Downloading:
                         btnPasteUrl.Hidden = true;
                         btnCancel.Hidden = false;
                         lbDownload.Hidden = false;
