@@ -22,6 +22,24 @@ namespace Xenko.OpenXR
 		}
 
 		/// <summary>
+		/// Hands the frame begun with BeginFrame to the compositor. Layers points to layerCount layer
+		/// headers (projection, quad or passthrough layers), which only need to live for this call.
+		/// </summary>
+		public unsafe void EndFrame(long displayTime, CompositionLayerBaseHeader** layers, int layerCount, EnvironmentBlendMode blendMode = EnvironmentBlendMode.Opaque)
+		{
+			var frameEndInfo = new FrameEndInfo
+			{
+				Type = StructureType.FrameEndInfo,
+				Next = XR.FrameEndInfoLocaDimming,
+				DisplayTime = displayTime,
+				EnvironmentBlendMode = blendMode,
+				LayerCount = layerCount,
+				Layers = layers,
+			};
+			xrEndFrame(NativePointer, ref frameEndInfo).CheckError();
+		}
+
+		/// <summary>
 		/// FB query results and META discovery results arrive in the same event layout; each kind is
 		/// read back with its own call. Every anchor found is kept and announced with the request id.
 		/// </summary>

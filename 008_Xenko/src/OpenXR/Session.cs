@@ -1118,7 +1118,7 @@ namespace Xenko.OpenXR
 			// records which destroy function matches it.
 			if (XR.IsExtensionSupported(Extension.XR_FB_face_tracking2))
 			{
-				if (_createFaceTracker2 == null)
+				if (_faceTracker == IntPtr.Zero)
 				{
 					_createFaceTracker2 = XR.GetInstanceProcAddr<xrCreateFaceTracker2FB>();
 					_destroyFaceTracker2 = XR.GetInstanceProcAddr<xrDestroyFaceTracker2FB>();
@@ -1141,7 +1141,7 @@ namespace Xenko.OpenXR
 			}
 			else if (XR.IsExtensionSupported(Extension.XR_FB_face_tracking))
 			{
-				if (_createFaceTracker == null)
+				if (_faceTracker == IntPtr.Zero)
 				{
 					_createFaceTracker = XR.GetInstanceProcAddr<xrCreateFaceTrackerFB>();
 					_destroyFaceTracker = XR.GetInstanceProcAddr<xrDestroyFaceTrackerFB>();
@@ -1156,7 +1156,7 @@ namespace Xenko.OpenXR
 			}
 			else if (XR.IsExtensionSupported(Extension.XR_ANDROID_face_tracking))
 			{
-                if (_createFaceTrackerANDROID == null)
+                if (_faceTracker == IntPtr.Zero)
                 {
                     _createFaceTrackerANDROID = XR.GetInstanceProcAddr<xrCreateFaceTrackerANDROID>();
                     _destroyFaceTrackerANDROID = XR.GetInstanceProcAddr<xrDestroyFaceTrackerANDROID>();

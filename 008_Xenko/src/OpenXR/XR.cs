@@ -31,6 +31,138 @@ namespace Xenko.OpenXR {
             return _supportedExtensions.Contains(extension);
         }
 
+        /// <summary>
+        /// Sets OpenXR up for the headset: enables every extension the runtime offers that
+        /// <see cref="Extension"/> names, creates the instance, reads the system (Platform, Model),
+        /// creates the session on the application's EGL context and the controller actions with
+        /// their suggested bindings. The session begins once PollEvents delivers Ready.
+        /// </summary>
+        public static unsafe Session Initialize(string applicationName, long eglDisplay, long eglConfig, long eglContext) {
+            xrEnumerateInstanceExtensionProperties(null, 0, out var count, null).CheckError();
+            var properties = new ExtensionProperties[count];
+            fixed (ExtensionProperties* pointer = properties) {
+                for (var i = 0; i < count; i++)
+                    pointer[i].Type = StructureType.ExtensionProperties;
+                xrEnumerateInstanceExtensionProperties(null, count, out count, pointer).CheckError();
+            }
+            _supportedExtensions = new HashSet<Extension>();
+            foreach (var property in properties) {
+                if (Enum.TryParse(property.ExtensionName, out Extension extension))
+                    _supportedExtensions.Add(extension);
+            }
+
+            var extensionNames = _supportedExtensions.Select(e => Marshal.StringToHGlobalAnsi(e.ToString())).ToArray();
+            try {
+                fixed (IntPtr* names = extensionNames) {
+                    var instanceCreateInfo = new InstanceCreateInfo {
+                        Type = StructureType.InstanceCreateInfo,
+                        ApplicationInfo = new ApplicationInfo { ApplicationName = applicationName, EngineName = "Xenko", ApiVersion = CurrentApiVersion },
+                        EnabledExtensionCount = extensionNames.Length,
+                        EnabledExtensionNames = (IntPtr)names,
+                    };
+                    xrCreateInstance(ref instanceCreateInfo, out _instance).CheckError();
+                }
+            } finally {
+                foreach (var name in extensionNames)
+                    Marshal.FreeHGlobal(name);
+            }
+
+            // The platform decides how GetSystemProperties chains its feature structs, so it is read
+            // first from the system name alone.
+            _systemId = GetSystemId(FormFactor.HeadMountedDisplay);
+            var systemProperties = SystemProperties.Default;
+            xrGetSystemProperties(_instance, _systemId, ref systemProperties).CheckError();
+            Model = systemProperties.SystemName;
+            Platform = Enum.GetNames(typeof(Platform)).Where(name => Model.Contains(name, StringComparison.OrdinalIgnoreCase)).Select(Enum.Parse<Platform>).FirstOrDefault();
+
+            if (IsExtensionSupported(Extension.XR_KHR_opengl_es_enable)) {
+                var requirements = GraphicsRequirementsOpenGLESKHR.Default;
+                GetInstanceProcAddr<xrGetOpenGLESGraphicsRequirementsKHR>(false)(_instance, _systemId, ref requirements).CheckError();
+            }
+            var graphicsBinding = new GraphicsBindingOpenGLESAndroidKHR {
+                Type = StructureType.GraphicsBindingOpenGLESAndroidKHR,
+                Display = eglDisplay,
+                Config = eglConfig,
+                Context = eglContext,
+            };
+            var sessionCreateInfo = new SessionCreateInfo {
+                Type = StructureType.SessionCreateInfo,
+                Next = (IntPtr)(&graphicsBinding),
+                SystemId = _systemId,
+            };
+            xrCreateSession(_instance, ref sessionCreateInfo, out var sessionPointer).CheckError();
+
+            CreateControllerActions();
+            _session = new Session(sessionPointer);
+            return _session;
+        }
+
+        /// <summary>
+        /// The pose and haptic actions take both hands as subaction paths; every button, trigger and
+        /// stick has an action per hand. All are suggested for the Touch controller profile, which
+        /// has no trigger click and no right menu button, so those actions stay zero.
+        /// </summary>
+        private static unsafe void CreateControllerActions() {
+            const string left = "/user/hand/left/", right = "/user/hand/right/";
+            LeftHandPath = StringToPath("/user/hand/left");
+            RightHandPath = StringToPath("/user/hand/right");
+            ControllerActionSet = CreateActionSet(0, "controllers", "Controllers");
+
+            var handPaths = stackalloc IntPtr[] { LeftHandPath, RightHandPath };
+            ControllerAimAction = CreateAction(ControllerActionSet, ActionType.PoseInput, "aim_pose", "Aim Pose", 2, (IntPtr)handPaths);
+            ControllerPoseAction = CreateAction(ControllerActionSet, ActionType.PoseInput, "grip_pose", "Grip Pose", 2, (IntPtr)handPaths);
+            ControllerHapticAction = CreateAction(ControllerActionSet, ActionType.VibrationOutput, "haptic", "Haptic", 2, (IntPtr)handPaths);
+            LeftHapticActionInfo = new HapticActionInfo { Type = StructureType.HapticActionInfo, Action = ControllerHapticAction, SubactionPath = LeftHandPath };
+            RightHapticActionInfo = new HapticActionInfo { Type = StructureType.HapticActionInfo, Action = ControllerHapticAction, SubactionPath = RightHandPath };
+
+            var bindings = new List<ActionSuggestedBinding>();
+            foreach (var hand in new[] { left, right }) {
+                CreateActionBinding(ControllerAimAction, hand + "input/aim/pose", out var aim);
+                CreateActionBinding(ControllerPoseAction, hand + "input/grip/pose", out var grip);
+                CreateActionBinding(ControllerHapticAction, hand + "output/haptic", out var haptic);
+                bindings.AddRange(new[] { aim, grip, haptic });
+            }
+            IntPtr Bind(ActionType type, string name, string localizedName, string path) {
+                var action = CreateActionBinding(type, name, localizedName, path, out var binding);
+                bindings.Add(binding);
+                return action;
+            }
+            _xClick = Bind(ActionType.BooleanInput, "x_click", "X Click", left + "input/x/click");
+            _xTouch = Bind(ActionType.BooleanInput, "x_touch", "X Touch", left + "input/x/touch");
+            _yClick = Bind(ActionType.BooleanInput, "y_click", "Y Click", left + "input/y/click");
+            _yTouch = Bind(ActionType.BooleanInput, "y_touch", "Y Touch", left + "input/y/touch");
+            _leftMenuClick = Bind(ActionType.BooleanInput, "left_menu_click", "Left Menu", left + "input/menu/click");
+            _leftSqueezeValue = Bind(ActionType.FloatInput, "left_squeeze_value", "Left Grip", left + "input/squeeze/value");
+            _leftTriggerValue = Bind(ActionType.FloatInput, "left_trigger_value", "Left Trigger", left + "input/trigger/value");
+            _leftTriggerTouch = Bind(ActionType.FloatInput, "left_trigger_touch", "Left Trigger Touch", left + "input/trigger/touch");
+            _leftThumbstick = Bind(ActionType.Vector2fInput, "left_thumbstick", "Left Thumbstick", left + "input/thumbstick");
+            _leftThumbstickClick = Bind(ActionType.BooleanInput, "left_thumbstick_click", "Left Thumbstick Click", left + "input/thumbstick/click");
+            _leftThumbstickTouch = Bind(ActionType.BooleanInput, "left_thumbstick_touch", "Left Thumbstick Touch", left + "input/thumbstick/touch");
+            _leftThumbrestTouch = Bind(ActionType.BooleanInput, "left_thumbrest_touch", "Left Thumbrest Touch", left + "input/thumbrest/touch");
+            _aClick = Bind(ActionType.BooleanInput, "a_click", "A Click", right + "input/a/click");
+            _aTouch = Bind(ActionType.BooleanInput, "a_touch", "A Touch", right + "input/a/touch");
+            _bClick = Bind(ActionType.BooleanInput, "b_click", "B Click", right + "input/b/click");
+            _bTouch = Bind(ActionType.BooleanInput, "b_touch", "B Touch", right + "input/b/touch");
+            _rightSqueezeValue = Bind(ActionType.FloatInput, "right_squeeze_value", "Right Grip", right + "input/squeeze/value");
+            _rightTriggerValue = Bind(ActionType.FloatInput, "right_trigger_value", "Right Trigger", right + "input/trigger/value");
+            _rightTriggerTouch = Bind(ActionType.FloatInput, "right_trigger_touch", "Right Trigger Touch", right + "input/trigger/touch");
+            _rightThumbstick = Bind(ActionType.Vector2fInput, "right_thumbstick", "Right Thumbstick", right + "input/thumbstick");
+            _rightThumbstickClick = Bind(ActionType.BooleanInput, "right_thumbstick_click", "Right Thumbstick Click", right + "input/thumbstick/click");
+            _rightThumbstickTouch = Bind(ActionType.BooleanInput, "right_thumbstick_touch", "Right Thumbstick Touch", right + "input/thumbstick/touch");
+            _rightThumbrestTouch = Bind(ActionType.BooleanInput, "right_thumbrest_touch", "Right Thumbrest Touch", right + "input/thumbrest/touch");
+
+            var suggestedBindings = bindings.ToArray();
+            fixed (ActionSuggestedBinding* pointer = suggestedBindings) {
+                var suggested = new InteractionProfileSuggestedBinding {
+                    Type = StructureType.InteractionProfileSuggestedBinding,
+                    InteractionProfile = StringToPath("/interaction_profiles/oculus/touch_controller"),
+                    CountSuggestedBindings = suggestedBindings.Length,
+                    SuggestedBindings = (IntPtr)pointer,
+                };
+                xrSuggestInteractionProfileBindings(_instance, ref suggested).CheckError();
+            }
+        }
+
         public static long GetSystemId(FormFactor formFactor) {
             SystemGetInfo systemGetInfo = new SystemGetInfo(formFactor);
             xrGetSystem(_instance, ref systemGetInfo, out var systemId);
@@ -373,6 +505,9 @@ namespace Xenko.OpenXR {
 
         [DllImport(LibName, CallingConvention = CallingConvention.Cdecl)]
         private static extern Result xrGetSystemProperties(IntPtr instance, long systemId, ref SystemProperties properties);
+
+        [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
+        private delegate Result xrGetOpenGLESGraphicsRequirementsKHR(IntPtr instance, long systemId, ref GraphicsRequirementsOpenGLESKHR graphicsRequirements);
 
         [DllImport(LibName, CallingConvention = CallingConvention.Cdecl)]
         private static extern Result xrCreateSession(IntPtr instance, ref SessionCreateInfo createInfo, out IntPtr session);
