@@ -2,7 +2,6 @@ using System.Net.Http;
 using System.Runtime.CompilerServices;
 using NLog;
 using CyveRel.Core;
-using CyveRel.Mobile.Shared;
 
 namespace CyveRel.Streamer {
     /// <summary>

@@ -7,7 +7,6 @@ using System.ServiceModel;
 using Xenko.Core.Mathematics;
 using NLog;
 using CyveRel.Interfaces;
-using CyveRel.Mobile.Shared;
 using CyveRel.Streamer.Bindings;
 
 namespace CyveRel.Streamer;

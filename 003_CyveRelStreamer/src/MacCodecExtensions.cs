@@ -7,11 +7,11 @@ public static class MacCodecExtensions
 {
     public static VideoCodec ToVideoCodec(this MacCodec codec)
     {
-        // Any codec not listed maps to H265Intel.
+        // Any codec not listed (x264) is H.264.
         return codec switch {
-            MacCodec.AppleH264 => VideoCodec.H264,
-            MacCodec.AppleHEVC or MacCodec.AppleHEVC10bit => VideoCodec.H265,
-            _ => VideoCodec.H265Intel,
+            MacCodec.AppleHEVC => VideoCodec.HEVC,
+            MacCodec.AppleHEVC10bit => VideoCodec.HEVC10bit,
+            _ => VideoCodec.H264,
         };
     }
 

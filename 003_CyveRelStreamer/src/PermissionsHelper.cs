@@ -59,10 +59,10 @@ namespace CyveRel.Streamer
                 IntPtr windowData = CGWindowListCopyWindowInfo(kCGWindowListOptionOnScreenOnly, 0 /*kCGNullWindowID*/);
                 try
                 {
-                    var size = CFArray.GetCount(windowData);
+                    var size = CoreFoundation.CFArrayGetCount(windowData);
                     for (int index = 0; index < size; ++index)
                     {
-                        var windowDictionary = Runtime.GetNSObject<NSDictionary>(CFArray.CFArrayGetValueAtIndex(windowData, index));
+                        var windowDictionary = Runtime.GetNSObject<NSDictionary>(CoreFoundation.CFArrayGetValueAtIndex(windowData, index));
                         var windowName = windowDictionary.ObjectForKey(kCGWindowName) as NSString;
                         var ownerPId = (windowDictionary.ObjectForKey(kCGWindowOwnerPID) as NSNumber).Int32Value;
 
@@ -83,7 +83,7 @@ namespace CyveRel.Streamer
                 }
                 finally
                 {
-                    CFObject.CFRelease(windowData);
+                    CoreFoundation.CFRelease(windowData);
                 }
             }
         }
@@ -104,7 +104,7 @@ namespace CyveRel.Streamer
                 IntPtr stream = CGDisplayStreamCreate(CGDisplay.MainDisplayID, 1, 1, CVPixelFormatType.CV32BGRA, IntPtr.Zero, ref blockLiteral);
                 if (stream != IntPtr.Zero)
                 {
-                    CFObject.CFRelease(stream);
+                    CoreFoundation.CFRelease(stream);
                 }
                 blockLiteral.Dispose();
             }

@@ -14,10 +14,19 @@ namespace CyveRel.Tests;
 /// One session on the stand-in runtime (stubs/openxr-runtime) for all the OpenXR tests: XR is
 /// static and the loader keeps one instance per process.
 /// </summary>
-public sealed class OpenXRSession : IDisposable
+/// <summary>
+/// Sets a variable in the process's native environment, which native code reads with getenv.
+/// </summary>
+internal static class NativeEnvironment
 {
     [DllImport("libc")]
     private static extern int setenv(string name, string value, int overwrite);
+
+    public static void Set(string name, string value) => setenv(name, value, 1);
+}
+
+public sealed class OpenXRSession : IDisposable
+{
 
     public static string RuntimeManifest
     {
@@ -32,7 +41,7 @@ public sealed class OpenXRSession : IDisposable
 
     public OpenXRSession()
     {
-        setenv("XR_RUNTIME_JSON", RuntimeManifest, 1);
+        NativeEnvironment.Set("XR_RUNTIME_JSON", RuntimeManifest);
         Session = XR.Initialize("CyveRel.Tests", 0, 0, 0);
         for (var i = 0; i < 10 && Session.State != SessionState.Focused; i++)
             XR.PollEvents();
