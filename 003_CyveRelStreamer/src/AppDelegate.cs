@@ -122,7 +122,7 @@ public class AppDelegate : NSApplicationDelegate
         // Any other status keeps the default icons.
         switch (ConnectionManager.Status)
         {
-            case ConnectionStatus.Connected:
+            case ConnectionStatus.ConnectedToPeer:
                 appIcon = _appIconConnected;
                 statusIcon = _statusIconConnected;
                 break;

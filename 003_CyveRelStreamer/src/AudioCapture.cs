@@ -124,7 +124,7 @@ public class AudioCapture : AVCaptureAudioDataOutputSampleBufferDelegate
         {
             // Drops audio after disposal, for invalid buffers, when the source is not Game, or
             // before the first frame exists (LastFrameIndex below 0).
-            if (_disposed || !sampleBuffer.IsValid || SharedStreamerSettings.Default.StreamingSource != StreamingSource.Game || StreamerManager.LastFrameIndex < 0)
+            if (_disposed || !sampleBuffer.IsValid || SharedStreamerSettings.Default.StreamingSource != StreamingSource.VR || StreamerManager.LastFrameIndex < 0)
             {
                 return;
             }

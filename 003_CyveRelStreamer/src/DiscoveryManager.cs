@@ -50,8 +50,8 @@ static class DiscoveryManager
             AssemblyHelper.Version,
             Guid.NewGuid(),
             NetworkInterfaceHelper.GetPrivateAdapters(false, false).ToArray(),
-            false,
-            true,
+            StreamerSettings.Default.AllowRemoteConnections,
+            StreamerSettings.Default.EncryptLocalTraffic,
             true,
             _aes.IV,
             _aes.Key
@@ -102,7 +102,7 @@ static class DiscoveryManager
             {
                 alert.AlertStyle = NSAlertStyle.Informational;
 
-                alert.MessageText = string.Format($"Allow {platformName} user '{e.AccountID}' to access this computer?");
+                alert.MessageText = $"Allow {platformName} user '{e.AccountID}' to access this computer?";
                 alert.AddButton("Yes");
                 alert.AddButton("No");
 
@@ -117,7 +117,7 @@ static class DiscoveryManager
                     var status = ConnectionManager.Status;
                     // A new account causes an active or pending connection to drop and a
                     // disconnected one to connect, so the server picks up the account.
-                    if (status == ConnectionStatus.Connected || status == ConnectionStatus.Connecting)
+                    if (status == ConnectionStatus.ConnectedToPeer || status == ConnectionStatus.ConnectingToPeer)
                     {
                         ConnectionManager.DisconnectAsync().Forget();
                     }

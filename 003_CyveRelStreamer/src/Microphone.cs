@@ -61,7 +61,7 @@ internal sealed class Microphone : IDisposable
         for (var i = 0; i < BufferCount; ++i)
         {
             // Each buffer holds 1920 bytes; a sample copied in must be no longer than that.
-            _audioQueue.AllocateBuffer(1920, out var bufferPtr);
+            _audioQueue.AllocateBuffer(1920, out IntPtr bufferPtr);
             _buffers.Enqueue(bufferPtr);
         }
 

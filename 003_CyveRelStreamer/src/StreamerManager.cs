@@ -160,7 +160,7 @@ internal static class StreamerManager
                         continue;
                     }
                     
-                    if (streamingSource == StreamingSource.Video && !SettingsBase<SharedMobileSettings>.Default.IsVideoPaused)
+                    if ((streamingSource == StreamingSource.Video || streamingSource == StreamingSource.LocalVideo) && !SettingsBase<SharedMobileSettings>.Default.IsVideoPaused)
                     {
                         _videoStreamer.Update();
                         continue;

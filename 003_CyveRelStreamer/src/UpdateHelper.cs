@@ -9,6 +9,7 @@ using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using AppKit;
 using CyveRel.Core;
+using CyveRel.Interfaces;
 
 namespace CyveRel.Streamer
 {
@@ -35,7 +36,7 @@ namespace CyveRel.Streamer
 
         private static readonly HttpClient _client = new HttpClient
         {
-            BaseAddress = new Uri("https://download.streamer.example/files/"),
+            BaseAddress = new Uri($"https://{ServerRegionExtensions.ServerHost}/files/"),
             Timeout = TimeSpan.FromSeconds(5)
         };
 
@@ -79,12 +80,12 @@ namespace CyveRel.Streamer
 
         public static Task<bool?> IsLatestVersionAsync()
         {
-            return Task.Run(async () =>
+            return Task.Run<bool?>(async () =>
             {
                 try
                 {
                     using var client = new HttpClient();
-                    client.BaseAddress = new Uri("https://download.streamer.example/files/version.txt");
+                    client.BaseAddress = new Uri($"https://{ServerRegionExtensions.ServerHost}/files/version.txt");
                     client.Timeout = TimeSpan.FromSeconds(10);
 
                     var getTask = client.GetStringAsync(string.Empty);

@@ -11,6 +11,7 @@ using System.Threading.Tasks;
 using AppKit;
 using CoreGraphics;
 using Foundation;
+using CyveRel.Core;
 
 namespace CyveRel.Streamer
 {
@@ -292,14 +293,14 @@ namespace CyveRel.Streamer
         private void UpdateEthernet()
         {
             var status = DynamicSettings.Default.ConnectionType;
-            if (status == Net.NetworkConnectionType.Ethernet)
+            if (status == Net.NetworkConnectionType.NotGigabit)
             {
                 // A wired connection that is not gigabit is flagged in orange, the same as having
                 // no Ethernet.
                 lbEthernet.StringValue = "Not Gigabit";
                 lbEthernet.TextColor = NSColor.Orange;
             }
-            else if (status == Net.NetworkConnectionType.GigabitEthernet)
+            else if (status == Net.NetworkConnectionType.Ethernet)
             {
                 lbEthernet.StringValue = "Yes";
                 lbEthernet.TextColor = NSColor.Label;
@@ -315,11 +316,11 @@ namespace CyveRel.Streamer
         {
             Net.RoutingStatus status = DynamicSettings.Default.RoutingStatus;
 
-            if (status == Net.RoutingStatus.Regular)
+            if (status == Net.RoutingStatus.NAT)
                 lbRemoteRouting.StringValue = "Regular NAT";
-            else if (status == Net.RoutingStatus.PossibleDouble)
+            else if (status == Net.RoutingStatus.DoubleNAT)
                 lbRemoteRouting.StringValue = "Possible Double NAT";
-            else if (status == Net.RoutingStatus.CarrierGrade)
+            else if (status == Net.RoutingStatus.CGNAT)
                 lbRemoteRouting.StringValue = "Carrier-grade NAT";
             else
                 lbRemoteRouting.StringValue = "Public IP";
@@ -646,7 +647,7 @@ namespace CyveRel.Streamer
         {
             // Confirmation is asked for only while connected. When disconnected, the IDs are
             // cleared without asking.
-            if (ConnectionManager.Status == Net.ConnectionStatus.Connected)
+            if (ConnectionManager.Status == Net.ConnectionStatus.ConnectedToPeer)
             {
                 using (NSAlert alert = new NSAlert())
                 {

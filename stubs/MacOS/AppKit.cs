@@ -71,6 +71,21 @@ namespace AppKit
         public static void Init() => _ = SharedApplication;
 
         /// <summary>
+        /// A Mac's home always holds Desktop and Movies; here they are made when missing, as soon as
+        /// the stand-in loads.
+        /// </summary>
+        [System.Runtime.CompilerServices.ModuleInitializer]
+        internal static void CreateHomeFolders()
+        {
+            foreach (var folder in new[] { Environment.SpecialFolder.Desktop, Environment.SpecialFolder.MyVideos })
+            {
+                var path = Environment.GetFolderPath(folder, Environment.SpecialFolderOption.DoNotVerify);
+                if (path.Length > 0)
+                    Directory.CreateDirectory(path);
+            }
+        }
+
+        /// <summary>
         /// Runs the main loop on the calling thread: creates the delegate the entry assembly registers
         /// as "AppDelegate", opens the main storyboard's first window, calls DidFinishLaunching, and
         /// reads the console host's lines until Terminate.

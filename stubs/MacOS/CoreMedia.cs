@@ -141,7 +141,7 @@ namespace CoreMedia
         /// </summary>
         public static CMSampleBuffer CreateForImageBuffer(CVImageBuffer image, CMTime presentationTimeStamp)
         {
-            return new CMSampleBuffer(ObjCRuntime.Native.cyverel_sample_buffer_create(0), image, null, null, presentationTimeStamp);
+            return new CMSampleBuffer(ObjCRuntime.Native.cyverel_sample_buffer_create(0), image.Retain(), null, null, presentationTimeStamp);
         }
 
         /// <summary>
@@ -180,6 +180,8 @@ namespace CoreMedia
 
 namespace CoreVideo
 {
+    using System.Runtime.InteropServices;
+
     public enum CVPixelFormatType : uint { CV32BGRA = 0x42475241, CV420YpCbCr8BiPlanarVideoRange = 0x34323076, CV420YpCbCr8BiPlanarFullRange = 0x34323066 }
 
     public class CVImageBuffer : NSObject
@@ -203,24 +205,46 @@ namespace CoreVideo
         protected virtual void Release() { }
     }
 
+    public enum CVPixelBufferLock : ulong { None = 0, ReadOnly = 1 }
+
+    public enum CVReturn { Success = 0, InvalidArgument = -6661 }
+
     /// <summary>
-    /// An NV12 picture: a luma plane and an interleaved chroma plane of half the height.
+    /// An NV12 picture in unmanaged memory: a luma plane and an interleaved chroma plane of half the
+    /// height, each row Width bytes.
     /// </summary>
     public class CVPixelBuffer : CVImageBuffer
     {
+        private IntPtr _luma, _chroma;
+
         public CVPixelBuffer(nint width, nint height, CVPixelFormatType pixelFormat)
         {
             Width = width;
             Height = height;
             PixelFormatType = pixelFormat;
-            Luma = new byte[width * height];
-            Chroma = new byte[width * ((height + 1) / 2)];
+            _luma = Marshal.AllocHGlobal((IntPtr)(width * height));
+            _chroma = Marshal.AllocHGlobal((IntPtr)(width * ((height + 1) / 2)));
         }
 
         public nint Width { get; }
         public nint Height { get; }
         public CVPixelFormatType PixelFormatType { get; }
-        public byte[] Luma { get; }
-        public byte[] Chroma { get; }
+        public nint PlaneCount => 2;
+
+        public CVReturn Lock(CVPixelBufferLock lockFlags) => CVReturn.Success;
+
+        public CVReturn Unlock(CVPixelBufferLock unlockFlags) => CVReturn.Success;
+
+        public IntPtr GetBaseAddress(nint planeIndex) => planeIndex == 0 ? _luma : planeIndex == 1 ? _chroma : IntPtr.Zero;
+
+        public nint GetBytesPerRowOfPlane(nint planeIndex) => planeIndex < 2 ? Width : 0;
+
+        public nint GetHeightOfPlane(nint planeIndex) => planeIndex == 0 ? Height : planeIndex == 1 ? (Height + 1) / 2 : 0;
+
+        protected override void Release()
+        {
+            Marshal.FreeHGlobal(Interlocked.Exchange(ref _luma, IntPtr.Zero));
+            Marshal.FreeHGlobal(Interlocked.Exchange(ref _chroma, IntPtr.Zero));
+        }
     }
 }

@@ -62,7 +62,7 @@ namespace VideoToolbox
         [DllImport(Library)] private static extern IntPtr cyverel_vt_create(int width, int height, int fps);
         [DllImport(Library)] private static extern int cyverel_vt_set_bitrate(IntPtr session, int bitsPerSecond, int bytesPerSecond);
         [DllImport(Library)] private static extern int cyverel_vt_parameter_set(IntPtr session, int index, byte[]? output, int capacity);
-        [DllImport(Library)] private static extern int cyverel_vt_encode(IntPtr session, byte[] luma, int lumaStride, byte[] chroma, int chromaStride, long pts, int forceKeyFrame, byte[] output, int capacity, out int isKeyFrame);
+        [DllImport(Library)] private static extern int cyverel_vt_encode(IntPtr session, IntPtr luma, int lumaStride, IntPtr chroma, int chromaStride, long pts, int forceKeyFrame, byte[] output, int capacity, out int isKeyFrame);
         [DllImport(Library)] private static extern void cyverel_vt_destroy(IntPtr session);
 
         private VTCompressionSession(int width, int height, VTCompressionOutputCallback callback)
@@ -138,7 +138,7 @@ namespace VideoToolbox
             {
                 if (_encoder == IntPtr.Zero)
                     return VTStatus.Parameter;
-                length = cyverel_vt_encode(_encoder, picture.Luma, _width, picture.Chroma, _width, presentationTimestamp.Value, forceKeyFrame ? 1 : 0, _output, _output.Length, out isKeyFrame);
+                length = cyverel_vt_encode(_encoder, picture.GetBaseAddress(0), (int)picture.GetBytesPerRowOfPlane(0), picture.GetBaseAddress(1), (int)picture.GetBytesPerRowOfPlane(1), presentationTimestamp.Value, forceKeyFrame ? 1 : 0, _output, _output.Length, out isKeyFrame);
             }
             if (length < 0)
             {

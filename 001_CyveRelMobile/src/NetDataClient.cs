@@ -1,0 +1,77 @@
+using System;
+using System.IO;
+using System.Net;
+using System.Runtime.InteropServices;
+using CyveRel.Net;
+
+namespace CyveRel.Mobile
+{
+    /// <summary>
+    /// The data channel: the headset's FrameData one way, and each encoded video frame the other way
+    /// as its FrameMetadata header followed by DataSize bytes.
+    /// </summary>
+    public class NetDataClient : NetClient
+    {
+        private static readonly int MetadataSize = Marshal.SizeOf<FrameMetadata>();
+        private readonly byte[] _frameBuffer = new byte[FrameData.Size];
+        private readonly byte[] _metadataBuffer = new byte[MetadataSize];
+        private readonly object _writeLock = new object();
+
+        public NetDataClient(IPEndPoint localEP) : base(localEP, false) { }
+
+        public void ReadFrameData(FrameData frameData)
+        {
+            var stream = Stream ?? throw new IOException("Not connected");
+            stream.ReadExactly(_frameBuffer, 0, _frameBuffer.Length);
+            frameData.Read(_frameBuffer);
+        }
+
+        public void WriteFrameData(FrameData frameData)
+        {
+            var buffer = new byte[FrameData.Size];
+            frameData.Write(buffer);
+            Write(buffer, 0, buffer.Length);
+        }
+
+        public void WriteFrame(FrameMetadata metadata, byte[] data, int length)
+        {
+            metadata.DataSize = length;
+            var frame = new byte[MetadataSize + length];
+            MemoryMarshal.Write(frame, in metadata);
+            Buffer.BlockCopy(data, 0, frame, MetadataSize, length);
+            Write(frame, 0, frame.Length);
+        }
+
+        /// <summary>
+        /// Blocks for the next video frame; the bytes land in data, which grows as needed.
+        /// </summary>
+        public FrameMetadata ReadFrame(ref byte[] data)
+        {
+            var stream = Stream ?? throw new IOException("Not connected");
+            stream.ReadExactly(_metadataBuffer, 0, MetadataSize);
+            var metadata = MemoryMarshal.Read<FrameMetadata>(_metadataBuffer);
+            if (metadata.DataSize < 0)
+                throw new InvalidDataException("Negative frame size");
+            if (data.Length < metadata.DataSize)
+                data = new byte[metadata.DataSize];
+            stream.ReadExactly(data, 0, metadata.DataSize);
+            return metadata;
+        }
+
+        private void Write(byte[] buffer, int offset, int count)
+        {
+            try
+            {
+                lock (_writeLock)
+                {
+                    (Stream ?? throw new IOException("Not connected")).Write(buffer, offset, count);
+                }
+            }
+            catch (Exception)
+            {
+                Disconnect();
+                throw;
+            }
+        }
+    }
+}
