@@ -115,66 +115,6 @@ public class NetTests
         }
     }
 
-    [Fact]
-    public async Task DiscoveryAnswersPairingAndConnectionRequests()
-    {
-        using var rsa = new RSACryptoServiceProvider(1024);
-        var computer = new Computer("id", "Mac", "desc", OS.MacOS, new Version(1, 2, 3), Guid.NewGuid(),
-            new[] { new NetworkAdapter("127.0.0.1", false, true) }, false, true, true, new byte[16], new byte[32]);
-        using var discovery = new ComputerDiscoveryClient();
-        var pairing = new TaskCompletionSource<PairingRequestEventArgs>();
-        var connection = new TaskCompletionSource<ConnectionRequestEventArgs>();
-        discovery.PairingRequest += (s, e) => pairing.TrySetResult(e);
-        discovery.ConnectionRequest += (s, e) => connection.TrySetResult(e);
-        discovery.StartListening(new() { new PlatformAccessToken(Platform.Pico, "Known") }, computer);
-        await Task.Delay(200);
-
-        using var udp = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0));
-        var target = new IPEndPoint(IPAddress.Loopback, 38850);
-
-        // An unknown account is put to the user.
-        var request = PairingMessage(rsa, Platform.Google, "Stranger");
-        await udp.SendAsync(request, request.Length, target);
-        var asked = await pairing.Task.WaitAsync(TimeSpan.FromSeconds(5));
-        Assert.Equal((Platform.Google, "Stranger"), (asked.Platform, asked.AccountID));
-
-        // A trusted account gets the computer, sealed with a key only it can open.
-        request = PairingMessage(rsa, Platform.Pico, "Known");
-        await udp.SendAsync(request, request.Length, target);
-        var answer = (await udp.ReceiveAsync().WaitAsync(TimeSpan.FromSeconds(5))).Buffer;
-        var workingKey = rsa.Decrypt(answer.Take(128).ToArray(), true);
-        using var aes = Aes.Create();
-        aes.Padding = PaddingMode.None;
-        using var decryptor = aes.CreateDecryptor(workingKey.Take(32).ToArray(), workingKey.Skip(32).ToArray());
-        var received = (Computer)new DataContractSerializer(typeof(Computer)).ReadObject(new AesStream(new MemoryStream(answer, 128, answer.Length - 128), decryptor));
-        Assert.Equal(computer, received);
-        Assert.Equal(computer.ConnectionID, received.ConnectionID);
-
-        // The connection ID and the platform ask for a connection.
-        request = computer.ConnectionID.Append((byte)Platform.Pico).ToArray();
-        await udp.SendAsync(request, request.Length, target);
-        var connect = await connection.Task.WaitAsync(TimeSpan.FromSeconds(5));
-        Assert.Equal(Platform.Pico, connect.Platform);
-        Assert.True(connect.EncryptTraffic);
-    }
-
-    /// <summary>
-    /// The headset's pairing broadcast: its public key and its account, sealed with the broadcast
-    /// key (all zero, as the discovery client has it).
-    /// </summary>
-    internal static byte[] PairingMessage(RSA rsa, Platform platform, string accountID)
-    {
-        using var aes = Aes.Create();
-        aes.Key = new byte[32];
-        aes.IV = new byte[16];
-        aes.Padding = PaddingMode.None;
-        var payload = Encoding.ASCII.GetBytes(rsa.ToXmlString(false)).Concat(new byte[] { 0, (byte)platform }).Concat(Encoding.UTF8.GetBytes(accountID)).ToArray();
-        var ms = new MemoryStream();
-        using (var stream = new AesStream(ms, aes))
-            stream.Write(payload, 0, payload.Length);
-        return ms.ToArray();
-    }
-
     internal static async Task WaitForAsync(Func<bool> condition, int milliseconds = 5000)
     {
         for (var waited = 0; !condition(); waited += 20)

@@ -1,0 +1,156 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Text;
+using System.Threading.Tasks;
+using AppKit;
+using CyveRel.Core;
+using CyveRel.Interfaces;
+using CyveRel.Mobile;
+using CyveRel.Net;
+using CyveRel.Streamer;
+using Stride.Core.Mathematics;
+
+namespace CyveRel.Tests;
+
+/// <summary>
+/// The streamer as Program starts it (StreamerManager on the macOS stand-in), with the headset
+/// stand-in as its peer on loopback. What the stand-in prints (posted events) is kept in Output.
+/// </summary>
+public sealed class StreamerFixture
+{
+    public static readonly IPEndPoint Discovery = new(IPAddress.Loopback, 38850);
+
+    public StreamerFixture()
+    {
+        Environment.SetEnvironmentVariable("CYVEREL_KEYCHAIN", Path.Combine(Path.GetTempPath(), $"streamer-keychain-{Environment.ProcessId}.json"));
+        File.Delete(Path.Combine(AssemblyHelper.CommonAppDataPath, "StreamerSettings.json"));
+        Console.SetOut(TextWriter.Synchronized(Output));
+        NSApplication.Init();
+        StreamerSettings.Default.MetaID = "alice";
+        StreamerManager.Initialize();
+    }
+
+    public StringWriter Output { get; } = new();
+
+    public static async Task WaitForAsync(Func<bool> condition, int seconds = 10)
+    {
+        for (var i = 0; i < seconds * 20 && !condition(); i++)
+            await Task.Delay(50);
+        Assert.True(condition());
+    }
+
+    /// <summary>
+    /// A trusted headset, paired and connected on the LAN.
+    /// </summary>
+    public async Task<Headset.Headset> ConnectAsync(string account = "alice", Platform platform = Platform.Meta)
+    {
+        var headset = new Headset.Headset(IPAddress.Parse("127.0.0.2"), platform, account);
+        Computer computer = null;
+        for (var i = 0; i < 10 && computer == null; i++)
+            computer = await headset.PairAsync(Discovery, TimeSpan.FromSeconds(1));
+        Assert.NotNull(computer);
+        await headset.ConnectAsync(computer, Discovery);
+        await WaitForAsync(() => DynamicSettings.Default.IsConnected);
+        return headset;
+    }
+
+    public static async Task DisconnectAsync(Headset.Headset headset)
+    {
+        headset.Disconnect();
+        headset.Dispose();
+        await WaitForAsync(() => !DynamicSettings.Default.IsConnected);
+    }
+}
+
+[CollectionDefinition("Streamer")]
+public class StreamerCollection : ICollectionFixture<StreamerFixture> { }
+
+[Collection("Streamer")]
+public class StreamerSessionTests
+{
+    private readonly StreamerFixture _streamer;
+
+    public StreamerSessionTests(StreamerFixture streamer) => _streamer = streamer;
+
+    [Fact]
+    public async Task PairingAsksAndAddsOnlyTheAllowedAccount()
+    {
+        Console.SetIn(new StringReader("1\n2\n"));
+        using var bob = new Headset.Headset(IPAddress.Parse("127.0.0.3"), Platform.Pico, "bob");
+        for (var i = 0; i < 10 && StreamerSettings.Default.PicoID != "bob"; i++)
+            Assert.Null(await bob.PairAsync(StreamerFixture.Discovery, TimeSpan.FromSeconds(1)));
+        Assert.Equal("bob", StreamerSettings.Default.PicoID);
+        Assert.Contains("Allow Pico user 'bob' to access this computer?", _streamer.Output.ToString());
+        Computer computer = null;
+        for (var i = 0; i < 10 && computer == null; i++)
+            computer = await bob.PairAsync(StreamerFixture.Discovery, TimeSpan.FromSeconds(1));
+        Assert.NotNull(computer);
+
+        using var carol = new Headset.Headset(IPAddress.Parse("127.0.0.4"), Platform.Google, "carol");
+        Assert.Null(await carol.PairAsync(StreamerFixture.Discovery, TimeSpan.FromSeconds(1)));
+        await StreamerFixture.WaitForAsync(() => _streamer.Output.ToString().Contains("Google user 'carol'"));
+        await Task.Delay(500);
+        Assert.Equal(string.Empty, StreamerSettings.Default.GoogleID ?? string.Empty);
+        Assert.Null(await carol.PairAsync(StreamerFixture.Discovery, TimeSpan.FromSeconds(1)));
+    }
+
+    [Fact]
+    public async Task LanSessionStreamsTheDesktopAndListensAgainAfterDisconnect()
+    {
+        var headset = await _streamer.ConnectAsync();
+        Assert.Equal(ConnectionStatus.ConnectedToPeer, ConnectionManager.Status);
+
+        var data = new byte[1 << 20];
+        var frame = headset.Data.ReadFrame(ref data);
+        Assert.Equal(StreamingSource.Desktop, frame.Source);
+        Assert.True(frame.IsSyncFrame);
+        Assert.Equal(new Size2(1920, 1080), frame.RenderResolution);
+        Assert.Equal(new byte[] { 0, 0, 0, 1, 0x67 }, data.Take(5).ToArray());
+
+        await StreamerFixture.DisconnectAsync(headset);
+        Assert.Equal(ConnectionStatus.Disconnected, ConnectionManager.Status);
+
+        headset = await _streamer.ConnectAsync();
+        await StreamerFixture.DisconnectAsync(headset);
+    }
+
+    [Fact]
+    public async Task SharedSettingsChangesReachTheOtherSide()
+    {
+        var headset = await _streamer.ConnectAsync();
+        var changed = new TaskCompletionSource<string>();
+        headset.Messaging.Message += (sender, message) =>
+        {
+            var text = message.TextReader.ReadToEnd();
+            if (message.MessageType == MessageType.StreamerSettingsPropertyChanged && text.Contains("Test"))
+                changed.TrySetResult(text);
+        };
+
+        var message = NetMessage.CreateOutgoing(MessageType.UserSettingsPropertyChanged);
+        message.TextWriter.Write("{\"MicVolume\":0.25}");
+        message.TextWriter.Flush();
+        message.SendTo(headset.Messaging);
+        await StreamerFixture.WaitForAsync(() => SharedUserSettings.Default.MicVolume == 0.25f);
+
+        SharedStreamerSettings.Default.InputLanguage = "Test";
+        Assert.Equal("{\"InputLanguage\":\"Test\"}", await changed.Task.WaitAsync(TimeSpan.FromSeconds(5)));
+        await StreamerFixture.DisconnectAsync(headset);
+    }
+
+    [Fact]
+    public async Task AnAccountOfAnotherPlatformIsNotAnswered()
+    {
+        using var headset = new Headset.Headset(IPAddress.Parse("127.0.0.5"), Platform.Vive, "alice");
+        StreamerSettings.Default.ShowPairingRequests = false;
+        try
+        {
+            Assert.Null(await headset.PairAsync(StreamerFixture.Discovery, TimeSpan.FromSeconds(1)));
+        }
+        finally
+        {
+            StreamerSettings.Default.ShowPairingRequests = true;
+        }
+    }
+}
