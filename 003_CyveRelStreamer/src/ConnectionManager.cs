@@ -25,6 +25,7 @@ public static class ConnectionManager
     private static bool _shutdown;
     private static bool? _isLatestVersion;
     private static byte[]? _registeredConnectionID;
+    private static Aes? _relayAes;
 
     public static NetMessagingClient MessagingClient { get; private set; } = null!;
 
@@ -169,9 +170,11 @@ public static class ConnectionManager
 
     private static async Task WaitAtRelayAsync(RegistrationToken token, int serverRotation, CancellationToken cancellationToken)
     {
-        using var aes = Aes.Create();
+        // The channels' streams keep using the key, so it lives until the next registration.
+        var aes = Aes.Create();
         aes.Key = token.Key;
         aes.IV = token.IV;
+        Interlocked.Exchange(ref _relayAes, aes)?.Dispose();
         _registeredConnectionID = token.ConnectionID;
         if (!cancellationToken.IsCancellationRequested)
             await ConnectToPeerAsync(token.Region, token.ConnectionID, true, null, aes, token.Port + serverRotation, cancellationToken).ConfigureAwait(false);

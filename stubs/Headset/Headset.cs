@@ -29,6 +29,7 @@ public sealed class Headset : IDisposable
 {
     private readonly RSA _rsa = RSA.Create(1024);
     private readonly IPAddress _address;
+    private readonly Aes _aes = Aes.Create();
 
     public Headset(IPAddress address, Platform platform, string accountID)
     {
@@ -84,7 +85,7 @@ public sealed class Headset : IDisposable
             await udp.SendAsync(request, request.Length, streamer);
         }
 
-        using var aes = Aes.Create();
+        var aes = _aes;
         aes.Key = computer.Key;
         aes.IV = computer.IV;
         aes.Padding = PaddingMode.PKCS7;
@@ -102,15 +103,15 @@ public sealed class Headset : IDisposable
     }
 
     /// <summary>
-    /// Meets the computer at its relay (the three channels' connection IDs) and connects to the
-    /// streamer the relay names; the headset dials, the streamer accepts.
+    /// Meets the computer at its relay (the three channels' connection IDs) and takes the streamer's
+    /// connection: the headset only listens, so that one connection forms.
     /// </summary>
     public async Task ConnectRemoteAsync(Computer computer, int relayPort)
     {
-        using var aes = Aes.Create();
+        var aes = _aes;
         aes.Key = computer.Key;
         aes.IV = computer.IV;
-        await Task.WhenAll(Channels.Select((channel, i) => channel.ConnectToPeerAsServerAsync(computer.Region, NetHelper.GetConnectionID(computer.ConnectionID, i), aes, Map(_address), relayPort, true, computer.EncryptRemoteTraffic)));
+        await Task.WhenAll(Channels.Select((channel, i) => channel.ConnectToPeerAsServerAsync(computer.Region, NetHelper.GetConnectionID(computer.ConnectionID, i), aes, Map(_address), relayPort, false, computer.EncryptRemoteTraffic)));
     }
 
     public void Disconnect()
@@ -124,6 +125,7 @@ public sealed class Headset : IDisposable
         foreach (var channel in Channels)
             channel.Dispose();
         _rsa.Dispose();
+        _aes.Dispose();
     }
 
     private byte[] PairingMessage()

@@ -17,6 +17,12 @@ string Option(string name, string fallback) => options.TryGetValue(name, out var
 var streamer = IPAddress.Parse(Option("streamer", "127.0.0.1"));
 using var headset = new Headset(IPAddress.Parse(Option("address", "127.0.0.2")), Enum.Parse<Platform>(Option("platform", "Meta")), Option("account", "headset-user"));
 var discovery = new IPEndPoint(streamer, 38850);
+headset.Messaging.Message += (sender, message) =>
+{
+    var text = message.MessageType is MessageType.VideoThumbnail ? $"{message.Reader.ReadString()} ({message.Reader.ReadInt32()} bytes of JPEG)" : message.TextReader.ReadToEnd();
+    Console.WriteLine($"[{message.MessageType}] {text}");
+};
+headset.Messaging.StatusChanged += (sender, e) => Console.WriteLine($"Messaging {headset.Messaging.Status}");
 
 if (options.ContainsKey("remote"))
 {
@@ -34,12 +40,6 @@ else
 }
 Console.WriteLine("Connected");
 
-headset.Messaging.Message += (sender, message) =>
-{
-    var text = message.MessageType is MessageType.VideoThumbnail ? $"{message.Reader.ReadString()} ({message.Reader.ReadInt32()} bytes of JPEG)" : message.TextReader.ReadToEnd();
-    Console.WriteLine($"[{message.MessageType}] {text}");
-};
-headset.Messaging.StatusChanged += (sender, e) => Console.WriteLine($"Messaging {headset.Messaging.Status}");
 
 var video = File.Create(Option("video", "headset.h264"));
 var receiving = Task.Run(() =>
