@@ -20,6 +20,7 @@ namespace CyveRel.Streamer;
 public static class ConnectionManager
 {
     private static readonly Logger Logger = LogManager.GetLogger("ConnectionManager");
+    private static readonly TimeSpan RelayRetryDelay = TimeSpan.FromSeconds(10);
     private static readonly AsyncLock _lock = new();
     private static CancellationTokenSource? _serverCts;
     private static bool _shutdown;
@@ -137,9 +138,17 @@ public static class ConnectionManager
         catch (Exception e)
         {
             Logger.Warn(e, "Connecting to the headset failed");
-            if (connectionID != null)
-                StreamerSettings.Default.IncrementServerRotation();
             await DisconnectAsync().ConfigureAwait(false);
+            if (connectionID != null)
+            {
+                // The next relay of the region is tried after a pause; the LAN keeps listening.
+                StreamerSettings.Default.IncrementServerRotation();
+                Task.Delay(RelayRetryDelay).ContinueWith(_ => ConnectToServerAsync()).Forget();
+            }
+            else
+            {
+                ConnectToServerAsync().Forget();
+            }
         }
     }
 
@@ -188,7 +197,7 @@ public static class ConnectionManager
         if (_isLatestVersion == false)
         {
             NetMessage.CreateOutgoing(MessageType.UpdateRequired).SendTo(MessagingClient);
-            DisconnectAsync().Forget();
+            DisconnectAsync().ContinueWith(_ => ConnectToServerAsync()).Forget();
             return;
         }
 

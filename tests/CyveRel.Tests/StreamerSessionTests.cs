@@ -34,6 +34,19 @@ public sealed class StreamerFixture
 
     public StringWriter Output { get; } = new();
 
+    /// <summary>
+    /// The registry, relay, update server and daemon on this machine (the certificate that .ci/run
+    /// makes), and the streamer registering with them.
+    /// </summary>
+    public async Task<Servers.Servers> StartServersAsync()
+    {
+        var servers = new Servers.Servers("/usr/local/share/ca-certificates/cyverel-server.crt", "/etc/ssl/private/cyverel-server.key");
+        await servers.StartAsync();
+        await ConnectionManager.DisconnectAsync();
+        await ConnectionManager.ConnectToServerAsync();
+        return servers;
+    }
+
     public static async Task WaitForAsync(Func<bool> condition, int seconds = 10)
     {
         for (var i = 0; i < seconds * 20 && !condition(); i++)
@@ -110,7 +123,7 @@ public class StreamerSessionTests
         Assert.Equal(new byte[] { 0, 0, 0, 1, 0x67 }, data.Take(5).ToArray());
 
         await StreamerFixture.DisconnectAsync(headset);
-        Assert.Equal(ConnectionStatus.Disconnected, ConnectionManager.Status);
+        Assert.NotEqual(ConnectionStatus.ConnectedToPeer, ConnectionManager.Status);
 
         headset = await _streamer.ConnectAsync();
         await StreamerFixture.DisconnectAsync(headset);
@@ -137,6 +150,61 @@ public class StreamerSessionTests
         SharedStreamerSettings.Default.InputLanguage = "Test";
         Assert.Equal("{\"InputLanguage\":\"Test\"}", await changed.Task.WaitAsync(TimeSpan.FromSeconds(5)));
         await StreamerFixture.DisconnectAsync(headset);
+    }
+
+    [Fact]
+    public async Task RemoteHeadsetFindsTheStreamerAtTheRegistryAndConnectsThroughTheRelay()
+    {
+        await using var servers = await _streamer.StartServersAsync();
+        await StreamerFixture.WaitForAsync(() => servers.Log.Any(l => l.Contains("registered for Meta 'alice'")));
+
+        using var headset = new Headset.Headset(IPAddress.Parse("127.0.0.6"), Platform.Meta, "alice");
+        var computer = Assert.Single(headset.FindComputers());
+        await headset.ConnectRemoteAsync(computer, Servers.Servers.RelayPort);
+        await StreamerFixture.WaitForAsync(() => DynamicSettings.Default.IsConnected);
+        Assert.False(DynamicSettings.Default.IsLocalTrafficEncrypted);
+        var data = new byte[1 << 20];
+        Assert.Equal(StreamingSource.Desktop, headset.Data.ReadFrame(ref data).Source);
+        await StreamerFixture.DisconnectAsync(headset);
+
+        StreamerSettings.Default.AllowRemoteConnections = false;
+        try
+        {
+            servers.Log.Clear();
+            await ConnectionManager.ConnectToServerAsync();
+            Assert.DoesNotContain(servers.Log, l => l.Contains("registered"));
+        }
+        finally
+        {
+            StreamerSettings.Default.AllowRemoteConnections = true;
+        }
+    }
+
+    [Fact]
+    public async Task AnOutdatedStreamerTellsTheHeadsetAndHangsUp()
+    {
+        await using var servers = await _streamer.StartServersAsync();
+        servers.LatestVersion = new Version(99, 0);
+        await ConnectionManager.ConnectToServerAsync();
+
+        var headset = new Headset.Headset(IPAddress.Parse("127.0.0.7"), Platform.Meta, "alice");
+        var refused = new TaskCompletionSource<bool>();
+        headset.Messaging.Message += (sender, message) =>
+        {
+            if (message.MessageType == MessageType.UpdateRequired)
+                refused.TrySetResult(true);
+        };
+        Computer computer = null;
+        for (var i = 0; i < 10 && computer == null; i++)
+            computer = await headset.PairAsync(StreamerFixture.Discovery, TimeSpan.FromSeconds(1));
+        await headset.ConnectAsync(computer, StreamerFixture.Discovery);
+
+        Assert.True(await refused.Task.WaitAsync(TimeSpan.FromSeconds(10)));
+        await StreamerFixture.WaitForAsync(() => headset.Messaging.Status == ConnectionStatus.Disconnected);
+        Assert.False(DynamicSettings.Default.IsConnected);
+        headset.Dispose();
+        servers.LatestVersion = new Version(1, 0, 0, 0);
+        await ConnectionManager.ConnectToServerAsync();
     }
 
     [Fact]
