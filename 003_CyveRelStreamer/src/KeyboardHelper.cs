@@ -150,9 +150,8 @@ public static class KeyboardHelper
 						index = i;
 						break;
 					}
-					// If the current source is not in the list, selection restarts from the first
-					// entry, so index 0 is skipped and entry 1 is chosen.
-					if(index == -1){ index = 0; }
+					// If the current source is not in the list, index stays -1 and the first entry
+					// is chosen.
 					// Wraps around, e.g. with three layouts and the current at index 2 the next is
 					// index 0.
 					var newIndex = (index + 1) % layoutCount;

@@ -234,7 +234,7 @@ public static class MacHelper
 	{
 		// Control+Command+Q is the system shortcut for locking the screen, sent through System
 		// Events.
-		Process.Start(new ProcessStartInfo("/usr/bin/osascript", "-e 'tell application \"System Events\" to keystroke \"q\" using {command down,control down}'")).Dispose();
+		Process.Start(new ProcessStartInfo("/usr/bin/osascript") { ArgumentList = { "-e", "tell application \"System Events\" to keystroke \"q\" using {command down,control down}" } }).Dispose();
 	}
 
 	public static String GetComputerID()

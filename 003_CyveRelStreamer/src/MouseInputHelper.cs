@@ -69,12 +69,12 @@ namespace CyveRel.Streamer
                     }
                     anyDown = true;
                 }
-                if (!_previousMouseState.MiddleButton && state.MiddleButton)
+                if (state.MiddleButton)
                 {
                     PostMouseAction(_previousMouseState.MiddleButton ? CGEventType.OtherMouseDragged : CGEventType.OtherMouseDown, x, y, 1);
                     anyDown = true;
                 }
-                if (!_previousMouseState.RightButton && state.RightButton)
+                if (state.RightButton)
                 {
                     PostMouseAction(_previousMouseState.RightButton ? CGEventType.RightMouseDragged : CGEventType.RightMouseDown, x, y, 1);
                     anyDown = true;
@@ -88,6 +88,8 @@ namespace CyveRel.Streamer
                 state.Reset();
                 _previousMouseState = state;
             }
+            else
+                _previousMouseState = state;
         }
 
         public static void PostMouseScroll(int scrollY)
@@ -109,7 +111,9 @@ namespace CyveRel.Streamer
             }
             else
             {
-                using var cgEvent = new CGEvent(null, eventType, new CGPoint(x, y), CGMouseButton.Left);
+                var button = eventType is CGEventType.OtherMouseDown or CGEventType.OtherMouseUp or CGEventType.OtherMouseDragged ? CGMouseButton.Center
+                    : eventType is CGEventType.RightMouseDown or CGEventType.RightMouseUp or CGEventType.RightMouseDragged ? CGMouseButton.Right : CGMouseButton.Left;
+                using var cgEvent = new CGEvent(null, eventType, new CGPoint(x, y), button);
                 cgEvent.MouseEventClickState = clickCount;
                 CGEvent.Post(cgEvent, CGEventTapLocation.HID);
             }

@@ -139,7 +139,9 @@ namespace CyveRel.Streamer
             }
             else
             {
-                using var cgEvent = new CGEvent(null, eventType, new CGPoint(x, y), CGMouseButton.Left);
+                var button = eventType is CGEventType.OtherMouseDown or CGEventType.OtherMouseUp or CGEventType.OtherMouseDragged ? CGMouseButton.Center
+                    : eventType is CGEventType.RightMouseDown or CGEventType.RightMouseUp or CGEventType.RightMouseDragged ? CGMouseButton.Right : CGMouseButton.Left;
+                using var cgEvent = new CGEvent(null, eventType, new CGPoint(x, y), button);
                 cgEvent.MouseEventClickState = clickCount;
                 CGEvent.Post(cgEvent, CGEventTapLocation.HID);
             }

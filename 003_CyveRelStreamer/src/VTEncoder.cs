@@ -99,8 +99,8 @@ public class VTEncoder : VideoEncoder
                 else
                 {
                     _compression.SetProperty(VTCompressionPropertyKey.AverageBitRate, nsValue);
-                    // The limit pair is bytes per one second, yet the value passed is the bitrate.
-                    _compression.SetProperty(VTCompressionPropertyKey.DataRateLimits, NSArray.FromObjects(nsValue, NSOne));
+                    // The limit pair is bytes per one second.
+                    _compression.SetProperty(VTCompressionPropertyKey.DataRateLimits, NSArray.FromObjects(NSNumber.FromInt32(value / 8), NSOne));
                 }
             }
         }

@@ -332,7 +332,7 @@ namespace CyveRel.Streamer
 
             lbRouterSettings.AttributedStringValue = new NSAttributedString(url, new NSStringAttributes()
             {
-                LinkUrl = new NSUrl(url),
+                LinkUrl = string.IsNullOrEmpty(url) ? null : new NSUrl(url),
                 Cursor = NSCursor.PointingHandCursor,
                 UnderlineStyle = (int)NSUnderlineStyle.Single
             });
@@ -573,9 +573,9 @@ namespace CyveRel.Streamer
                         return;
                     }
 
-                    // The extension part is dropped. For example, "My.Clips" gives a link named
-                    // "My".
-                    string name = Path.GetFileNameWithoutExtension(path);
+                    // The link takes the folder's whole name, so "My.Clips" gives a link named
+                    // "My.Clips".
+                    string name = Path.GetFileName(path);
                     string linkPath = Path.Combine(DynamicSettings.Default.VideosRootPath, name);
                     // Refuses to overwrite an existing entry under Videos with the same name.
                     if (Directory.Exists(linkPath))
@@ -685,7 +685,7 @@ namespace CyveRel.Streamer
             // null means the check failed, true means an update was found and is being installed,
             // and false means no update is available. The callback changes the label when the
             // download starts.
-            bool? result = await UpdateHelper.CheckForUpdatesAsync(() => lbUpdate.StringValue = "Downloading...");
+            bool? result = await UpdateHelper.CheckForUpdatesAsync(() => BeginInvokeOnMainThread(() => lbUpdate.StringValue = "Downloading..."));
             if (result is null)
             {
                 lbUpdate.StringValue = string.Empty;

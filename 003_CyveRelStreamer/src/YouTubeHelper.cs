@@ -23,7 +23,7 @@ namespace CyveRel.Streamer {
             new Regex(@"\[download\] \s*([0-9]*\.?[0-9]?)% of");
 
         private static readonly Regex _downloadedRegex =
-            new Regex(@"\[download\] Destination: (.*)", RegexOptions.Singleline | RegexOptions.IgnoreCase | RegexOptions.Compiled);
+            new Regex(@"\[download\] Destination: (.*)", RegexOptions.IgnoreCase | RegexOptions.Compiled);
         
         /// <summary>
         /// A merge line names the final file when video and audio were downloaded separately, so it
@@ -31,11 +31,11 @@ namespace CyveRel.Streamer {
         /// </summary>
         private static readonly Regex _mergedRegex =
             new Regex(@"\[.*\] Merging formats into ""(.*)""",
-                RegexOptions.Singleline | RegexOptions.IgnoreCase | RegexOptions.Compiled);
+                RegexOptions.IgnoreCase | RegexOptions.Compiled);
 
         private static readonly Regex _alreadyDownloadedRegex =
             new Regex(@"\[download\] (.*) has already been downloaded",
-                RegexOptions.Singleline | RegexOptions.IgnoreCase | RegexOptions.Compiled);
+                RegexOptions.IgnoreCase | RegexOptions.Compiled);
 
         private const string YTdlpPath = "/usr/local/bin/yt-dlp";
 

@@ -147,7 +147,7 @@ namespace CoreGraphics
                 {
                     "key" => $"[event] {evnt.Type} key {evnt._keyCode}{(evnt.Flags != CGEventFlags.None ? " flags " + evnt.Flags : string.Empty)}",
                     "scroll" => $"[event] ScrollWheel {string.Join(",", evnt._scroll)}",
-                    _ => $"[event] {evnt.Type} at {evnt.Location}{(evnt.MouseEventClickState > 1 ? " clicks " + evnt.MouseEventClickState : string.Empty)}",
+                    _ => $"[event] {evnt.Type} at {evnt.Location}{(evnt.Type is CGEventType.OtherMouseDown or CGEventType.OtherMouseUp or CGEventType.OtherMouseDragged ? " button " + evnt.MouseButton : string.Empty)}{(evnt.MouseEventClickState > 1 ? " clicks " + evnt.MouseEventClickState : string.Empty)}",
                 };
             }
             ConsoleHost.Print(text);

@@ -26,6 +26,8 @@ public sealed class StreamerFixture
     {
         Environment.SetEnvironmentVariable("CYVEREL_KEYCHAIN", Path.Combine(Path.GetTempPath(), $"streamer-keychain-{Environment.ProcessId}.json"));
         File.Delete(Path.Combine(AssemblyHelper.CommonAppDataPath, "StreamerSettings.json"));
+        foreach (var shared in Directory.GetFiles(AssemblyHelper.UserAppDataPath, "Shared*Settings.json"))
+            File.Delete(shared);
         Console.SetOut(TextWriter.Synchronized(Output));
         NSApplication.Init();
         StreamerSettings.Default.MetaID = "alice";
