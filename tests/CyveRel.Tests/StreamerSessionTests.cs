@@ -21,6 +21,8 @@ namespace CyveRel.Tests;
 public sealed class StreamerFixture
 {
     public static readonly IPEndPoint Discovery = new(IPAddress.Loopback, 38850);
+    public const string Certificate = "/usr/local/share/ca-certificates/cyverel-server.crt";
+    public const string CertificateKey = "/etc/ssl/private/cyverel-server.key";
 
     public StreamerFixture()
     {
@@ -42,7 +44,7 @@ public sealed class StreamerFixture
     /// </summary>
     public async Task<Servers.Servers> StartServersAsync()
     {
-        var servers = new Servers.Servers("/usr/local/share/ca-certificates/cyverel-server.crt", "/etc/ssl/private/cyverel-server.key");
+        var servers = new Servers.Servers(Certificate, CertificateKey);
         await servers.StartAsync();
         await ConnectionManager.DisconnectAsync();
         await ConnectionManager.ConnectToServerAsync();

@@ -234,22 +234,18 @@ static int denied(const char *what)
     return list && strstr(list, what) != NULL;
 }
 
-static int screenCapture = -1, accessibility = -1;
+/* A permission is granted unless CYVEREL_MAC_DENY names it, or once it has been requested (the person
+ * at the Mac grants what is asked for). */
+static int screenCaptureRequested, accessibilityRequested;
 
-static int screen_capture_granted(void)
-{
-    if (screenCapture < 0)
-        screenCapture = !denied("screen");
-    return screenCapture;
-}
+static int screen_capture_granted(void) { return screenCaptureRequested || !denied("screen"); }
 
 EXPORT unsigned char CGPreflightScreenCaptureAccess(void) { return (unsigned char)screen_capture_granted(); }
 
-/* The person at the Mac grants what is asked for. */
 EXPORT unsigned char CGRequestScreenCaptureAccess(void)
 {
     int was = screen_capture_granted();
-    screenCapture = 1;
+    screenCaptureRequested = 1;
     return (unsigned char)was;
 }
 
@@ -261,12 +257,10 @@ EXPORT CFRef CGDisplayStreamCreate(int display, int width, int height, int forma
 
 EXPORT unsigned char AXIsProcessTrustedWithOptions(CFRef options)
 {
-    if (accessibility < 0)
-        accessibility = !denied("accessibility");
-    int was = accessibility;
+    int was = accessibilityRequested || !denied("accessibility");
     CFRef key = cf_string("AXTrustedCheckOptionPrompt");
     if (CFBooleanGetValue(CFDictionaryGetValue(options, key)))
-        accessibility = 1;
+        accessibilityRequested = 1;
     CFRelease(key);
     return (unsigned char)was;
 }

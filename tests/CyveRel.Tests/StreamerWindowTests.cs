@@ -1,0 +1,132 @@
+using System;
+using System.IO;
+using System.Threading.Tasks;
+using AppKit;
+using CyveRel.Streamer;
+using MacOSStandIn;
+
+namespace CyveRel.Tests;
+
+/// <summary>
+/// The main window as the app opens it (Main.storyboard through the stand-in's NSStoryboard), driven
+/// by the console host's typed lines on the main loop.
+/// </summary>
+[Collection("Streamer")]
+public class StreamerWindowTests
+{
+    private static MainWindowController _window;
+    private readonly StreamerFixture _streamer;
+
+    public StreamerWindowTests(StreamerFixture streamer)
+    {
+        _streamer = streamer;
+        // As NSApplication.Main does: the delegate first, then the storyboard's window.
+        NSApplication.SharedApplication.InvokeOnMainThread(() => NSApplication.SharedApplication.Delegate ??= new AppDelegate());
+        NSApplication.SharedApplication.InvokeOnMainThread(() =>
+            _window ??= (MainWindowController)NSStoryboard.FromName("Main", null).InstantiateInitialController());
+        NSApplication.SharedApplication.InvokeOnMainThread(() => _window.ShowWindow(null));
+    }
+
+    private static ViewController Controller => (ViewController)_window.ContentViewController;
+
+    private static void Type(string line) => NSApplication.SharedApplication.InvokeOnMainThread(() => ConsoleHost.Execute(line));
+
+    private static T Control<T>(string name) where T : NSView
+    {
+        T control = null;
+        NSApplication.SharedApplication.InvokeOnMainThread(() => control = ConsoleHost.Control<T>(name));
+        return control;
+    }
+
+    [Fact]
+    public void TabButtonsSwitchTabsAndTheChoiceIsKept()
+    {
+        Type("click btnMedia");
+        Assert.Equal(2, (int)Control<NSTabView>("tabView").SelectedIndex);
+        Assert.Equal(NSCellStateValue.On, Control<NSButton>("btnMedia").State);
+        Assert.Equal(NSCellStateValue.Off, Control<NSButton>("btnAccounts").State);
+        Assert.Equal(2, StreamerSettings.Default.SelectedTab);
+        Type("click btnAccounts");
+        Assert.Equal(0, StreamerSettings.Default.SelectedTab);
+    }
+
+    [Fact]
+    public void SavedIdsAreTrimmedCutAndShownUntilChanged()
+    {
+        Type("click btnChange");
+        Type("type txtPicoID   pico-user-with-a-rather-long-name-1234  ");
+        Type("type txtViveID vive");
+        Type("click btnSave");
+        try
+        {
+            Assert.Equal("pico-user-with-a-rather-long-n", StreamerSettings.Default.PicoID);
+            Assert.Equal("vive", StreamerSettings.Default.ViveID);
+            Assert.Equal(StreamerSettings.Default.PicoIDs, Control<NSTextField>("lbPicoID").StringValue);
+            Assert.False(Control<NSButton>("btnChange").Hidden);
+            Assert.True(Control<NSTextField>("txtPicoID").Hidden);
+
+            Type("click btnChange");
+            Assert.Null(StreamerSettings.Default.PicoID);
+            Assert.False(Control<NSTextField>("txtPicoID").Hidden);
+            foreach (var field in new[] { "txtMetaID", "txtPicoID", "txtGoogleID", "txtPFDID", "txtViveID" })
+                Type($"type {field}");
+            Type("click btnSave");
+            Assert.False(Control<NSButton>("btnSave").Hidden);
+            Assert.False(StreamerSettings.Default.HasValidAccountID);
+        }
+        finally
+        {
+            StreamerSettings.Default.MetaID = "alice";
+            StreamerSettings.Default.PicoID = null;
+            StreamerSettings.Default.ViveID = null;
+            NSApplication.SharedApplication.InvokeOnMainThread(() => Controller.UpdateAccountsTab(true));
+        }
+    }
+
+    [Fact]
+    public void OptionsAreStoredAndResetToDefaults()
+    {
+        Type("click btnOptions");
+        Type("check chkLockComputer on");
+        Type("select popCodec 4");
+        Assert.True(StreamerSettings.Default.LockComputer);
+        Assert.Equal(MacCodec.x264, StreamerSettings.Default.PreferredCodec);
+
+        Type("click btnResetToDefaults");
+        Assert.False(StreamerSettings.Default.LockComputer);
+        Assert.Equal(MacCodec.Automatic, StreamerSettings.Default.PreferredCodec);
+        Assert.Equal(NSCellStateValue.Off, Control<NSButton>("chkLockComputer").State);
+        Type("click btnAccounts");
+    }
+
+    [Fact]
+    public async Task UpdateCheckSaysWhenThereIsNothingNewAndWhenTheServerIsDown()
+    {
+        Console.SetIn(new StringReader("2\n1\n"));
+        Type("click btnAbout");
+        Type("click btnCheckUpdates");
+        await StreamerFixture.WaitForAsync(() => Console.In.Peek() == '1');
+        Assert.Contains("website", _streamer.Output.ToString(), StringComparison.OrdinalIgnoreCase);
+
+        await using (var servers = new Servers.Servers(StreamerFixture.Certificate, StreamerFixture.CertificateKey))
+        {
+            await servers.StartAsync();
+            Type("click btnCheckUpdates");
+            await StreamerFixture.WaitForAsync(() => Console.In.Peek() == -1);
+            Assert.Contains("No updates are currently available.", _streamer.Output.ToString());
+        }
+        Type("click btnAccounts");
+    }
+
+    [Fact]
+    public async Task PermissionsWindowShowsTheMissingPermissionsUntilDismissed()
+    {
+        NSApplication.SharedApplication.BeginInvokeOnMainThread(() => ConsoleHost.Execute("click btnManagePermissions"));
+        await StreamerFixture.WaitForAsync(() => NSApplication.SharedApplication.ModalWindow?.IsVisible == true);
+        Assert.Equal("Permissions", NSApplication.SharedApplication.ModalWindow.Title);
+        await StreamerFixture.WaitForAsync(() => Control<NSButton>("btnScreenCapture").Hidden);
+
+        Type("click btnDismiss");
+        await StreamerFixture.WaitForAsync(() => NSApplication.SharedApplication.ModalWindow == null);
+    }
+}
