@@ -3,6 +3,8 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net;
+using AppKit;
+using MacOSStandIn;
 using System.Runtime.InteropServices;
 using System.Text.Json;
 using System.Threading.Tasks;
@@ -161,6 +163,73 @@ public class StreamerStreamingTests
         {
             await StreamerFixture.DisconnectAsync(headset);
             SharedStreamerSettings.Default.StreamingSource = StreamingSource.Desktop;
+        }
+    }
+}
+
+/// <summary>
+/// Paste URL: a loopback video URL on the pasteboard is offered, downloaded by yt-dlp into the videos
+/// root with its states, and a URL yt-dlp cannot read ends with its message.
+/// </summary>
+[Collection("Streamer")]
+public class StreamerDownloadTests
+{
+    private readonly StreamerFixture _streamer;
+
+    public StreamerDownloadTests(StreamerFixture streamer) => _streamer = streamer;
+
+    [Fact]
+    public async Task APastedUrlIsDownloadedIntoTheVideosRoot()
+    {
+        var root = Path.Combine(Path.GetTempPath(), $"downloads-{Environment.ProcessId}");
+        Directory.CreateDirectory(root);
+        StreamerSettings.Default.VideosRootPath = root;
+        await DynamicSettings.Default.RefreshVideoFoldersAsync();
+        var video = Path.Combine(Path.GetTempPath(), $"served-{Environment.ProcessId}.mp4");
+        using (var ffmpeg = Process.Start("ffmpeg", $"-v error -y -f lavfi -i testsrc=size=160x120:rate=10 -t 1 -pix_fmt yuv420p \"{video}\""))
+            ffmpeg.WaitForExit();
+
+        var port = NetTests.FreePort();
+        using var files = new HttpListener();
+        files.Prefixes.Add($"http://127.0.0.1:{port}/");
+        files.Start();
+        _ = Task.Run(async () =>
+        {
+            while (files.IsListening)
+            {
+                var context = await files.GetContextAsync();
+                var found = context.Request.Url!.AbsolutePath == "/clip.mp4";
+                context.Response.StatusCode = found ? 200 : 404;
+                if (found)
+                    await context.Response.OutputStream.WriteAsync(await File.ReadAllBytesAsync(video));
+                context.Response.Close();
+            }
+        });
+
+        var states = new System.Collections.Concurrent.ConcurrentQueue<DownloadState>();
+        EventHandler record = (sender, e) => states.Enqueue(SharedStreamerSettings.Default.DownloadState);
+        SharedStreamerSettings.Default.DownloadStateChanged += record;
+        Console.SetIn(new StringReader("1\n"));
+        await using var servers = new Servers.Servers(StreamerFixture.Certificate, StreamerFixture.CertificateKey);
+        await servers.StartAsync();
+        try
+        {
+            NSApplication.SharedApplication.InvokeOnMainThread(() => ConsoleHost.Execute($"paste http://127.0.0.1:{port}/clip.mp4"));
+            await StreamerFixture.WaitForAsync(() => SharedStreamerSettings.Default.DownloadState == DownloadState.CanPaste);
+            NSApplication.SharedApplication.InvokeOnMainThread(StreamerManager.VideoStreamer.PasteUrl);
+            await StreamerFixture.WaitForAsync(() => File.Exists(Path.Combine(root, "clip.mp4")) && SharedStreamerSettings.Default.DownloadState == DownloadState.CanPaste, 30);
+            Assert.Contains(DownloadState.RetrievingInfo, states);
+            Assert.Contains(servers.Log, l => l.Contains("update yt-dlp"));
+
+            NSApplication.SharedApplication.InvokeOnMainThread(() => ConsoleHost.Execute($"paste http://127.0.0.1:{port}/missing.mp4"));
+            await Task.Delay(1500);
+            NSApplication.SharedApplication.InvokeOnMainThread(StreamerManager.VideoStreamer.PasteUrl);
+            await StreamerFixture.WaitForAsync(() => _streamer.Output.ToString().Contains("404"), 30);
+        }
+        finally
+        {
+            SharedStreamerSettings.Default.DownloadStateChanged -= record;
+            files.Stop();
         }
     }
 }
