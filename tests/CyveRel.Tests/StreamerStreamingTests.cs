@@ -156,6 +156,8 @@ public class StreamerStreamingTests
             Send(headset, MessageType.StreamerSettingsPropertyChanged, m => m.TextWriter.Write($"{{\"StreamingSource\":{(int)StreamingSource.Video}}}"));
             Send(headset, MessageType.PlayVideo, m => m.Writer.Write(video));
             Assert.Equal(new Size2(320, 240), NextFrame(headset, f => f.Source == StreamingSource.Video && f.IsSyncFrame).RenderResolution);
+            Send(headset, MessageType.SeekVideo, m => m.Writer.Write(1.5));
+            NextFrame(headset, f => f.Source == StreamingSource.Video && f.TimestampUs >= 1_500_000);
             Send(headset, MessageType.StopVideo);
             Assert.Contains("clip.mp4", Answer(MessageType.VideoStopped).Text);
         }

@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using System.Threading.Tasks;
 using AppKit;
 using CyveRel.Streamer;
@@ -115,6 +116,35 @@ public class StreamerWindowTests
             await StreamerFixture.WaitForAsync(() => Console.In.Peek() == -1);
             Assert.Contains("No updates are currently available.", _streamer.Output.ToString());
         }
+        Type("click btnAccounts");
+    }
+
+    [Fact]
+    public async Task VideoFolderLinksAreAddedRefusedAndRemoved()
+    {
+        var root = Path.Combine(Path.GetTempPath(), $"library-{Environment.ProcessId}");
+        var source = Path.Combine(Path.GetTempPath(), $"sources-{Environment.ProcessId}", "My.Clips");
+        Directory.CreateDirectory(Path.Combine(root, "Inside"));
+        Directory.CreateDirectory(source);
+        StreamerSettings.Default.VideosRootPath = root;
+        await DynamicSettings.Default.RefreshVideoFoldersAsync();
+        Console.SetIn(new StringReader($"{source}\n{Path.Combine(root, "Inside")}\n1\n{source}\n1\n"));
+        Type("click btnMedia");
+
+        Type("click btnAddVideoFolder");
+        await StreamerFixture.WaitForAsync(() => Control<NSStackView>("svVideoFolders").Subviews.Length == 1);
+        Assert.True(Directory.Exists(Path.Combine(root, "My.Clips")));
+
+        Type("click btnAddVideoFolder");
+        await StreamerFixture.WaitForAsync(() => _streamer.Output.ToString().Contains("The selected folder is already included"));
+        Type("click btnAddVideoFolder");
+        await StreamerFixture.WaitForAsync(() => _streamer.Output.ToString().Contains("A folder named 'My.Clips' already exists"));
+
+        var remove = Control<NSStackView>("svVideoFolders").Subviews[0].Subviews.OfType<NSButton>().Single();
+        NSApplication.SharedApplication.InvokeOnMainThread(() => remove.PerformClick(null));
+        await StreamerFixture.WaitForAsync(() => Control<NSStackView>("svVideoFolders").Subviews.Length == 0);
+        Assert.False(Directory.Exists(Path.Combine(root, "My.Clips")));
+        Assert.True(Directory.Exists(source));
         Type("click btnAccounts");
     }
 
