@@ -60,7 +60,7 @@ public static class ConnectionManager
 
     /// <summary>
     /// Listens for the saved accounts' headsets: on the LAN, and at the relay when remote connections
-    /// are allowed. Without an account ID, or while a headset is connected, it does nothing.
+    /// are allowed. Without an account ID, or unless disconnected, it does nothing.
     /// </summary>
     public static async Task ConnectToServerAsync()
     {
@@ -68,7 +68,8 @@ public static class ConnectionManager
         Interlocked.Exchange(ref _serverCts, cts)?.Cancel();
         using (await _lock.LockAsync().ConfigureAwait(false))
         {
-            if (_shutdown || cts.IsCancellationRequested || Status == ConnectionStatus.ConnectedToPeer || Status == ConnectionStatus.ConnectingToPeer)
+            // Already waiting at the relay, connecting or connected: nothing to start.
+            if (_shutdown || cts.IsCancellationRequested || Status != ConnectionStatus.Disconnected)
                 return;
 
             var settings = StreamerSettings.Default;

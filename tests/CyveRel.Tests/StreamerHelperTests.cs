@@ -12,6 +12,7 @@ namespace CyveRel.Tests;
 /// The streamer's helpers on the macOS stand-in (stubs/MacOS): one class, since the stand-in's
 /// displays and permissions are the process's.
 /// </summary>
+[Collection("Streamer")]
 public class StreamerHelperTests
 {
     [Fact]
@@ -40,6 +41,7 @@ public class StreamerHelperTests
     public void SecureStorageKeepsValuesInTheKeychain()
     {
         var keychain = Path.Combine(Path.GetTempPath(), $"keychain-{Environment.ProcessId}.json");
+        var streamerKeychain = Environment.GetEnvironmentVariable("CYVEREL_KEYCHAIN");
         Environment.SetEnvironmentVariable("CYVEREL_KEYCHAIN", keychain);
         try
         {
@@ -54,6 +56,7 @@ public class StreamerHelperTests
         finally
         {
             File.Delete(keychain);
+            Environment.SetEnvironmentVariable("CYVEREL_KEYCHAIN", streamerKeychain);
         }
     }
 

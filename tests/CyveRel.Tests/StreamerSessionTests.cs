@@ -189,6 +189,7 @@ public class StreamerSessionTests
     {
         await using var servers = await _streamer.StartServersAsync();
         servers.LatestVersion = new Version(99, 0);
+        await ConnectionManager.DisconnectAsync();
         await ConnectionManager.ConnectToServerAsync();
 
         var headset = new Headset.Headset(IPAddress.Parse("127.0.0.7"), Platform.Meta, "alice");
@@ -208,6 +209,7 @@ public class StreamerSessionTests
         Assert.False(DynamicSettings.Default.IsConnected);
         headset.Dispose();
         servers.LatestVersion = new Version(1, 0, 0, 0);
+        await ConnectionManager.DisconnectAsync();
         await ConnectionManager.ConnectToServerAsync();
     }
 
