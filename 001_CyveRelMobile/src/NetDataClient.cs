@@ -16,6 +16,7 @@ namespace CyveRel.Mobile
         private readonly byte[] _frameBuffer = new byte[FrameData.Size];
         private readonly byte[] _metadataBuffer = new byte[MetadataSize];
         private readonly object _writeLock = new object();
+        private byte[] _writeBuffer = new byte[1 << 20];
 
         public NetDataClient(IPEndPoint localEP) : base(localEP, false) { }
 
@@ -33,13 +34,20 @@ namespace CyveRel.Mobile
             Write(buffer, 0, buffer.Length);
         }
 
-        public void WriteFrame(FrameMetadata metadata, byte[] data, int length)
+        /// <summary>
+        /// The frame goes out in one write, header and bytes together, from a buffer kept for it.
+        /// </summary>
+        public void WriteFrame(FrameMetadata metadata, ReadOnlySpan<byte> data)
         {
-            metadata.DataSize = length;
-            var frame = new byte[MetadataSize + length];
-            MemoryMarshal.Write(frame, in metadata);
-            Buffer.BlockCopy(data, 0, frame, MetadataSize, length);
-            Write(frame, 0, frame.Length);
+            metadata.DataSize = data.Length;
+            lock (_writeLock)
+            {
+                if (_writeBuffer.Length < MetadataSize + data.Length)
+                    _writeBuffer = new byte[(MetadataSize + data.Length) * 2];
+                MemoryMarshal.Write(_writeBuffer, in metadata);
+                data.CopyTo(_writeBuffer.AsSpan(MetadataSize));
+                Write(_writeBuffer, 0, MetadataSize + data.Length);
+            }
         }
 
         /// <summary>

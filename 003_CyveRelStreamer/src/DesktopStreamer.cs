@@ -1,5 +1,4 @@
 using System.Diagnostics;
-using System.Runtime.InteropServices;
 using AVFoundation;
 using CoreFoundation;
 using CoreMedia;
@@ -31,7 +30,6 @@ public sealed class DesktopStreamer : AVCaptureVideoDataOutputSampleBufferDelega
     private AVCaptureVideoDataOutput? _output;
     private VideoEncoder? _encoder;
     private CMSampleBuffer? _pending;
-    private byte[] _frame = new byte[1 << 20];
     private Size2 _frameSize;
     private bool _isHEVC;
     private int _targetBitrate;
@@ -217,31 +215,37 @@ public sealed class DesktopStreamer : AVCaptureVideoDataOutputSampleBufferDelega
 
     private void OnFrameEncoded(long timestampUs, int frameIndex, IntPtr data, int dataSize)
     {
-        if (dataSize > _frame.Length)
-        {
-            _frame = new byte[dataSize * 2];
-        }
-
-        Marshal.Copy(data, _frame, 0, dataSize);
         var metadata = new FrameMetadata(timestampUs, frameIndex, StreamingSource.Desktop)
         {
-            IsSyncFrame = IsSyncFrame(_frame, dataSize, _isHEVC),
             EncodeTime = (float)Stopwatch.GetElapsedTime(_encodeStart).TotalSeconds,
             RenderResolution = _frameSize,
         };
 
         _sendClock.Restart();
+        if (SendFrame(metadata, data, dataSize, _isHEVC))
+        {
+            AdjustBitrate(_sendClock.Elapsed);
+        }
+    }
+
+    /// <summary>
+    /// Sends an encoded access unit on the data channel behind its header, marked when it starts a
+    /// sequence; false when the channel failed.
+    /// </summary>
+    internal static unsafe bool SendFrame(FrameMetadata metadata, IntPtr data, int dataSize, bool isHEVC)
+    {
+        var frame = new ReadOnlySpan<byte>((void*)data, dataSize);
+        metadata.IsSyncFrame = IsSyncFrame(frame, isHEVC);
         try
         {
-            ConnectionManager.DataClient.WriteFrame(metadata, _frame, dataSize);
+            ConnectionManager.DataClient.WriteFrame(metadata, frame);
+            return true;
         }
         catch (Exception e)
         {
             Logger.Debug(e, "Sending a frame failed");
-            return;
+            return false;
         }
-
-        AdjustBitrate(_sendClock.Elapsed);
     }
 
     /// <summary>
@@ -271,9 +275,9 @@ public sealed class DesktopStreamer : AVCaptureVideoDataOutputSampleBufferDelega
     /// Whether an Annex B access unit starts a sequence: an IDR slice or parameter sets (H.264), an
     /// IRAP picture or parameter sets (HEVC).
     /// </summary>
-    internal static bool IsSyncFrame(byte[] data, int length, bool isHEVC)
+    internal static bool IsSyncFrame(ReadOnlySpan<byte> data, bool isHEVC)
     {
-        for (var i = 0; i + 3 < length; i++)
+        for (var i = 0; i + 3 < data.Length; i++)
         {
             if (data[i] != 0 || data[i + 1] != 0 || data[i + 2] != 1)
             {

@@ -1,5 +1,4 @@
 using System.Diagnostics;
-using System.Runtime.InteropServices;
 using System.Text.Json;
 using AppKit;
 using AVFoundation;
@@ -40,7 +39,6 @@ public sealed class VideoStreamer : IDisposable
     private long _startUs;
     private long _lastUpdate;
     private int _frameIndex;
-    private byte[] _frame = new byte[1 << 20];
     private bool _downloading;
 
     public VideoStreamer()
@@ -286,26 +284,7 @@ public sealed class VideoStreamer : IDisposable
 
     private void OnFrameEncoded(long timestampUs, int frameIndex, IntPtr data, int dataSize)
     {
-        if (dataSize > _frame.Length)
-        {
-            _frame = new byte[dataSize * 2];
-        }
-
-        Marshal.Copy(data, _frame, 0, dataSize);
-        var metadata = new FrameMetadata(timestampUs, frameIndex, StreamingSource.Video)
-        {
-            IsSyncFrame = DesktopStreamer.IsSyncFrame(_frame, dataSize, _isHEVC),
-            RenderResolution = _frameSize,
-        };
-
-        try
-        {
-            ConnectionManager.DataClient.WriteFrame(metadata, _frame, dataSize);
-        }
-        catch (Exception e)
-        {
-            Logger.Debug(e, "Sending a video frame failed");
-        }
+        DesktopStreamer.SendFrame(new FrameMetadata(timestampUs, frameIndex, StreamingSource.Video) { RenderResolution = _frameSize }, data, dataSize, _isHEVC);
     }
 
     private void OnPasteboardChanged(object? sender, EventArgs e)
