@@ -64,13 +64,21 @@ public sealed class StreamerFixture
     public async Task<Headset.Headset> ConnectAsync(string account = "alice", Platform platform = Platform.Meta)
     {
         var headset = new Headset.Headset(IPAddress.Parse("127.0.0.2"), platform, account);
+        await headset.ConnectAsync(await PairAsync(headset), Discovery);
+        await WaitForAsync(() => DynamicSettings.Default.IsConnected);
+        return headset;
+    }
+
+    /// <summary>
+    /// The computer record a trusted headset gets, asked again while the streamer starts listening.
+    /// </summary>
+    public static async Task<Computer> PairAsync(Headset.Headset headset)
+    {
         Computer computer = null;
         for (var i = 0; i < 10 && computer == null; i++)
             computer = await headset.PairAsync(Discovery, TimeSpan.FromSeconds(1));
         Assert.NotNull(computer);
-        await headset.ConnectAsync(computer, Discovery);
-        await WaitForAsync(() => DynamicSettings.Default.IsConnected);
-        return headset;
+        return computer;
     }
 
     public static async Task DisconnectAsync(Headset.Headset headset)
@@ -100,10 +108,7 @@ public class StreamerSessionTests
             Assert.Null(await bob.PairAsync(StreamerFixture.Discovery, TimeSpan.FromSeconds(1)));
         Assert.Equal("bob", StreamerSettings.Default.PicoID);
         Assert.Contains("Allow Pico user 'bob' to access this computer?", _streamer.Output.ToString());
-        Computer computer = null;
-        for (var i = 0; i < 10 && computer == null; i++)
-            computer = await bob.PairAsync(StreamerFixture.Discovery, TimeSpan.FromSeconds(1));
-        Assert.NotNull(computer);
+        await StreamerFixture.PairAsync(bob);
 
         using var carol = new Headset.Headset(IPAddress.Parse("127.0.0.4"), Platform.Google, "carol");
         Assert.Null(await carol.PairAsync(StreamerFixture.Discovery, TimeSpan.FromSeconds(1)));
@@ -199,10 +204,7 @@ public class StreamerSessionTests
             if (message.MessageType == MessageType.UpdateRequired)
                 refused.TrySetResult(true);
         };
-        Computer computer = null;
-        for (var i = 0; i < 10 && computer == null; i++)
-            computer = await headset.PairAsync(StreamerFixture.Discovery, TimeSpan.FromSeconds(1));
-        await headset.ConnectAsync(computer, StreamerFixture.Discovery);
+        await headset.ConnectAsync(await StreamerFixture.PairAsync(headset), StreamerFixture.Discovery);
 
         Assert.True(await refused.Task.WaitAsync(TimeSpan.FromSeconds(10)));
         await StreamerFixture.WaitForAsync(() => headset.Messaging.Status == ConnectionStatus.Disconnected);
