@@ -66,13 +66,18 @@ namespace CyveRel.Mobile
             return metadata;
         }
 
+        /// <summary>
+        /// Without a stream (between sessions, or while the next one connects) the write fails and
+        /// leaves the channel as it is; a failed write on the stream disconnects it.
+        /// </summary>
         private void Write(byte[] buffer, int offset, int count)
         {
+            var stream = Stream ?? throw new IOException("Not connected");
             try
             {
                 lock (_writeLock)
                 {
-                    (Stream ?? throw new IOException("Not connected")).Write(buffer, offset, count);
+                    stream.Write(buffer, offset, count);
                 }
             }
             catch (Exception)

@@ -22,6 +22,7 @@ public static class ConnectionManager
     private static readonly Logger Logger = LogManager.GetLogger("ConnectionManager");
     private static readonly TimeSpan RelayRetryDelay = TimeSpan.FromSeconds(10);
     private static readonly AsyncLock _lock = new();
+    private static readonly object _sessionLock = new();
     private static CancellationTokenSource? _serverCts;
     private static bool _shutdown;
     private static bool? _isLatestVersion;
@@ -34,7 +35,15 @@ public static class ConnectionManager
 
     public static NetAudioClient AudioClient { get; private set; } = null!;
 
-    public static ConnectionStatus Status => MessagingClient?.Status ?? ConnectionStatus.Disconnected;
+    /// <summary>
+    /// The messaging channel's status; the wait at the relay (connecting to it, or there until the
+    /// headset comes) counts as the pending connection, ConnectingToPeer.
+    /// </summary>
+    public static ConnectionStatus Status => (MessagingClient?.Status ?? ConnectionStatus.Disconnected) switch
+    {
+        ConnectionStatus.ConnectingToServer or ConnectionStatus.ConnectedToServer => ConnectionStatus.ConnectingToPeer,
+        var status => status,
+    };
 
     private static NetClient[] Clients => new NetClient[] { MessagingClient, DataClient, AudioClient };
 
@@ -64,11 +73,13 @@ public static class ConnectionManager
     /// </summary>
     public static async Task ConnectToServerAsync()
     {
+        // Already waiting at the relay, connecting or connected: nothing to start, nor to give up.
+        if (Status != ConnectionStatus.Disconnected)
+            return;
         var cts = new CancellationTokenSource();
         Interlocked.Exchange(ref _serverCts, cts)?.Cancel();
         using (await _lock.LockAsync().ConfigureAwait(false))
         {
-            // Already waiting at the relay, connecting or connected: nothing to start.
             if (_shutdown || cts.IsCancellationRequested || Status != ConnectionStatus.Disconnected)
                 return;
 
@@ -85,6 +96,10 @@ public static class ConnectionManager
 
             var name = MacHelper.GetComputerName();
             var description = await MacHelper.GetComputerDescriptionAsync().ConfigureAwait(false);
+            // A newer call registers instead, so that a headset pairing now is not handed keys that
+            // are replaced at once.
+            if (cts.IsCancellationRequested)
+                return;
             DiscoveryManager.RegisterComputer(name, description, OS.MacOS, accessTokens);
             UpdateNetworkInfoAsync().Forget();
 
@@ -139,12 +154,13 @@ public static class ConnectionManager
         catch (Exception e)
         {
             Logger.Warn(e, "Connecting to the headset failed");
-            await DisconnectAsync().ConfigureAwait(false);
+            await DisconnectChannelsAsync().ConfigureAwait(false);
             if (connectionID != null)
             {
-                // The next relay of the region is tried after a pause; the LAN keeps listening.
+                // The next relay of the region is tried after a pause, unless a newer registration or
+                // a headset on the LAN comes first; the LAN keeps listening.
                 StreamerSettings.Default.IncrementServerRotation();
-                Task.Delay(RelayRetryDelay).ContinueWith(_ => ConnectToServerAsync()).Forget();
+                Task.Delay(RelayRetryDelay, cancellationToken).ContinueWith(_ => ConnectToServerAsync(), TaskContinuationOptions.OnlyOnRanToCompletion).Forget();
             }
             else
             {
@@ -153,7 +169,22 @@ public static class ConnectionManager
         }
     }
 
+    /// <summary>
+    /// Drops the channels. A drop asked for while the streamer waits at the relay gives the wait up
+    /// (not the failure path's pause and server rotation) and registers again at once with the
+    /// current accounts, on the LAN and at the registry.
+    /// </summary>
     public static Task DisconnectAsync()
+    {
+        if (Status == ConnectionStatus.ConnectingToPeer && Interlocked.Exchange(ref _serverCts, null) is { } wait)
+        {
+            wait.Cancel();
+            return DisconnectChannelsAsync().ContinueWith(_ => ConnectToServerAsync()).Unwrap();
+        }
+        return DisconnectChannelsAsync();
+    }
+
+    private static Task DisconnectChannelsAsync()
     {
         return Task.Run(() =>
         {
@@ -217,14 +248,17 @@ public static class ConnectionManager
         if (status != ConnectionStatus.Disconnected || _shutdown)
             return;
 
-        // One channel gone ends the session: the others are dropped and the streamer listens again.
-        if (DynamicSettings.Default.IsConnected)
+        // One channel gone ends the session, once (the channels drop on their own threads, and each
+        // drop below reports again): the others are dropped and the streamer listens again.
+        lock (_sessionLock)
         {
-            foreach (var client in Clients)
-                client.Disconnect();
-            UpdateIsConnected();
-            ConnectToServerAsync().Forget();
+            if (!DynamicSettings.Default.IsConnected)
+                return;
+            DynamicSettings.Default.IsConnected = false;
         }
+        foreach (var client in Clients)
+            client.Disconnect();
+        ConnectToServerAsync().Forget();
     }
 
     private static void OnConnectionSettingsChanged(object? sender, EventArgs e)
@@ -256,6 +290,26 @@ public static class ConnectionManager
             case MessageType.RestartStreaming:
                 DynamicSettings.Default.ForceKeyFrame = true;
                 break;
+            case MessageType.ScreenshotToDesktop:
+                SaveScreenshot(message.Reader.ReadString(), message.Reader.ReadBytes(message.Reader.ReadInt32()));
+                break;
+        }
+    }
+
+    /// <summary>
+    /// A screenshot the headset took (its file name, then the image's length and bytes, as
+    /// VideoThumbnail carries a path and a JPEG) goes into the screenshots folder, the Desktop
+    /// unless another was chosen.
+    /// </summary>
+    private static void SaveScreenshot(string fileName, byte[] image)
+    {
+        try
+        {
+            File.WriteAllBytes(Path.Combine(DynamicSettings.Default.ScreenshotsRootPath!, Path.GetFileName(fileName)), image);
+        }
+        catch (Exception e)
+        {
+            Logger.Warn(e, "Saving the headset's screenshot failed");
         }
     }
 

@@ -72,6 +72,8 @@ public sealed class Servers : IAsyncDisposable
         {
             var relay = new TcpListener(IPAddress.IPv6Any, port);
             relay.Server.DualMode = true;
+            // A connection of an earlier run may still hold the port (TIME_WAIT).
+            relay.Server.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
             relay.Start();
             _relays.Add(relay);
             AcceptAsync(relay).Forget();

@@ -102,6 +102,9 @@ public class StreamerSessionTests
     [Fact]
     public async Task PairingAsksAndAddsOnlyTheAllowedAccount()
     {
+        // As users have it: remote connections allowed, the streamer registered and waiting at the relay.
+        await using var servers = await _streamer.StartServersAsync();
+        await StreamerFixture.WaitForAsync(() => servers.Log.Any(l => l.Contains("registered for Meta 'alice'")));
         Console.SetIn(new StringReader("1\n2\n"));
         using var bob = new Headset.Headset(IPAddress.Parse("127.0.0.3"), Platform.Pico, "bob");
         for (var i = 0; i < 10 && StreamerSettings.Default.PicoID != "bob"; i++)
@@ -109,6 +112,7 @@ public class StreamerSessionTests
         Assert.Equal("bob", StreamerSettings.Default.PicoID);
         Assert.Contains("Allow Pico user 'bob' to access this computer?", _streamer.Output.ToString());
         await StreamerFixture.PairAsync(bob);
+        await StreamerFixture.WaitForAsync(() => servers.Log.Any(l => l.Contains("Pico 'bob'")));
 
         using var carol = new Headset.Headset(IPAddress.Parse("127.0.0.4"), Platform.Google, "carol");
         Assert.Null(await carol.PairAsync(StreamerFixture.Discovery, TimeSpan.FromSeconds(1)));
@@ -216,13 +220,21 @@ public class StreamerSessionTests
     }
 
     [Fact]
-    public async Task AnAccountOfAnotherPlatformIsNotAnswered()
+    public async Task DoNotAskAgainEndsThePromptsEvenWhenTheAnswerIsNo()
     {
-        using var headset = new Headset.Headset(IPAddress.Parse("127.0.0.5"), Platform.Vive, "alice");
-        StreamerSettings.Default.ShowPairingRequests = false;
+        Console.SetIn(new StringReader("2!\n"));
+        using var dave = new Headset.Headset(IPAddress.Parse("127.0.0.5"), Platform.Vive, "dave");
+        using var erin = new Headset.Headset(IPAddress.Parse("127.0.0.8"), Platform.Vive, "erin");
         try
         {
-            Assert.Null(await headset.PairAsync(StreamerFixture.Discovery, TimeSpan.FromSeconds(1)));
+            for (var i = 0; i < 10 && StreamerSettings.Default.ShowPairingRequests; i++)
+                Assert.Null(await dave.PairAsync(StreamerFixture.Discovery, TimeSpan.FromSeconds(1)));
+            Assert.False(StreamerSettings.Default.ShowPairingRequests);
+            Assert.Contains("Allow Vive user 'dave'", _streamer.Output.ToString());
+
+            Assert.Null(await erin.PairAsync(StreamerFixture.Discovery, TimeSpan.FromSeconds(1)));
+            Assert.DoesNotContain("Vive user 'erin'", _streamer.Output.ToString());
+            Assert.Equal(string.Empty, StreamerSettings.Default.ViveID ?? string.Empty);
         }
         finally
         {
