@@ -1,7 +1,10 @@
 using SmartAssembly.Attributes;
 using System;
 using System.ComponentModel;
+using System.Reflection;
 using CyveRel.Net;
+using Newtonsoft.Json;
+using Newtonsoft.Json.Serialization;
 
 namespace CyveRel.Mobile
 {
@@ -104,6 +107,29 @@ namespace CyveRel.Mobile
         protected override MessageType ReloadMessageType => MessageType.StreamerSettingsReload;
 
         protected override MessageType PropertyChangeMessageType => MessageType.StreamerSettingsPropertyChanged;
+
+        /// <summary>
+        /// What is streamed and the download's state and progress describe the running session: the
+        /// streamer's settings file neither keeps nor restores them, so each run starts from their
+        /// defaults (the headset still gets them, and a headset's reset still clears them).
+        /// </summary>
+        protected override JsonSerializerSettings GetSerializerSettings() => IsServer ? FileSerializerSettings : base.GetSerializerSettings();
+
+        private static readonly JsonSerializerSettings FileSerializerSettings = new()
+        {
+            DefaultValueHandling = DefaultValueHandling.Ignore | DefaultValueHandling.IgnoreAndPopulate,
+            ContractResolver = new SessionStateResolver(),
+        };
+
+        private sealed class SessionStateResolver : DefaultContractResolver
+        {
+            protected override JsonProperty CreateProperty(MemberInfo member, MemberSerialization memberSerialization)
+            {
+                var property = base.CreateProperty(member, memberSerialization);
+                property.Ignored |= property.PropertyName is nameof(StreamingSource) or nameof(DownloadState) or nameof(DownloadProgress);
+                return property;
+            }
+        }
     }
 
     public class StreamingSourceChangedEventArgs : EventArgs

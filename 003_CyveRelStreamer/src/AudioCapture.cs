@@ -122,7 +122,7 @@ public class AudioCapture : AVCaptureAudioDataOutputSampleBufferDelegate
 
         using (sampleBuffer)
         {
-            // Drops audio after disposal, for invalid buffers, when the source is not Game, or
+            // Drops audio after disposal, for invalid buffers, when the source is not VR, or
             // before the first frame exists (LastFrameIndex below 0).
             if (_disposed || !sampleBuffer.IsValid || SharedStreamerSettings.Default.StreamingSource != StreamingSource.VR || StreamerManager.LastFrameIndex < 0)
             {

@@ -18,6 +18,8 @@ public static class Program
         var frameCount = args.Length > 0 ? int.Parse(args[0]) : 5;
         using var session = XR.Initialize("Xenko.OpenXR.Example", 0, 0, 0);
         Console.WriteLine($"System: {XR.Model} ({XR.Platform})");
+        // The session's discovery of stored anchors reports through the first event polls.
+        session.SpatialAnchorRetrieved += (sender, e) => Console.WriteLine($"Anchor found: {((SpatialEntityEventArgs)e).Uuid}");
 
         for (var i = 0; i < 100 && session.State != SessionState.Focused; i++)
             XR.PollEvents();
@@ -33,7 +35,6 @@ public static class Program
 
         var anchorUuid = Guid.Empty;
         session.SpatialAnchorCreated += (sender, e) => anchorUuid = ((SpatialEntityEventArgs)e).Uuid;
-        session.SpatialAnchorRetrieved += (sender, e) => Console.WriteLine($"Anchor found: {((SpatialEntityEventArgs)e).Uuid}");
         var anchorPose = new Pose { Orientation = Quaternion.Identity, Position = new Vector3(0, 0, -1) };
         session.CreateAnchor(ref anchorPose);
 

@@ -1,8 +1,9 @@
 // Stand-in for the VR headset (a device): the headset's side of the streamer's protocols. It pairs
 // over the LAN discovery protocol (the pairing broadcast sealed with the all-zero broadcast key, as the
 // discovery client reads it), asks for a connection, connects the three channels (messaging, frame
-// data, audio) on the LAN or through the relay that the registry names, and sends input and
-// microphone sound.
+// data, audio) on the LAN or through the relay that the registry names, and sends input, microphone
+// sound and screenshots.
+using System.Diagnostics;
 using System.Net;
 using System.Net.Sockets;
 using System.Runtime.Serialization;
@@ -112,6 +113,24 @@ public sealed class Headset : IDisposable
         aes.Key = computer.Key;
         aes.IV = computer.IV;
         await Task.WhenAll(Channels.Select((channel, i) => channel.ConnectToPeerAsServerAsync(computer.Region, NetHelper.GetConnectionID(computer.ConnectionID, i), aes, Map(_address), relayPort, false, computer.EncryptRemoteTraffic)));
+    }
+
+    /// <summary>
+    /// Sends a screenshot as the headset takes one: its file name, then the image's length and bytes
+    /// (a PNG of ffmpeg's test pattern). Returns the file name.
+    /// </summary>
+    public string SendScreenshot()
+    {
+        using var ffmpeg = Process.Start(new ProcessStartInfo("ffmpeg", "-v error -f lavfi -i testsrc=size=320x180 -frames:v 1 -c:v png -f image2pipe -") { RedirectStandardOutput = true })!;
+        var png = new MemoryStream();
+        ffmpeg.StandardOutput.BaseStream.CopyTo(png);
+        var name = $"Screenshot {DateTime.Now:yyyy-MM-dd HH.mm.ss.fff}.png";
+        var message = NetMessage.CreateOutgoing(MessageType.ScreenshotToDesktop);
+        message.Writer.Write(name);
+        message.Writer.Write((int)png.Length);
+        message.Writer.Write(png.ToArray());
+        message.SendTo(Messaging);
+        return name;
     }
 
     public void Disconnect()

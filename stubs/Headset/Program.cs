@@ -108,7 +108,7 @@ void SendInput()
     frame.InputState.MouseState.Reset();
 }
 
-Console.WriteLine("Commands: key NAME, lock caps|num|none, mouse DX DY, click [left|right|middle], drag DX DY, scroll N, touch X Y, mic on|off, set SETTING JSON, source Desktop|Video, switch, addmonitor, removemonitor, language, videos [FOLDER], thumbnails PATH, play PATH, seek SECONDS, stop, download URL, paste, keyframe, quit");
+Console.WriteLine("Commands: key NAME, lock caps|num|none, mouse DX DY, click [left|right|middle], drag DX DY, scroll N, touch X Y, mic on|off, set SETTING JSON, source Desktop|Video, switch, addmonitor, removemonitor, language, videos [FOLDER], thumbnails PATH, play PATH, seek SECONDS, stop, download URL, paste, screenshot, keyframe, quit");
 string? line;
 while ((line = Console.ReadLine()) != null && headset.Connected)
 {
@@ -188,6 +188,7 @@ while ((line = Console.ReadLine()) != null && headset.Connected)
         case "stop": Send(MessageType.StopVideo); break;
         case "download": Send(MessageType.DownloadVideo, m => m.Writer.Write(argument)); break;
         case "paste": Send(MessageType.PasteUrl); break;
+        case "screenshot": Console.WriteLine($"Sent {headset.SendScreenshot()}"); break;
         case "quit":
             headset.Disconnect();
             break;

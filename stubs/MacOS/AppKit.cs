@@ -158,7 +158,6 @@ namespace AppKit
         private NSAppearance(string name) => Name = name;
 
         public static NSString NameDarkAqua { get; } = new NSString("NSAppearanceNameDarkAqua");
-        public static NSString NameAqua { get; } = new NSString("NSAppearanceNameAqua");
 
         public string Name { get; }
 
@@ -227,7 +226,6 @@ namespace AppKit
     public class NSCursor : NSObject
     {
         public static NSCursor PointingHandCursor { get; } = new NSCursor();
-        public static NSCursor ArrowCursor { get; } = new NSCursor();
     }
 
     public static class NSStringAttributeKey
@@ -283,7 +281,6 @@ namespace AppKit
         public virtual void MouseEntered(NSEvent theEvent) { }
         public virtual void MouseExited(NSEvent theEvent) { }
         public virtual void MouseUp(NSEvent theEvent) { }
-        public virtual void MouseDown(NSEvent theEvent) { }
     }
 
     /// <summary>
@@ -375,6 +372,8 @@ namespace AppKit
         internal NSObject? Target { get; set; }
         internal string? Action { get; set; }
 
+        internal bool Clickable => Activated is not null || Action is not null;
+
         /// <summary>
         /// What a click does: the Activated handlers, then the connected action.
         /// </summary>
@@ -458,8 +457,6 @@ namespace AppKit
         protected NSPopUpButton(NativeHandle handle) : base(handle) { }
 
         public nint IndexOfSelectedItem { get; private set; } = -1;
-
-        public string[] ItemTitles => _items.ToArray();
 
         public string? TitleOfSelectedItem => IndexOfSelectedItem >= 0 && IndexOfSelectedItem < _items.Count ? _items[(int)IndexOfSelectedItem] : null;
 
@@ -654,8 +651,6 @@ namespace AppKit
         public NSStoryboard? Storyboard { get; internal set; }
 
         public virtual void ViewDidLoad() { }
-        public virtual void ViewWillAppear() { }
-        public virtual void ViewDidAppear() { }
         public virtual void ViewDidDisappear() { }
     }
 
@@ -894,12 +889,6 @@ namespace AppKit
             _text = value;
             Interlocked.Increment(ref _changeCount);
             return true;
-        }
-
-        public nint ClearContents()
-        {
-            _text = null;
-            return (nint)Interlocked.Increment(ref _changeCount);
         }
     }
 }

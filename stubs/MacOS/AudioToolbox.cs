@@ -30,12 +30,10 @@ namespace AudioToolbox
         public int BitsPerChannel;
     }
 
-    public struct AudioStreamPacketDescription
-    {
-        public long StartOffset;
-        public int VariableFramesInPacket;
-        public int DataByteSize;
-    }
+    /// <summary>
+    /// Only the type of EnqueueBuffer's descriptions, which the streamer leaves null.
+    /// </summary>
+    public struct AudioStreamPacketDescription { }
 
     [StructLayout(LayoutKind.Sequential)]
     public struct AudioQueueBuffer

@@ -26,7 +26,6 @@ namespace CyveRel.Streamer.Bindings
     public class CGVirtualDisplayDescriptor : NSObject
     {
         public int VendorID { get; set; }
-        public int ProductID { get; set; }
         public int SerialNum { get; set; }
         public int SerialNumber { get; set; }
         public string Name { get; set; } = string.Empty;

@@ -105,11 +105,5 @@ namespace CoreFoundation
         public static IntPtr CreateNative(string? value) => value is null ? IntPtr.Zero : Native.CFStringCreateWithCString(IntPtr.Zero, value, 0x08000100);
 
         public static string? FromHandle(IntPtr handle) => Native.GetString(handle);
-
-        public static void ReleaseNative(IntPtr handle)
-        {
-            if (handle != IntPtr.Zero)
-                Native.CFRelease(handle);
-        }
     }
 }

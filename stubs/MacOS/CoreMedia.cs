@@ -162,7 +162,6 @@ namespace CoreMedia
 
         public CMVideoFormatDescription? GetVideoFormatDescription() => _format as CMVideoFormatDescription;
 
-        public CMFormatDescription? GetFormatDescription() => _format;
 
         protected override void Dispose(bool disposing)
         {
@@ -229,7 +228,6 @@ namespace CoreVideo
         public nint Width { get; }
         public nint Height { get; }
         public CVPixelFormatType PixelFormatType { get; }
-        public nint PlaneCount => 2;
 
         public CVReturn Lock(CVPixelBufferLock lockFlags) => CVReturn.Success;
 
@@ -238,8 +236,6 @@ namespace CoreVideo
         public IntPtr GetBaseAddress(nint planeIndex) => planeIndex == 0 ? _luma : planeIndex == 1 ? _chroma : IntPtr.Zero;
 
         public nint GetBytesPerRowOfPlane(nint planeIndex) => planeIndex < 2 ? Width : 0;
-
-        public nint GetHeightOfPlane(nint planeIndex) => planeIndex == 0 ? Height : planeIndex == 1 ? (Height + 1) / 2 : 0;
 
         protected override void Release()
         {

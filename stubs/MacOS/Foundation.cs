@@ -63,7 +63,6 @@ namespace Foundation
         {
             return value switch
             {
-                null => new NSNull(),
                 NSObject o => o,
                 bool b => NSNumber.FromBoolean(b),
                 string s => new NSString(s),
@@ -111,8 +110,6 @@ namespace Foundation
 
         public override string ToString() => GetType().Name;
     }
-
-    public class NSNull : NSObject { }
 
     public class NSException : NSObject
     {
@@ -203,7 +200,6 @@ namespace Foundation
         public static NSNumber FromDouble(double value) => new NSNumber(value);
 
         public int Int32Value => (int)_value;
-        public long Int64Value => (long)_value;
         public double DoubleValue => _value;
         public bool BoolValue => _value != 0;
 
@@ -279,14 +275,6 @@ namespace Foundation
 
         public static NSDictionary FromObjectAndKey(NSObject value, NSObject key) => new NSDictionary(key, value);
 
-        public static NSDictionary FromObjectsAndKeys(NSObject[] values, NSObject[] keys)
-        {
-            var dictionary = new NSDictionary();
-            for (var i = 0; i < keys.Length; i++)
-                dictionary._entries.Add(new(keys[i], values[i]));
-            return dictionary;
-        }
-
         public override NativeHandle Handle
         {
             get
@@ -361,10 +349,6 @@ namespace Foundation
         }
 
         public static NSTimer CreateRepeatingScheduledTimer(TimeSpan interval, Action<NSTimer> action) => new NSTimer(interval, action, true);
-
-        public static NSTimer CreateScheduledTimer(TimeSpan interval, Action<NSTimer> action) => new NSTimer(interval, action, false);
-
-        public void Invalidate() => _timer.Change(Timeout.Infinite, Timeout.Infinite);
 
         protected override void Dispose(bool disposing) => _timer.Dispose();
     }

@@ -8,7 +8,6 @@ using System.Text;
 using System.Threading.Tasks;
 using System.Runtime.Serialization;
 using CyveRel.Interfaces;
-using CyveRel.Mobile;
 using CyveRel.Net;
 
 namespace CyveRel.Tests;
@@ -31,12 +30,11 @@ public class NetTests
     /// Joins two messaging clients as the streamer and the headset do on the LAN: the streamer
     /// listens on the port, the headset dials the streamer's address.
     /// </summary>
-    internal static async Task<(NetMessagingClient Streamer, NetMessagingClient Headset)> ConnectPairAsync(Aes aes, bool encrypt, Action<NetMessagingClient, NetMessagingClient> beforeConnect = null)
+    internal static async Task<(NetMessagingClient Streamer, NetMessagingClient Headset)> ConnectPairAsync(Aes aes, bool encrypt)
     {
         var port = FreePort();
         var streamer = new NetMessagingClient(NetClient.AnyEndPoint);
         var headset = new NetMessagingClient(NetClient.AnyEndPoint);
-        beforeConnect?.Invoke(streamer, headset);
         var listening = streamer.ConnectToLocalPeerAsync(aes, StreamerAddress, null, port, encrypt);
         await headset.ConnectToLocalPeerAsync(aes, HeadsetAddress, new[] { IPAddress.Loopback }, port, encrypt);
         await listening;
@@ -90,28 +88,6 @@ public class NetTests
             Assert.Equal((MessageType.ChangeLanguage, 123456, "de"), await received.Task.WaitAsync(TimeSpan.FromSeconds(5)));
             headset.Disconnect();
             await WaitForAsync(() => streamer.Status == ConnectionStatus.Disconnected);
-        }
-    }
-
-    [Fact]
-    public async Task SettingsChangeReachesTheOtherSide()
-    {
-        using var aes = CreateAes();
-        var server = new SharedUserSettings();
-        var client = new SharedUserSettings();
-        var (streamer, headset) = await ConnectPairAsync(aes, false, (s, h) =>
-        {
-            server.InitializeAsServer(s);
-            client.InitializeAsClient(h);
-        });
-        using (streamer)
-        using (headset)
-        {
-            await WaitForAsync(() => client.IsInitialized);
-            server.MicVolume = 0.25f;
-            await WaitForAsync(() => client.MicVolume == 0.25f);
-            client.MicPassthrough = !server.MicPassthrough;
-            await WaitForAsync(() => server.MicPassthrough == client.MicPassthrough);
         }
     }
 

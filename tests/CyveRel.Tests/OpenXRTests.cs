@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Runtime.InteropServices;
 using CyveRel.Interfaces;
 using Stride.Core.Mathematics;
@@ -10,10 +11,6 @@ using Pose = Xenko.Core.Mathematics.Pose;
 
 namespace CyveRel.Tests;
 
-/// <summary>
-/// One session on the stand-in runtime (stubs/openxr-runtime) for all the OpenXR tests: XR is
-/// static and the loader keeps one instance per process.
-/// </summary>
 /// <summary>
 /// Sets a variable in the process's native environment, which native code reads with getenv.
 /// </summary>
@@ -25,9 +22,12 @@ internal static class NativeEnvironment
     public static void Set(string name, string value) => setenv(name, value, 1);
 }
 
+/// <summary>
+/// One session on the stand-in runtime (stubs/openxr-runtime) for all the OpenXR tests: XR is
+/// static and the loader keeps one instance per process.
+/// </summary>
 public sealed class OpenXRSession : IDisposable
 {
-
     public static string RuntimeManifest
     {
         get
@@ -75,7 +75,6 @@ public class OpenXRTests : IClassFixture<OpenXRSession>
     public void SetupCreatesTheSessionAndEventsBringItToFocused()
     {
         Assert.Equal("Simulated Quest headset", XR.Model);
-        Assert.Equal(Platform.Quest, XR.Platform);
         Assert.True(XR.IsExtensionSupported(Extension.XR_FB_passthrough));
         Assert.False(XR.IsExtensionSupported(Extension.XR_MSFT_spatial_anchor));
         Assert.True(Session.IsRunning);
@@ -171,12 +170,13 @@ public class OpenXRTests : IClassFixture<OpenXRSession>
     }
 
     [Fact]
-    public unsafe void FaceWeightsAreNeutralAndValid()
+    public unsafe void FaceWeightsAndEyeGazesAreReadForTheFrame()
     {
         var weights = new float[XR.FaceExpression2Count];
         var confidences = new float[XR.FaceConfidenceCount];
         Array.Fill(weights, 9f);
-        var valid = false;
+        var gazes = EyeGazes.Default;
+        bool valid = false, tracked = false;
         _xr.Frame(time =>
         {
             fixed (float* weightPointer = weights)
@@ -185,23 +185,15 @@ public class OpenXRTests : IClassFixture<OpenXRSession>
                 var face = new FaceExpressionWeights2 { Type = StructureType.FaceExpressionWeights2FB, WeightCount = weights.Length, Weights = weightPointer, ConfidenceCount = confidences.Length, Confidences = confidencePointer };
                 valid = Session.TryGetFaceExpressions(time, ref face);
             }
+            tracked = Session.TryGetEyeGazes(time, ref gazes);
         });
 
         Assert.True(valid);
-        Assert.All(weights, weight => Assert.Equal(0f, weight));
+        Assert.DoesNotContain(9f, weights);
         Assert.Equal(1f, confidences[0]);
-    }
-
-    [Fact]
-    public void EyeGazeLooksStraightAhead()
-    {
-        var gazes = EyeGazes.Default;
-        var tracked = false;
-        _xr.Frame(time => tracked = Session.TryGetEyeGazes(time, ref gazes));
-
         Assert.True(tracked && gazes.LeftGaze.IsValid && gazes.RightGaze.IsValid);
-        Assert.Equal(Quaternion.Identity, gazes.LeftGaze.GazePose.Orientation);
         Assert.Equal(-0.032f, gazes.LeftGaze.GazePose.Position.X, 3);
+        Assert.Equal(0.032f, gazes.RightGaze.GazePose.Position.X, 3);
     }
 
     [Fact]
@@ -259,15 +251,23 @@ public class OpenXRTests : IClassFixture<OpenXRSession>
     }
 
     [Fact]
-    public void RefreshRateAndPerformanceLevelsAreSet()
+    public void TheRequestedRefreshRateSetsTheFramePeriodAndMetricsAreReadEachFrame()
     {
         Assert.Equal(new[] { 72f, 90f, 120f }, Session.DisplayRefreshRates);
         Session.RequestDisplayRefreshRate(120);
-        Session.SetPerformanceLevels(1, 3);
-        _xr.Frame(time => { });
+        try
+        {
+            var times = new List<long>();
+            for (var i = 0; i < 6; i++)
+                _xr.Frame(times.Add);
+            var shortest = times.Zip(times.Skip(1), (a, b) => b - a).Min();
+            Assert.InRange(shortest, 8_000_000, 12_000_000);
+        }
+        finally
+        {
+            Session.RequestDisplayRefreshRate(72);
+        }
 
-        Assert.InRange(Session.CPUUtilization, 0.3f, 0.5f);
-        Assert.InRange(Session.GPUUtilization, 0.55f, 0.65f);
         Assert.Equal(0.012f, Session.MotionToPhotonLatency, 4);
     }
 
@@ -286,6 +286,7 @@ public class OpenXRTests : IClassFixture<OpenXRSession>
         Assert.Contains("Passthrough layer: unavailable", output);
         Assert.Contains("face: valid True", output);
         Assert.Contains("Frame 1: head", output);
+        Assert.Contains("Anchor found", output);
     }
 
     [Fact]

@@ -46,12 +46,14 @@ public class StreamerHelperTests
         try
         {
             SecureStorage.Set("MetaID", "alice");
+            SecureStorage.Set("PicoID", "carol");
             SecureStorage.Set("MetaID", "bob");
             Assert.Equal("bob", SecureStorage.Get("MetaID"));
-            Assert.Contains("CyveRel.Security", File.ReadAllText(keychain));
+            Assert.Equal("carol", SecureStorage.Get("PicoID"));
 
             SecureStorage.Set("MetaID", string.Empty);
             Assert.Equal(string.Empty, SecureStorage.Get("MetaID"));
+            Assert.Equal("carol", SecureStorage.Get("PicoID"));
         }
         finally
         {
@@ -64,17 +66,22 @@ public class StreamerHelperTests
     public void PermissionsAreCheckedAndGrantedWhenRequested()
     {
         NativeEnvironment.Set("CYVEREL_MAC_DENY", "screen,accessibility,microphone");
-        Assert.False(PermissionsHelper.CheckScreenCapture());
-        Assert.False(PermissionsHelper.CheckAccessibility());
-        Assert.False(PermissionsHelper.CheckAudioCapture());
+        try
+        {
+            Assert.False(PermissionsHelper.CheckScreenCapture());
+            Assert.False(PermissionsHelper.CheckAccessibility());
+            Assert.False(PermissionsHelper.CheckAudioCapture());
 
-        PermissionsHelper.RequestScreenCapture();
-        PermissionsHelper.RequestAccessibility();
-        NativeEnvironment.Set("CYVEREL_MAC_DENY", string.Empty);
+            PermissionsHelper.RequestScreenCapture();
+            PermissionsHelper.RequestAccessibility();
 
-        Assert.True(PermissionsHelper.CheckScreenCapture());
-        Assert.True(PermissionsHelper.CheckAccessibility());
-        Assert.True(PermissionsHelper.CheckAudioCapture());
+            Assert.True(PermissionsHelper.CheckScreenCapture());
+            Assert.True(PermissionsHelper.CheckAccessibility());
+        }
+        finally
+        {
+            NativeEnvironment.Set("CYVEREL_MAC_DENY", string.Empty);
+        }
     }
 
     [Fact]

@@ -8,10 +8,12 @@ using MacOSStandIn;
 using System.Runtime.InteropServices;
 using System.Text.Json;
 using System.Threading.Tasks;
+using CyveRel.Core;
 using CyveRel.Interfaces;
 using CyveRel.Mobile;
 using CyveRel.Net;
 using CyveRel.Streamer;
+using Newtonsoft.Json.Linq;
 using Stride.Core.Mathematics;
 
 namespace CyveRel.Tests;
@@ -129,6 +131,20 @@ public class StreamerStreamingTests
     }
 
     [Fact]
+    public async Task AScreenshotFromTheHeadsetIsWrittenIntoTheScreenshotsFolder()
+    {
+        var folder = Directory.CreateTempSubdirectory("screenshots-").FullName;
+        StreamerSettings.Default.ScreenshotsRootPath = folder;
+        await DynamicSettings.Default.RefreshScreenshotsFolderAsync();
+        var headset = await _streamer.ConnectAsync();
+
+        var path = Path.Combine(folder, headset.SendScreenshot());
+        await StreamerFixture.WaitForAsync(() => new FileInfo(path) is { Exists: true, Length: > 8 });
+        Assert.Equal(new byte[] { 0x89, (byte)'P', (byte)'N', (byte)'G' }, File.ReadAllBytes(path).Take(4).ToArray());
+        await StreamerFixture.DisconnectAsync(headset);
+    }
+
+    [Fact]
     public async Task TheLibraryListsVideosAndPlaysOneToTheHeadset()
     {
         var root = Path.Combine(Path.GetTempPath(), $"videos-{Environment.ProcessId}");
@@ -233,6 +249,24 @@ public class StreamerDownloadTests
             SharedStreamerSettings.Default.DownloadStateChanged -= record;
             files.Stop();
         }
+    }
+
+    [Fact]
+    public void TheDownloadStateIsNeitherSavedNorRestored()
+    {
+        var settings = SharedStreamerSettings.Default;
+        var file = Path.Combine(AssemblyHelper.UserAppDataPath, "SharedStreamerSettings.json");
+        settings.DownloadState = DownloadState.CanPaste;
+        settings.Save();
+        var saved = JObject.Parse(File.ReadAllText(file));
+        Assert.Null(saved["DownloadState"]);
+
+        // A restart: the file that an earlier run wrote is read again.
+        settings.DownloadState = DownloadState.None;
+        saved["DownloadState"] = (int)DownloadState.CanPaste;
+        File.WriteAllText(file, saved.ToString());
+        settings.Reload();
+        Assert.Equal(DownloadState.None, settings.DownloadState);
     }
 }
 

@@ -140,12 +140,20 @@ public class StreamerWindowTests
         Type("click btnAddVideoFolder");
         await StreamerFixture.WaitForAsync(() => _streamer.Output.ToString().Contains("A folder named 'My.Clips' already exists"));
 
-        var remove = Control<NSStackView>("svVideoFolders").Subviews[0].Subviews.OfType<NSButton>().Single();
-        NSApplication.SharedApplication.InvokeOnMainThread(() => remove.PerformClick(null));
+        Type("click svVideoFolders.1.4");
         await StreamerFixture.WaitForAsync(() => Control<NSStackView>("svVideoFolders").Subviews.Length == 0);
         Assert.False(Directory.Exists(Path.Combine(root, "My.Clips")));
         Assert.True(Directory.Exists(source));
         Type("click btnAccounts");
+    }
+
+    [Fact]
+    public void MinimizingHidesTheWindowAndTheDockIconBringsItBack()
+    {
+        Type("minimize");
+        Assert.False(_window.Window.IsVisible || DynamicSettings.Default.IsWindowVisible);
+        Type("dock");
+        Assert.True(_window.Window.IsVisible && DynamicSettings.Default.IsWindowVisible);
     }
 
     [Fact]

@@ -72,12 +72,6 @@ EXPORT void CFRelease(CFRef o)
 }
 
 EXPORT long CFGetTypeID(CFRef o) { return o ? o->type : 0; }
-EXPORT long CFStringGetTypeID(void) { return T_STRING; }
-EXPORT long CFNumberGetTypeID(void) { return T_NUMBER; }
-EXPORT long CFBooleanGetTypeID(void) { return T_BOOLEAN; }
-EXPORT long CFArrayGetTypeID(void) { return T_ARRAY; }
-EXPORT long CFDictionaryGetTypeID(void) { return T_DICTIONARY; }
-EXPORT long CFDataGetTypeID(void) { return T_DATA; }
 
 EXPORT CFRef CFStringCreateWithCString(void *allocator, const char *text, unsigned encoding)
 {
@@ -90,8 +84,6 @@ EXPORT const char *CFStringGetCStringPtr(CFRef o, unsigned encoding)
 {
     return o && o->type == T_STRING ? o->text : NULL;
 }
-
-EXPORT long CFStringGetLength(CFRef o) { return o && o->text ? (long)strlen(o->text) : 0; }
 
 static int cf_equal(CFRef a, CFRef b)
 {
