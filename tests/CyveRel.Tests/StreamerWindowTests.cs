@@ -52,7 +52,7 @@ public class StreamerWindowTests
     }
 
     [Fact]
-    public void SavedIdsAreTrimmedCutAndShownUntilChanged()
+    public async Task SavedIdsAreTrimmedCutAndShownUntilChanged()
     {
         Type("click btnChange");
         Type("type txtPicoID   pico-user-with-a-rather-long-name-1234  ");
@@ -81,6 +81,8 @@ public class StreamerWindowTests
             StreamerSettings.Default.PicoID = null;
             StreamerSettings.Default.ViveID = null;
             NSApplication.SharedApplication.InvokeOnMainThread(() => Controller.UpdateAccountsTab(true));
+            // As Save does: the streamer listens again for the saved account.
+            await ConnectionManager.ConnectToServerAsync();
         }
     }
 
