@@ -96,8 +96,8 @@ internal static class AudioHelper
 
         int value = 0;
 
-        // The qualifier size is passed by reference as 0 because no qualifier data is supplied.
-        if (AudioObjectGetPropertyData(AudioObjectSystemObject, ref address, ref size, IntPtr.Zero, ref dataSize, (IntPtr)(&value)) == 0)
+        // The qualifier size is 0 because no qualifier data is supplied.
+        if (AudioObjectGetPropertyData(AudioObjectSystemObject, ref address, size, IntPtr.Zero, ref dataSize, (IntPtr)(&value)) == 0)
         {
             return value;
         }
@@ -130,7 +130,7 @@ internal static class AudioHelper
 
         int qualifierDataSize = 0;
 
-        AudioObjectGetPropertyData(AudioObjectSystemObject, ref propertyAddress, ref qualifierDataSize, IntPtr.Zero, ref deviceListSize, (IntPtr)deviceIds);
+        AudioObjectGetPropertyData(AudioObjectSystemObject, ref propertyAddress, qualifierDataSize, IntPtr.Zero, ref deviceListSize, (IntPtr)deviceIds);
 
         nint deviceName = IntPtr.Zero;
 
@@ -146,10 +146,17 @@ internal static class AudioHelper
             // pointer size before each device.
             deviceListSize = IntPtr.Size;
 
-            AudioObjectGetPropertyData(deviceId, ref deviceNameAddress, ref qualifierDataSize, IntPtr.Zero, ref deviceListSize, deviceNamePointer);
+            AudioObjectGetPropertyData(deviceId, ref deviceNameAddress, qualifierDataSize, IntPtr.Zero, ref deviceListSize, deviceNamePointer);
 
-            // CFString.FromHandle wraps the returned name without taking ownership.
-            if (deviceName != IntPtr.Zero && CFString.FromHandle(deviceName) == name)
+            // CFString.FromHandle wraps the returned name without taking ownership; the caller owns
+            // the name and releases it.
+            var matches = deviceName != IntPtr.Zero && CFString.FromHandle(deviceName) == name;
+            if (deviceName != IntPtr.Zero)
+            {
+                CoreFoundation.CFRelease(deviceName);
+            }
+
+            if (matches)
             {
                 return deviceId;
             }
@@ -209,7 +216,7 @@ internal static class AudioHelper
     private static extern int AudioObjectGetPropertyDataSize(int objectID, ref AudioObjectPropertyAddress inAddress, int qualifierDataSize, nint qalifierData, out int dataSize);
 
     [DllImport("/System/Library/Frameworks/AudioUnit.framework/AudioUnit", EntryPoint = "AudioObjectGetPropertyData")]
-    private static extern int AudioObjectGetPropertyData(int objectID, ref AudioObjectPropertyAddress address, ref int qualifierDataSize, nint qualifierData, ref int dataSize, nint data);
+    private static extern int AudioObjectGetPropertyData(int objectID, ref AudioObjectPropertyAddress address, int qualifierDataSize, nint qualifierData, ref int dataSize, nint data);
 
     [DllImport("/System/Library/Frameworks/AudioUnit.framework/AudioUnit", EntryPoint = "AudioObjectSetPropertyData")]
     private static extern int AudioObjectSetPropertyData(int objectID, ref AudioObjectPropertyAddress address, int qualifierDataSize, nint qualifierData, int dataSize, nint data);

@@ -85,11 +85,9 @@ namespace CyveRel.Streamer {
         public static extern int SLSSetDisplayRotation(int connection, int displayId, int degrees);
 
         /// <summary>
-        /// Overload without a connection ID; both bind to the same native symbol, so only the
-        /// argument list differs.
+        /// Overload without a connection ID: the native function takes one first, so this passes the main connection's.
         /// </summary>
-        [DllImport(SkyLightLib)]
-        public static extern int SLSSetDisplayRotation(int displayId, int degrees);
+        public static int SLSSetDisplayRotation(int displayId, int degrees) => SLSSetDisplayRotation(SLSMainConnectionID(), displayId, degrees);
 
         /// <summary>
         /// Declared after its uses, which is legal for a const field.

@@ -150,6 +150,8 @@ public static class KeyboardHelper
 						index = i;
 						break;
 					}
+					// The copied source is released once its ID has been compared.
+					CoreFoundation.CFRelease(inputSource);
 					// If the current source is not in the list, index stays -1 and the first entry
 					// is chosen.
 					// Wraps around, e.g. with three layouts and the current at index 2 the next is

@@ -267,7 +267,10 @@ public static class MacHelper
 		// on this entry.
 		var idRef = IORegistryEntryCreateCFProperty(infoPtr, nsstr.Handle, IntPtr.Zero, 0);
 		if(idRef == IntPtr.Zero){ return null; }
-		return CFString.FromHandle(idRef);
+		// The created property is owned by the caller and released once read.
+		var value = CFString.FromHandle(idRef);
+		CoreFoundation.CFRelease(idRef);
+		return value;
 	}
 
 	private static async Task<String?> GetModelAsync()

@@ -129,6 +129,8 @@ internal sealed class Microphone : IDisposable
             StreamerSettings.Default.AutoSelectMicrophoneChanged -= OnAutoSelectMicrophoneChanged;
 
             Enabled = false;
+            // The playback thread ends once the audio channel is closed; the queue outlives it.
+            _playbackThread?.Join();
 
             if (_audioQueue is not null)
             {

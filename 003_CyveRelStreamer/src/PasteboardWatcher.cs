@@ -20,6 +20,8 @@ namespace CyveRel.Streamer
         {
             if (_timer is not null)
             {
+                // The run loop keeps a scheduled timer until it is invalidated.
+                _timer.Invalidate();
                 _timer.Dispose();
                 _timer = null;
             }

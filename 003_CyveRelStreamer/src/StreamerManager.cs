@@ -63,6 +63,10 @@ internal static class StreamerManager
         SettingsBase<SharedStreamerSettings>.Default.StreamingSourceChanged -= OnStreamingSourceChanged;
 
         ConnectionManager.Shutdown();
+        // The handler is gone, so the session is ended here, and its loop finishes before the video
+        // streamer it uses is disposed.
+        _isRunning = false;
+        _updateThread?.Join();
         AudioHelper.RestoreOutputDevice();
         AudioHelper.RestoreInputDevice();
         _videoStreamer.Dispose();
@@ -121,6 +125,8 @@ internal static class StreamerManager
     /// <summary>
     /// The lock keeps a new session's loop from starting until the previous one has finished
     /// releasing its resources, since a reconnect can start a thread before the old one exits.
+    /// A session's loops run only while its thread is the current update thread, so a reconnect
+    /// that sets the flag again before they look still ends them.
     /// </summary>
     private static void UpdateLoop()
     {
@@ -138,7 +144,7 @@ internal static class StreamerManager
                 {
                     Name = "ReceivedFrameData Thread",
                     Priority = ThreadPriority.AboveNormal,
-                }.Start();
+                }.Start(Thread.CurrentThread);
 
                 _dispatcher = new DispatcherSlim();
                 // Scheduler captures this thread's synchronization context, so it must come after
@@ -148,7 +154,7 @@ internal static class StreamerManager
                 _microphone = new Microphone(ConnectionManager.AudioClient);
                 initializeVirtualDisplayTask.Wait();
                 _desktopStreamer = new DesktopStreamer();
-                while (_isRunning)
+                while (_isRunning && _updateThread == Thread.CurrentThread)
                 {
                     _dispatcher.RunCallbacks();
                     streamingSource = SettingsBase<SharedStreamerSettings>.Default.StreamingSource;
@@ -208,11 +214,11 @@ internal static class StreamerManager
     /// Reads input frames from the headset until the session stops. Any read or input error
     /// disconnects the data client and ends the thread.
     /// </summary>
-    private static void ReceiveFrameData()
+    private static void ReceiveFrameData(object? updateThread)
     {
         try
         {
-            if (!_isRunning)
+            if (!_isRunning || _updateThread != updateThread)
                 return;
 
             var dataClient = ConnectionManager.DataClient;
@@ -221,7 +227,7 @@ internal static class StreamerManager
             var sharedStreamerSettings = SettingsBase<SharedStreamerSettings>.Default;
             var sharedUserSettings = SettingsBase<SharedUserSettings>.Default;
 
-            while (_isRunning)
+            while (_isRunning && _updateThread == updateThread)
             {
                 try
                 {

@@ -49,7 +49,7 @@ namespace CyveRel.Streamer
         {
             try
             {
-                var get = await _client.GetAsync("updatesMacOS.txt");
+                using var get = await _client.GetAsync("updatesMacOS.txt");
                 var info = await get.Content.ReadFromJsonAsync<UpdateInfo>();
 
                 if (info.Version <= AssemblyHelper.Version)
@@ -57,7 +57,7 @@ namespace CyveRel.Streamer
 
                 using (var pipe = await DaemonHelper.ConnectAsync().ConfigureAwait(false)) //We connect to the Daemon first to make sure it's responding
                 {
-                    var stream = await _client.GetStreamAsync("CyveRel.Streamer.Setup.pkg");
+                    using var stream = await _client.GetStreamAsync("CyveRel.Streamer.Setup.pkg");
                     using (var fileStream = File.Create(PackageFileName))
                     {
                         downloadingAction?.Invoke();

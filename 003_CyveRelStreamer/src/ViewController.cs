@@ -263,8 +263,9 @@ namespace CyveRel.Streamer
 
             UpdateEthernet();
 
-            // Only the text is set here. The colour is updated when the checkbox is toggled.
+            // Set as the checkbox sets it: "No" in orange.
             lbAutoAdjustBitrate.StringValue = StreamerSettings.Default.AutoAdjustBitrate ? "Yes" : "No";
+            lbAutoAdjustBitrate.TextColor = StreamerSettings.Default.AutoAdjustBitrate ? NSColor.Label : NSColor.Orange;
             UpdateRoutingStatus();
             UpdateRouterUrl();
 
@@ -913,6 +914,9 @@ namespace CyveRel.Streamer
                 // OperationCanceledException, which the caller reports in an alert.
                 using (CancellationTokenSource cts = new CancellationTokenSource(3000))
                     await process.WaitForExitAsync(cts.Token);
+                // A failed command is reported in the caller's alert as well.
+                if (process.ExitCode != 0)
+                    throw new IOException($"{filename} exited with code {process.ExitCode}.");
             }
             finally
             {

@@ -42,9 +42,9 @@ public static class VirtualDisplayHelper
     private const string Name = "CyveRel Monitor";
     private static readonly TimeSpan DesktopChangeWaitTime = TimeSpan.FromSeconds(5d);
     /// <summary>
-    /// Upper bound handed to every descriptor. No mode in the list exceeds 5120 wide or 2160 high.
+    /// Upper bound handed to every descriptor. No mode in the list exceeds 5120 wide or 2234 high.
     /// </summary>
-    private static readonly Size2 MaxResolution = new Size2(5120, 2160);
+    private static readonly Size2 MaxResolution = new Size2(5120, 2234);
     private static readonly CGSize SizeInMillimeters = new CGSize(160f, 90f);
     /// <summary>
     /// Modes offered by each virtual display. They cover ultrawide, 4K and several built-in panel

@@ -68,8 +68,9 @@ namespace CyveRel.Streamer {
             // resulting name simple.
             var outputFilePath = Path.Combine(destinationPath, "%(title)s.%(ext)s");
 
-            // Only one download is tracked at a time; a new call replaces the previous completion
-            // source and process.
+            // Only one download is tracked at a time; a new call cancels the previous one, whose
+            // caller sees the cancellation, and replaces its completion source and process.
+            CancelDownload();
             _tcs = new TaskCompletionSource<DownloadResult>();
 
             var startInfo = new ProcessStartInfo(YTdlpPath) {
@@ -121,6 +122,8 @@ namespace CyveRel.Streamer {
                 if (proc != _process) {
                     return;
                 }
+                // Exited can come before the last output lines; this waits until both readers are done.
+                proc.WaitForExit();
                 if (proc.ExitCode == 0) {
                     _checkForUpdate = false;
                     string strStandardOutput = standardOutput.ToString();

@@ -73,7 +73,7 @@ namespace CyveRel.Interfaces
 
 		public override int GetHashCode()
 		{
-			int hash = ID != null ? ID.GetHashCode() : base.GetHashCode();
+			int hash = ID != null ? ID.GetHashCode() : 0;
 			if (Name != null)
 				hash = hash * 397 ^ Name.GetHashCode();
 			return hash;

@@ -2,6 +2,7 @@ using Newtonsoft.Json.Linq;
 using System;
 using System.Linq;
 using System.Collections.Generic;
+using System.Collections.Concurrent;
 using System.IO;
 using System.Net;
 using System.Net.NetworkInformation;
@@ -21,7 +22,7 @@ namespace CyveRel.Net
         static readonly byte[] BroadcastAesIV;
         static readonly IPEndPoint BroadcastEP;
         static readonly IPEndPoint ListeningEP;
-        static HashSet<string> _pairingRequests = new HashSet<string>();
+        static ConcurrentDictionary<string, bool> _pairingRequests = new ConcurrentDictionary<string, bool>();
         static readonly Aes _broadcastAes;
 
         UdpClient _broadcastClient;
@@ -76,12 +77,13 @@ namespace CyveRel.Net
             var computerMessage = CreateComputerMessage(computer, out byte[] workingKey);
             var buffer = new byte[243];
 
-            _listeningClient = new UdpClient(ListeningEP);
-            while (_listeningClient != null)
+            // The loop keeps to its own client: a later StartListening replaces the field and ends this loop.
+            var listeningClient = _listeningClient = new UdpClient(ListeningEP);
+            while (_listeningClient == listeningClient)
             {
                 try
                 {
-                    var udpResult = _listeningClient.ReceiveAsync().Result;
+                    var udpResult = listeningClient.ReceiveAsync().Result;
                     var ep = udpResult.RemoteEndPoint;
                     var message = udpResult.Buffer;
                     var length = message.Length;
@@ -134,9 +136,9 @@ namespace CyveRel.Net
                             Buffer.BlockCopy(encryptedKey, 0, response, 0, 128);
                             Buffer.BlockCopy(computerMessage, 0, response, 128, computerMessage.Length);
 
-                            _listeningClient?.Send(response, response.Length, ep);
+                            listeningClient.Send(response, response.Length, ep);
                         }
-                        else if (_pairingRequests.Add(publicKey))
+                        else if (_pairingRequests.TryAdd(publicKey, true))
                             PairingRequest?.Invoke(this, new PairingRequestEventArgs(platform, accountID));
                     }
                 }

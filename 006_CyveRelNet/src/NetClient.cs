@@ -411,7 +411,7 @@ public class NetClient : IDisposable
         {
             var lastConnectedEP = peer.Client.LocalEndPoint as IPEndPoint;
             // ReleaseClient left _client null, so only the first connected socket is installed;
-            // later ones leave _client unchanged.
+            // later ones leave _client unchanged and are closed.
             if (Interlocked.CompareExchange(ref _client, peer, null) == null)
             {
                 // TrySetResult fails if the wait was already cancelled; the endpoint is then not
@@ -420,6 +420,10 @@ public class NetClient : IDisposable
                 {
                     _lastConnectedEP = lastConnectedEP;
                 }
+            }
+            else
+            {
+                peer.Dispose();
             }
         }
     }

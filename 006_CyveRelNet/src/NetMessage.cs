@@ -13,6 +13,11 @@ namespace CyveRel.Net;
 
 public sealed class NetMessage : IDisposable
 {
+    /// <summary>
+    /// The largest message body a peer may announce; a longer one is refused before any buffer is allocated.
+    /// </summary>
+    private const int MaxMessageLength = 64 * 1024 * 1024;
+
     private static readonly ConcurrentPool<NetMessage> _pool;
 
     private readonly byte[] _buffer;
@@ -73,7 +78,8 @@ public sealed class NetMessage : IDisposable
         int read;
         try
         {
-            read = await stream.ReadAsync(message._buffer, message._offset, 5, cancellationToken).ConfigureAwait(false);
+            // The header may arrive in several segments; fewer than 5 bytes are returned only at the stream's end.
+            read = await stream.ReadAtLeastAsync(message._buffer.AsMemory(message._offset, 5), 5, false, cancellationToken).ConfigureAwait(false);
         }
         catch
         {
@@ -93,7 +99,7 @@ public sealed class NetMessage : IDisposable
 
             var messageType = (MessageType)message.Reader.ReadByte();
             var length = message.Reader.ReadInt32();
-            if(length < 0 || length > int.MaxValue - 5)
+            if(length < 0 || length > MaxMessageLength)
             {
                 throw new InvalidDataException("Invalid message length.");
             }
@@ -103,8 +109,9 @@ public sealed class NetMessage : IDisposable
             // If the message is larger than standard internal buffers - create a new message with larger buffers
             if(totalMessageLength > 262144)
             {
+                var largeMessage = new NetMessage(new byte[totalMessageLength], 0, false);
                 message.Dispose();
-                message = new NetMessage(new byte[totalMessageLength], 0, false);
+                message = largeMessage;
                 message.Length = read;
                 message.Position = 5;
             }

@@ -50,8 +50,10 @@ public class NetMessagingClient : NetClient
 
     private async Task StartReceivingAsync()
     {
-        _cts = new CancellationTokenSource();
-        var token = _cts.Token;
+        // One receiving loop per connection: while one runs, a second start leaves it alone.
+        var cts = new CancellationTokenSource();
+        if(Interlocked.CompareExchange(ref _cts, cts, null) != null) return;
+        var token = cts.Token;
         while(!token.IsCancellationRequested)
         {
             try

@@ -81,7 +81,8 @@ public static class TraceRoute
                 var reply = ping.Send(address, 1000, buffer, options);
                 if(reply.Status == IPStatus.TimedOut)
                 {
-                    maxTTL++;
+                    // A silent hop extends the search, but not past the default 30 hops.
+                    if(maxTTL < 30) maxTTL++;
                     continue;
                 }
 

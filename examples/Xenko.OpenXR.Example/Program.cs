@@ -31,7 +31,8 @@ public static class Program
         session.RequestDisplayRefreshRate(session.DisplayRefreshRates.Max());
         session.SetPerformanceLevels(2, 3);
         session.IsPassthroughProjectedEnabled = true;
-        Console.WriteLine($"Passthrough layer: {(session.PassthroughProjectionLayer != IntPtr.Zero ? "on" : "unavailable")}");
+        session.IsPassthroughKeyboardEnabled = true;
+        Console.WriteLine($"Passthrough layer: {(session.PassthroughProjectionLayer != IntPtr.Zero ? "on" : "unavailable")}, keyboard {(session.PassthrougKeyboardLayer != IntPtr.Zero ? "on" : "unavailable")}");
 
         var anchorUuid = Guid.Empty;
         session.SpatialAnchorCreated += (sender, e) => anchorUuid = ((SpatialEntityEventArgs)e).Uuid;

@@ -350,7 +350,10 @@ namespace Foundation
 
         public static NSTimer CreateRepeatingScheduledTimer(TimeSpan interval, Action<NSTimer> action) => new NSTimer(interval, action, true);
 
-        protected override void Dispose(bool disposing) => _timer.Dispose();
+        /// <summary>
+        /// Stops the timer; as on macOS, the run loop keeps a scheduled timer until then, whether or not it is disposed.
+        /// </summary>
+        public void Invalidate() => _timer.Dispose();
     }
 
     public class NSHost : NSObject

@@ -64,6 +64,9 @@ public class CoreTests
         Thread ranOn = null;
         await dispatcher.InvokeAsync(() => { ranOn = Thread.CurrentThread; }).WaitAsync(TimeSpan.FromSeconds(5));
         Assert.Same(dispatcherThread, ranOn);
+        // What the work throws reaches the waiting caller, and the dispatcher goes on.
+        await Task.Run(() => Assert.Throws<InvalidOperationException>(() => dispatcher.Invoke(() => throw new InvalidOperationException()))).WaitAsync(TimeSpan.FromSeconds(5));
+        Assert.Equal(2, dispatcher.Invoke(() => 2));
         Volatile.Write(ref stop, true);
         thread.Join();
     }

@@ -91,6 +91,43 @@ public class NetTests
         }
     }
 
+    [Fact]
+    public async Task MessagesKeepTheirFramingWhenAHeaderArrivesInTwoSegmentsAfterASecondStart()
+    {
+        using var aes = CreateAes();
+        var port = FreePort();
+        using var streamer = new NetMessagingClient(NetClient.AnyEndPoint);
+        var listening = streamer.ConnectToLocalPeerAsync(aes, StreamerAddress, null, port, false);
+        using var headset = new TcpClient();
+        await headset.ConnectAsync(IPAddress.Loopback, port);
+        await listening;
+
+        var received = new System.Collections.Concurrent.ConcurrentQueue<int>();
+        streamer.Message += (s, m) => received.Enqueue(m.Reader.ReadInt32());
+        streamer.Start();
+        var stream = headset.GetStream();
+        foreach (var value in new byte[] { 1, 2 })
+        {
+            var bytes = new byte[] { (byte)MessageType.ChangeLanguage, 0, 0, 0, 4, 0, 0, 0, value };
+            await stream.WriteAsync(bytes, 0, 1);
+            await Task.Delay(100);
+            await stream.WriteAsync(bytes, 1, bytes.Length - 1);
+        }
+
+        await WaitForAsync(() => received.Count == 2);
+        Assert.Equal(new[] { 1, 2 }, received);
+        Assert.Equal(ConnectionStatus.ConnectedToPeer, streamer.Status);
+    }
+
+    [Fact]
+    public async Task ARefusedRelayConnectionFailsWithItsSocketError()
+    {
+        using var aes = CreateAes();
+        using var client = new NetMessagingClient(NetClient.AnyEndPoint);
+        var error = await Assert.ThrowsAsync<SocketException>(() => client.ConnectToServerAsync(ServerRegion.Default, new byte[16], aes, FreePort()));
+        Assert.Equal(SocketError.ConnectionRefused, error.SocketErrorCode);
+    }
+
     internal static async Task WaitForAsync(Func<bool> condition, int milliseconds = 5000)
     {
         for (var waited = 0; !condition(); waited += 20)

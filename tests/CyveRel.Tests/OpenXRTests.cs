@@ -242,6 +242,17 @@ public class OpenXRTests : IClassFixture<OpenXRSession>
             Assert.True(Session.TryGetAnchorBoundingBox(table, out var box));
             Assert.Equal(new Vector3(1.2f, 0.75f, 0.8f), box);
             Assert.False(Session.TryGetAnchorBoundingBox(created, out _));
+
+            // An anchor that is not stored is destroyed and forgotten at once, even when the next
+            // anchor takes over its handle.
+            Session.CreateAnchor(ref pose);
+            XR.PollEvents();
+            var removed = created;
+            Assert.Equal(IntPtr.Zero, Session.RemoveSpatialAnchor(removed));
+            Session.CreateAnchor(ref pose);
+            XR.PollEvents();
+            Assert.False(Session.TryLocateAnchor(removed, 1, out _, out var request));
+            Assert.Equal(IntPtr.Zero, request);
         }
         finally
         {
@@ -283,7 +294,7 @@ public class OpenXRTests : IClassFixture<OpenXRSession>
 
         Assert.Equal(0, example.ExitCode);
         Assert.Contains("Session: Focused, running True", output);
-        Assert.Contains("Passthrough layer: unavailable", output);
+        Assert.Contains("Passthrough layer: unavailable, keyboard unavailable", output);
         Assert.Contains("face: valid True", output);
         Assert.Contains("Frame 1: head", output);
         Assert.Contains("Anchor found", output);

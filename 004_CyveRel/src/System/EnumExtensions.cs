@@ -116,7 +116,7 @@ namespace System
                 {
                     // Values with no declared member, such as combined flags, are printed as a
                     // number, e.g. 5.
-                    return value.ToUInt64(CultureInfo.InvariantCulture).ToString();
+                    return value.ToString("D", CultureInfo.InvariantCulture);
                 }
 
                 return name;
@@ -126,7 +126,7 @@ namespace System
             {
                 if (!_displayNamesByValue.TryGetValue(value, out var displayName))
                 {
-                    return value.ToUInt64(CultureInfo.InvariantCulture).ToString();
+                    return value.ToString("D", CultureInfo.InvariantCulture);
                 }
 
                 return displayName;

@@ -7,7 +7,7 @@ namespace Xenko.OpenXR;
 /// Bitmask specifying which severities of events cause a debug messenger to call its callback
 /// </summary>
 [Flags]
-public enum DebugUtilsMessageSeverityFlags
+public enum DebugUtilsMessageSeverityFlags : ulong
 {
     /// <summary>
     /// Zero selects no severity. The bits are spaced four apart (0x1, 0x10, 0x100, 0x1000) to match
@@ -47,7 +47,7 @@ public enum DebugUtilsMessageSeverityFlags
 /// Bitmask specifying which types of events cause a debug messenger to call its callback
 /// </summary>
 [Flags]
-public enum DebugUtilsMessageTypeFlags
+public enum DebugUtilsMessageTypeFlags : ulong
 {
     /// <summary>
     /// Zero selects no message type. These bits are consecutive (0x1 to 0x8) and must match the

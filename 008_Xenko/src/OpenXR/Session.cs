@@ -248,6 +248,9 @@ namespace Xenko.OpenXR
 			if (!XR.IsExtensionSupported(Extension.XR_FB_body_tracking) && !XR.IsExtensionSupported(Extension.XR_BD_body_tracking))
 				return;
 			
+			// A tracker made earlier (the presence setter makes one) is replaced, not leaked.
+			ShutdownBodyTracking();
+			
 			// On Pico the BD extension is used even if FB body tracking is also reported.
 			// ShutdownBodyTracking chooses the destroy function by the same platform test, so the
 			// two must stay in step.
@@ -1460,6 +1463,9 @@ namespace Xenko.OpenXR
 			get { return _isPassthroughKeyboardEnabled; }
 			set
 			{
+				if (_passthrough == IntPtr.Zero)
+					return;
+
 				if (value != _isPassthroughKeyboardEnabled)
 				{
 					_isPassthroughKeyboardEnabled = value;
@@ -2145,7 +2151,7 @@ namespace Xenko.OpenXR
 
 			// Persistent anchors are removed by turning storage off, which erases them when the
 			// status change completes; its request id is returned. Other anchors have their space
-			// destroyed at once, and zero is returned.
+			// destroyed and leave the list at once, and zero is returned.
 			if (spatialPersistentAnchor.Persistent)
 			{
 				return SetAnchorPersistence(Uuid, false);
@@ -2153,6 +2159,7 @@ namespace Xenko.OpenXR
 			else
 			{
 				xrDestroySpace(spatialPersistentAnchor.Space).CheckError();
+				_spaces.RemoveAll(s => s.Uuid == Uuid);
 				return IntPtr.Zero;
 			}
 		}
@@ -2251,6 +2258,12 @@ namespace Xenko.OpenXR
 
 		public void ShutdownScene()
 		{
+			if (_dynamicObjectTracker != IntPtr.Zero)
+			{
+				_destroyDynamicObjectTracker(_dynamicObjectTracker);
+				_dynamicObjectTracker = IntPtr.Zero;
+			}
+
 			if (_spaces == null)
 				return;
 			 

@@ -56,10 +56,9 @@ namespace Xenko.OpenXR
         MutableFormat = 0x00000040,
 
         /// <summary>
-        /// InputAttachment is bit 0x800, not the next free bit after MutableFormat, so keep the
-        /// value as written.
+        /// InputAttachment is bit 0x80, not the next free bit after MutableFormat.
         /// </summary>
-        InputAttachment = 0x00000800
+        InputAttachment = 0x00000080
     }
 
     public struct SystemBoundaryVisibilityProperties

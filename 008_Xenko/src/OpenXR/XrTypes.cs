@@ -79,11 +79,10 @@ namespace Xenko.OpenXR
                     {
                         fixed (char* newValue = value)
                         {
-                            // Writes at most 64 bytes. Encoding.GetBytes throws if the UTF-8 form
-                            // of the value needs more, so a name over 64 bytes fails here.
-                            // Multi-byte characters count by byte, not by char: 32 two-byte
-                            // characters fill all 64 bytes.
-                            Encoding.UTF8.GetBytes(newValue, value.Length, (byte*)buf, 64);
+                            // Writes at most 63 bytes and a terminating zero. Encoding.GetBytes
+                            // throws if the UTF-8 form of the value needs more, so a name over 63
+                            // bytes fails here. Multi-byte characters count by byte, not by char.
+                            buf[Encoding.UTF8.GetBytes(newValue, value.Length, (byte*)buf, 63)] = 0;
                         }
                     }
                     else
@@ -114,9 +113,9 @@ namespace Xenko.OpenXR
                     {
                         fixed (char* newValue = value)
                         {
-                            // The limit is 128 bytes of UTF-8, not 128 characters, so the string
-                            // may hold fewer characters than that.
-                            Encoding.UTF8.GetBytes(newValue, value.Length, (byte*)buf, 128);
+                            // The limit is 127 bytes of UTF-8 and the terminating zero, not 128
+                            // characters, so the string may hold fewer characters than that.
+                            buf[Encoding.UTF8.GetBytes(newValue, value.Length, (byte*)buf, 127)] = 0;
                         }
                     }
                     else
@@ -163,8 +162,9 @@ namespace Xenko.OpenXR
                     {
                         fixed (char* newValue = value)
                         {
-                            // Throws when the UTF-8 bytes of the value do not fit in 64.
-                            Encoding.UTF8.GetBytes(newValue, value.Length, (byte*)buf, 64);
+                            // Throws when the UTF-8 bytes of the value and the terminating zero
+                            // do not fit in 64.
+                            buf[Encoding.UTF8.GetBytes(newValue, value.Length, (byte*)buf, 63)] = 0;
                         }
                     }
                     else
@@ -195,8 +195,9 @@ namespace Xenko.OpenXR
                     {
                         fixed (char* newValue = value)
                         {
-                            // Throws when the UTF-8 bytes of the value do not fit in 128.
-                            Encoding.UTF8.GetBytes(newValue, value.Length, (byte*)buf, 128);
+                            // Throws when the UTF-8 bytes of the value and the terminating zero
+                            // do not fit in 128.
+                            buf[Encoding.UTF8.GetBytes(newValue, value.Length, (byte*)buf, 127)] = 0;
                         }
                     }
                     else
@@ -1301,10 +1302,10 @@ namespace Xenko.OpenXR
         public IntPtr Next;
         public int BufferCapacityInput;
         public int bufferCountOutput;
-        public unsafe char* Buffer;
+        public unsafe sbyte* Buffer;
 
         /// <summary>
-        /// Reads Buffer up to its first zero char and splits on commas. Example: "FLOOR,WALL" gives
+        /// Reads Buffer, 8-bit text as the runtime writes it, up to its first zero byte and splits on commas. Example: "FLOOR,WALL" gives
         /// two entries. Empty text gives one empty entry, and the method does not look at
         /// bufferCountOutput.
         /// </summary>

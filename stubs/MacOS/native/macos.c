@@ -439,10 +439,10 @@ EXPORT int CGDisplaySetDisplayRotation(int id, double rotation) { return set_rot
 #define CONNECTION 0x5a5a
 EXPORT int SLSMainConnectionID(void) { return CONNECTION; }
 
-/* Declared twice by the streamer: (connection, display, degrees) and (display, degrees). */
-EXPORT int SLSSetDisplayRotation(int a, int b, int c)
+/* (connection, display, degrees); another connection is refused. */
+EXPORT int SLSSetDisplayRotation(int connection, int id, int degrees)
 {
-    return a == CONNECTION ? set_rotation(b, c) : set_rotation(a, b);
+    return connection == CONNECTION ? set_rotation(id, degrees) : 1001;
 }
 
 /* ---- sysctl, IOKit and SystemConfiguration ----------------------------------------------------- */
@@ -658,7 +658,7 @@ EXPORT int AudioObjectGetPropertyDataSize(int object, const PropertyAddress *add
     return 0;
 }
 
-EXPORT int AudioObjectGetPropertyData(int object, const PropertyAddress *address, int *qualifierSize, void *qualifier, int *size, void *data)
+EXPORT int AudioObjectGetPropertyData(int object, const PropertyAddress *address, int qualifierSize, void *qualifier, int *size, void *data)
 {
     int count = (int)(sizeof(devices) / sizeof(devices[0]));
     if (object == 1 && address->selector == SEL_DEVICES)

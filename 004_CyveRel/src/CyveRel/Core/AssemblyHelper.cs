@@ -93,7 +93,9 @@ namespace CyveRel.Core
                     if (System.IO.File.Exists(executablePath))
                     {
                         string version = System.Diagnostics.FileVersionInfo.GetVersionInfo(executablePath).ProductVersion;
-                        _productVersion = version?.Substring(0, version.LastIndexOf('.'));
+                        // A version with no dot falls back to the assembly version below.
+                        var dot = version?.LastIndexOf('.') ?? -1;
+                        _productVersion = dot >= 0 ? version.Substring(0, dot) : null;
                     }
 
                     if (_productVersion == null)

@@ -63,6 +63,7 @@ namespace CyveRel.Core
         {
             Tcs = null;
             Result = default(TResult);
+            Exception = null;
             Delegate = null;
             State = null;
             ResetEvent = null;

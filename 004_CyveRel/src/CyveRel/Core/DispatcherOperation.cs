@@ -15,6 +15,11 @@ namespace CyveRel.Core
 
         public ManualResetEventSlim ResetEvent { get; protected set; }
 
+        /// <summary>
+        /// What the delegate threw, for the blocked caller to rethrow.
+        /// </summary>
+        public Exception Exception { get; set; }
+
         protected Delegate Delegate { get; set; }
 
         protected object State { get; set; }
@@ -36,6 +41,7 @@ namespace CyveRel.Core
 
         public virtual void Dispose()
         {
+            Exception = null;
             Delegate = null;
             State = null;
             ResetEvent = null;

@@ -2,6 +2,7 @@ using System;
 using System.Threading;
 using System.Collections.Concurrent;
 using System.Threading.Tasks;
+using System.Runtime.ExceptionServices;
 
 namespace CyveRel.Core
 {
@@ -55,16 +56,20 @@ namespace CyveRel.Core
 
             ManualResetEventSlim resetEvent = _resetEventsPool.Take();
 
+            Exception exception;
             using (var op = DispatcherOperation.Create(action, resetEvent))
             {
                 _operations.Enqueue(op);
                 // Returns only after the owning thread calls RunCallbacks and runs this operation.
                 resetEvent.Wait();
+                exception = op.Exception;
             }
             
             // Reset before returning to the pool so the next caller gets an unsignaled event.
             resetEvent.Reset();
             _resetEventsPool.Add(resetEvent);
+            // What the delegate threw reaches this caller.
+            if (exception != null) ExceptionDispatchInfo.Throw(exception);
         }
 
         /// <summary>
@@ -82,15 +87,18 @@ namespace CyveRel.Core
             ManualResetEventSlim resetEvent = _resetEventsPool.Take();
 
             TResult result = default(TResult);
+            Exception exception;
             using (var op = DispatcherOperation<TResult>.Create(func, resetEvent))
             {
                 _operations.Enqueue(op);               
                 resetEvent.Wait();
                 // Read the result before the using block disposes the operation.
                 result = op.Result;
+                exception = op.Exception;
             }
             resetEvent.Reset();
             _resetEventsPool.Add(resetEvent);
+            if (exception != null) ExceptionDispatchInfo.Throw(exception);
 
             return result;
         }
@@ -130,7 +138,15 @@ namespace CyveRel.Core
                 {
                     break;
                 }
-                op.Invoke();
+                try
+                {
+                    op.Invoke();
+                }
+                catch (Exception ex) when (null != op.ResetEvent)
+                {
+                    // The blocked caller rethrows it, so it is woken below.
+                    op.Exception = ex;
+                }
                 // Operations with an event belong to a blocked caller, which disposes them after
                 // waking; the rest are disposed here.
                 if (null != op.ResetEvent)
@@ -161,13 +177,16 @@ namespace CyveRel.Core
 
             var resetEvent = _resetEventsPool.Take();
 
+            Exception exception;
             using (var op = DispatcherOperation.Create(callback, state, resetEvent))
             {
                 _operations.Enqueue(op);
                 resetEvent.Wait();
+                exception = op.Exception;
             }
             resetEvent.Reset();
             _resetEventsPool.Add(resetEvent);
+            if (exception != null) ExceptionDispatchInfo.Throw(exception);
         }
 
         /// <summary>

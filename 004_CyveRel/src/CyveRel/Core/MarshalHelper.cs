@@ -39,10 +39,11 @@ namespace CyveRel.Core
                 }
                 else if (type.IsGenericType)
                 {
-                    // Generic types are sized as the sum of their arguments, references counting
-                    // as a pointer; for a pair of int and object on 64-bit that gives 4 + 8 = 12,
-                    // with no padding added.
-                    Size = type.GetGenericArguments().Sum(t => t.IsValueType ? Marshal.SizeOf(t) : Marshal.SizeOf<IntPtr>());
+                    // Marshal.SizeOf takes no generic type. A generic struct is sized by its layout,
+                    // padding included: a pair of int and object on 64-bit gives 16. Other generic
+                    // types are sized as the sum of their arguments, references counting as a pointer.
+                    Size = type.IsValueType ? System.Runtime.CompilerServices.Unsafe.SizeOf<T>()
+                        : type.GetGenericArguments().Sum(t => t.IsValueType ? Marshal.SizeOf(t) : Marshal.SizeOf<IntPtr>());
                 }
                 else
                 {

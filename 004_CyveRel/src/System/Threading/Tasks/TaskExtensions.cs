@@ -80,9 +80,9 @@ namespace System.Threading.Tasks
             switch (source.Status)
             {
                 case TaskStatus.Faulted:
-                    // Passes the AggregateException, so awaiting the proxy surfaces its first
-                    // inner exception.
-                    proxy.TrySetException(source.Exception);
+                    // Passes the inner exceptions, so awaiting the proxy surfaces the original
+                    // exception.
+                    proxy.TrySetException(source.Exception.InnerExceptions);
                     break;
 
                 case TaskStatus.Canceled:
