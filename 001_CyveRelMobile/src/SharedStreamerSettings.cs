@@ -67,7 +67,7 @@ namespace CyveRel.Mobile
                 if (value != _inputLanguage)
                 {
                     _inputLanguage = value;
-                    OnPropertyChanged<string>(value);
+                    OnPropertyChanged(value);
                 }
             }
         }

@@ -324,74 +324,74 @@ namespace CyveRel.Mobile
         /// The event field is read once through ?., so a handler being removed concurrently cannot
         /// cause a null call. The same pattern applies to each raiser below.
         /// </summary>
-        protected virtual void OnVRFramerateChanged(EventArgs b)
+        protected virtual void OnVRFramerateChanged(EventArgs e)
         {
-            VRFramerateChanged?.Invoke(this, b);
+            VRFramerateChanged?.Invoke(this, e);
         }
 
-        protected virtual void OnVRGraphicsQualityChanged(EventArgs b)
+        protected virtual void OnVRGraphicsQualityChanged(EventArgs e)
         {
-            VRGraphicsQualityChanged?.Invoke(this, b);
+            VRGraphicsQualityChanged?.Invoke(this, e);
         }
 
-        protected virtual void OnDesktopBitrateLimitChanged(EventArgs b)
+        protected virtual void OnDesktopBitrateLimitChanged(EventArgs e)
         {
-            DesktopBitrateLimitChanged?.Invoke(this, b);
+            DesktopBitrateLimitChanged?.Invoke(this, e);
         }
 
-        protected virtual void OnVRBitrateLimitChanged(EventArgs b)
+        protected virtual void OnVRBitrateLimitChanged(EventArgs e)
         {
-            VRBitrateLimitChanged?.Invoke(this, b);
+            VRBitrateLimitChanged?.Invoke(this, e);
         }
 
-        protected virtual void OnGammaChanged(EventArgs b)
+        protected virtual void OnGammaChanged(EventArgs e)
         {
-            GammaChanged?.Invoke(this, b);
+            GammaChanged?.Invoke(this, e);
         }
 
-        protected virtual void OnUseOptimalResolutionChanged(EventArgs b)
+        protected virtual void OnUseOptimalResolutionChanged(EventArgs e)
         {
-            UseOptimalResolutionChanged?.Invoke(this, b);
+            UseOptimalResolutionChanged?.Invoke(this, e);
         }
 
-        protected virtual void OnEmulateGamepadChanged(EventArgs b)
+        protected virtual void OnEmulateGamepadChanged(EventArgs e)
         {
-            EmulateGamepadChanged?.Invoke(this, b);
+            EmulateGamepadChanged?.Invoke(this, e);
         }
 
-        protected virtual void OnMicPassthroughChanged(EventArgs b)
+        protected virtual void OnMicPassthroughChanged(EventArgs e)
         {
-            MicPassthroughChanged?.Invoke(this, b);
+            MicPassthroughChanged?.Invoke(this, e);
         }
 
-        protected virtual void OnMicVolumeChanged(EventArgs b)
+        protected virtual void OnMicVolumeChanged(EventArgs e)
         {
-            MicVolumeChanged?.Invoke(this, b);
+            MicVolumeChanged?.Invoke(this, e);
         }
 
-        protected virtual void OnSlicedEncodingChanged(EventArgs b)
+        protected virtual void OnSlicedEncodingChanged(EventArgs e)
         {
-            SlicedEncodingChanged?.Invoke(this, b);
+            SlicedEncodingChanged?.Invoke(this, e);
         }
 
-        protected virtual void OnIncreaseVideoNominalRangeChanged(EventArgs b)
+        protected virtual void OnIncreaseVideoNominalRangeChanged(EventArgs e)
         {
-            IncreaseVideoNominalRangeChanged?.Invoke(this, b);
+            IncreaseVideoNominalRangeChanged?.Invoke(this, e);
         }
 
-        protected virtual void OnForwardTrackingDataChanged(EventArgs b)
+        protected virtual void OnForwardTrackingDataChanged(EventArgs e)
         {
-            ForwardTrackingDataChanged?.Invoke(this, b);
+            ForwardTrackingDataChanged?.Invoke(this, e);
         }
 
-        protected virtual void OnEmulateTrackersChanged(EventArgs b)
+        protected virtual void OnEmulateTrackersChanged(EventArgs e)
         {
-            EmulateTrackersChanged?.Invoke(this, b);
+            EmulateTrackersChanged?.Invoke(this, e);
         }
 
-        protected virtual void OnEmulateIndexControllersChanged(EventArgs b)
+        protected virtual void OnEmulateIndexControllersChanged(EventArgs e)
         {
-            EmulateIndexControllersChanged?.Invoke(this, b);
+            EmulateIndexControllersChanged?.Invoke(this, e);
         }
     }
 }
