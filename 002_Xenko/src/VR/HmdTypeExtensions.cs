@@ -8,21 +8,21 @@ namespace Xenko.VR
         /// True for every value except the two listed, including Unknown and entries without
         /// display names.
         /// </summary>
-        public static bool Supports72Hertz(this HmdType a)
+        public static bool Supports72Hertz(this HmdType hmdType)
         {
-            return a != HmdType.ViveFocus3 &&
-                   a != HmdType.ViveXRElite;
+            return hmdType != HmdType.ViveFocus3 &&
+                   hmdType != HmdType.ViveXRElite;
         }
 
         /// <summary>
         /// How many monitors the headset can show at once: one on the GearVR phones and the Go,
         /// two on the first Quest, three on the later headsets and on Unknown.
         /// </summary>
-        public static int GetMaxMonitorCount(this HmdType a)
+        public static int GetMaxMonitorCount(this HmdType hmdType)
         {
-            if (a == HmdType.OculusGo || (a >= HmdType.Note4 && a <= HmdType.S10) || a == HmdType.SamsungSM_D104)
+            if (hmdType == HmdType.OculusGo || (hmdType >= HmdType.Note4 && hmdType <= HmdType.S10) || hmdType == HmdType.SamsungSM_D104)
                 return 1;
-            return a == HmdType.OculusQuest ? 2 : 3;
+            return hmdType == HmdType.OculusQuest ? 2 : 3;
         }
     }
 }

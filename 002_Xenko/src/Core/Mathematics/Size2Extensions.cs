@@ -1,5 +1,4 @@
 using System;
-using Xenko.Core.Mathematics;
 
 namespace Xenko.Core.Mathematics
 {
@@ -11,21 +10,21 @@ namespace Xenko.Core.Mathematics
         /// <summary>
         /// Scales the first size so it fits into the second.
         /// </summary>
-        /// <param name="a">The size to fit.</param>
-        /// <param name="b">The size to fit into.</param>
-        public static Size2 Fit(in Size2 a, in Size2 b)
+        /// <param name="size">The size to fit.</param>
+        /// <param name="bounds">The size to fit into.</param>
+        public static Size2 Fit(in Size2 size, in Size2 bounds)
         {
             // Sizes that already fit are returned unchanged; only shrinking happens here, never
             // enlarging.
-            if (a.Width > b.Width || a.Height > b.Height)
+            if (size.Width > bounds.Width || size.Height > bounds.Height)
             {
                 // The smaller ratio keeps both sides within bounds, e.g. 400x200 into 100x100
                 // gives factor 0.25, result 100x50.
-                var factor = Math.Min((float)b.Width / a.Width, (float)b.Height / a.Height);
-                return new Size2((int)Math.Round(a.Width * factor), (int)Math.Round(a.Height * factor));
+                var factor = Math.Min((float)bounds.Width / size.Width, (float)bounds.Height / size.Height);
+                return new Size2((int)Math.Round(size.Width * factor), (int)Math.Round(size.Height * factor));
             }
 
-            return a;
+            return size;
         }
 
         /// <summary>
