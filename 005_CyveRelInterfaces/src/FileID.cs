@@ -27,9 +27,7 @@ namespace CyveRel.Interfaces
 
         public override bool Equals(object obj)
         {
-            if (!(obj is FileID))
-                return false;
-            return Equals((FileID)obj);
+            return obj is FileID other && Equals(other);
         }
 
         public bool Equals(FileID other)

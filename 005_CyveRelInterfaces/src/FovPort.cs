@@ -14,7 +14,7 @@ namespace CyveRel.Interfaces
 
         public override bool Equals(object obj)
         {
-            return obj is FovPort && Equals((FovPort)obj);
+            return obj is FovPort other && Equals(other);
         }
 
         public override int GetHashCode()
