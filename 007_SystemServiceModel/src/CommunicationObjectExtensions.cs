@@ -6,21 +6,21 @@ namespace System.ServiceModel
         /// Faulted channels cannot be closed, so they are aborted; any failure during Close also
         /// falls back to Abort.
         /// </summary>
-        public static void CloseGracefully(this ICommunicationObject c)
+        public static void CloseGracefully(this ICommunicationObject communicationObject)
         {
-            if (c.State == CommunicationState.Faulted)
+            if (communicationObject.State == CommunicationState.Faulted)
             {
-                c.Abort();
+                communicationObject.Abort();
             }
             else
             {
                 try
                 {
-                    c.Close();
+                    communicationObject.Close();
                 }
                 catch
                 {
-                    c.Abort();
+                    communicationObject.Abort();
                 }
             }
         }

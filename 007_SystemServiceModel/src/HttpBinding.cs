@@ -8,11 +8,10 @@ namespace System.ServiceModel
         {
             // Transport security means HTTPS with no client credentials; sends time out after 20
             // seconds.
-            var basicBinding = new BasicHttpBinding(BasicHttpSecurityMode.Transport);
-            basicBinding.SendTimeout = TimeSpan.FromSeconds(20);
+            Default = new BasicHttpBinding(BasicHttpSecurityMode.Transport);
+            Default.SendTimeout = TimeSpan.FromSeconds(20);
             // Receive timeout is unbounded, so it never limits the client.
-            basicBinding.ReceiveTimeout = TimeSpan.MaxValue;
-            Default = basicBinding;
+            Default.ReceiveTimeout = TimeSpan.MaxValue;
             Default.Security.Transport.ClientCredentialType = HttpClientCredentialType.None;
         }
 
