@@ -82,7 +82,7 @@ public abstract class NetworkSettingsBase<T> : SerializedSettingsBase<T> where T
         var message = NetMessage.CreateOutgoing(ReloadMessageType);
         try
         {
-            JsonHelper.SerializerObject(this, message.TextWriter);
+            JsonHelper.SerializeObject(this, message.TextWriter);
         }
         catch
         {

@@ -5,12 +5,12 @@ namespace System
         public static TimeSpan FromMicroseconds(long value)
         {
             // Converts microseconds to TimeSpan ticks (ten to a microsecond).
-            return new TimeSpan(value * (TimeSpan.TicksPerMillisecond / 1000));
+            return new TimeSpan(value * TimeSpan.TicksPerMicrosecond);
         }
 
         public static long GetTotalMicroseconds(this TimeSpan value)
         {
-            return (long)Math.Round(value.Ticks / (double)(TimeSpan.TicksPerMillisecond / 1000));
+            return (long)Math.Round(value.Ticks / (double)TimeSpan.TicksPerMicrosecond);
         }
     }
 }

@@ -6,8 +6,8 @@ public static partial class StopwatchExtensions
     {
         // Ticks times 1e6/Frequency gives microseconds, matching the timescale of 1,000,000 per
         // second; e.g. 3e9 ticks at 1e9 Hz is 3e6/1e6 = 3 s.
-        return new CoreMedia.CMTime((long)(stopwatch.ElapsedTicks * TicksPerMicroseconds), 1000000);
+        return new CoreMedia.CMTime((long)(stopwatch.ElapsedTicks * MicrosecondsPerTick), 1000000);
     }
 
-    public static readonly double TicksPerMicroseconds = 1e6 / Stopwatch.Frequency;
+    public static readonly double MicrosecondsPerTick = 1e6 / Stopwatch.Frequency;
 }

@@ -29,9 +29,9 @@ namespace CyveRel.Core
         /// </summary>
         public virtual void Invoke()
         {
-            if (Delegate is Action actionT)
+            if (Delegate is Action action)
             {
-                actionT();
+                action();
             }
             else
             {

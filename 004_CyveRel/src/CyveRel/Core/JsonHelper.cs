@@ -11,7 +11,7 @@ namespace CyveRel.Core
         /// The writer leaves the stream open so the caller keeps ownership; Flush pushes the
         /// buffered JSON into it before returning.
         /// </summary>
-        public static void SerializerObject(object source, StreamWriter target)
+        public static void SerializeObject(object source, StreamWriter target)
         {
             using (var jsonWriter = new JsonTextWriter(target) { CloseOutput = false })
             {

@@ -43,9 +43,9 @@ namespace CyveRel.Core
             }
             else
             {
-                if (Delegate is Action actionT)
+                if (Delegate is Action action)
                 {
-                    actionT();
+                    action();
                     Result = default(TResult);
                 }
                 else

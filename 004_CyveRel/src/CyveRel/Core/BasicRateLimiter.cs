@@ -25,10 +25,10 @@ namespace CyveRel.Core
 
         public async Task LimitAsync()
         {
-            var elapsedTime = Stopwatch.GetTimestamp();
+            var timestamp = Stopwatch.GetTimestamp();
             // A call made at least seconds after the last attempt passes at once and resets the
             // count.
-            if (((elapsedTime - _lastAttemptTime) / (double)Stopwatch.Frequency) < _seconds)
+            if (((timestamp - _lastAttemptTime) / (double)Stopwatch.Frequency) < _seconds)
             {
                 _limitReachCount++;
                 // The window is measured from the end of the delay, so steady calls keep raising
@@ -39,7 +39,7 @@ namespace CyveRel.Core
             else
             {
                 _limitReachCount = 0;
-                _lastAttemptTime = elapsedTime;
+                _lastAttemptTime = timestamp;
             }
         }
     }
