@@ -110,15 +110,15 @@ namespace CyveRel.Net
 
             if (disposing)
             {
-                var disposable_encryptor = Interlocked.Exchange(ref _encryptor, null);
-                if (disposable_encryptor != null)
-                    disposable_encryptor.DisposeSafe();
+                var encryptor = Interlocked.Exchange(ref _encryptor, null);
+                if (encryptor != null)
+                    encryptor.DisposeSafe();
 
                 if (_releaseDecryptor)
                 {
-                    var disposable_decryptor = Interlocked.Exchange(ref _decryptor, null);
-                    if (disposable_decryptor == null) { return; }
-                    disposable_decryptor.DisposeSafe();
+                    var decryptor = Interlocked.Exchange(ref _decryptor, null);
+                    if (decryptor == null) { return; }
+                    decryptor.DisposeSafe();
                 }
             }
 

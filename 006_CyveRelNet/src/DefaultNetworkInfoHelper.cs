@@ -21,56 +21,56 @@ namespace CyveRel.Net
             var adapters = NetworkInterface.GetAllNetworkInterfaces();
             for (int i = 0; i < adapters.Length; i++)
             {
-                var n = adapters[i];
-                if (n.NetworkInterfaceType == NetworkInterfaceType.Loopback)
+                var networkInterface = adapters[i];
+                if (networkInterface.NetworkInterfaceType == NetworkInterfaceType.Loopback)
                     continue;
 
-                if (n.OperationalStatus != OperationalStatus.Up)
+                if (networkInterface.OperationalStatus != OperationalStatus.Up)
                     continue;
 
-                if (!includeVPN && (n.NetworkInterfaceType == NetworkInterfaceType.Tunnel || n.NetworkInterfaceType == NetworkInterfaceType.Ppp))
+                if (!includeVPN && (networkInterface.NetworkInterfaceType == NetworkInterfaceType.Tunnel || networkInterface.NetworkInterfaceType == NetworkInterfaceType.Ppp))
                     continue;
 
-                if (!includeVirtual && n.NetworkInterfaceType == NetworkInterfaceType.Unknown)
+                if (!includeVirtual && networkInterface.NetworkInterfaceType == NetworkInterfaceType.Unknown)
                     continue;
 
-                foreach (var ipI in n.GetIPProperties().UnicastAddresses)
+                foreach (var unicastAddress in networkInterface.GetIPProperties().UnicastAddresses)
                 {
-                    var ip = ipI.Address;
-                    if (ip.AddressFamily != AddressFamily.InterNetwork || !ipI.IsValid())
+                    var ip = unicastAddress.Address;
+                    if (ip.AddressFamily != AddressFamily.InterNetwork || !unicastAddress.IsValid())
                         continue;
 
-                    var s = ip.ToString();
-                    if (s == null)
+                    var address = ip.ToString();
+                    if (address == null)
                         continue;
 
-                    yield return new NetworkAdapter(s, n.NetworkInterfaceType == NetworkInterfaceType.Wireless80211, n.Speed >= 1000000000);
+                    yield return new NetworkAdapter(address, networkInterface.NetworkInterfaceType == NetworkInterfaceType.Wireless80211, networkInterface.Speed >= 1000000000);
                 }
             }
         }
 
         public NetworkConnectionType GetConnectionType()
         {
-            var wifi = false;
+            var wired = false;
             var gigabit = false;
 
-            foreach (var n in GetNetworkAdapters(false, false))
+            foreach (var adapter in GetNetworkAdapters(false, false))
             {
-                if (n.IsWireless)
+                if (adapter.IsWireless)
                 {
-                    wifi = false;
+                    wired = false;
                     break;
                 }
                 else
                 {
-                    wifi = true;
+                    wired = true;
 
-                    if (n.IsGigabit)
+                    if (adapter.IsGigabit)
                         gigabit = true;
                 }
             }
 
-            if (!wifi)
+            if (!wired)
             {
                 try { if (Process.GetProcessesByName("alg").Length != 0) return NetworkConnectionType.WirelessWithICS; }
                 catch { }

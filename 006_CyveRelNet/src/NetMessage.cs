@@ -159,13 +159,11 @@ public sealed class NetMessage : IDisposable
             {
                 if(_pooled)
                 {
-                    var stream = client.Stream;
-                    stream?.Write(_buffer, _offset, length);
+                    client.Stream?.Write(_buffer, _offset, length);
                 }
                 else
                 {
-                    var stream = client.Stream;
-                    stream?.Write(_buffer, 0, length);
+                    client.Stream?.Write(_buffer, 0, length);
                 }
             }
         }

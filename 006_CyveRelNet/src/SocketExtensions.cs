@@ -22,14 +22,14 @@ namespace CyveRel.Net
             if (Environment.OSVersion.Platform == PlatformID.Win32NT)
             {
                 socket.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.KeepAlive, true);
-                byte[] num = new byte[3 * sizeof(int)];
-                fixed (byte* numPtr = num)
+                byte[] keepAliveValues = new byte[3 * sizeof(int)];
+                fixed (byte* valuesPtr = keepAliveValues)
                 {
-                    *(int*)numPtr = 1;
-                    *(((int*)numPtr) + 1) = interval;
-                    *(((int*)numPtr) + 2) = 1000;
+                    *(int*)valuesPtr = 1;
+                    *(((int*)valuesPtr) + 1) = interval;
+                    *(((int*)valuesPtr) + 2) = 1000;
                 }
-                socket.IOControl(unchecked((int)IOControlCode.KeepAliveValues), num, null);
+                socket.IOControl(unchecked((int)IOControlCode.KeepAliveValues), keepAliveValues, null);
             }
         }
     }
