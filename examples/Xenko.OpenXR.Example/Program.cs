@@ -32,7 +32,7 @@ public static class Program
         session.SetPerformanceLevels(2, 3);
         session.IsPassthroughProjectedEnabled = true;
         session.IsPassthroughKeyboardEnabled = true;
-        Console.WriteLine($"Passthrough layer: {(session.PassthroughProjectionLayer != IntPtr.Zero ? "on" : "unavailable")}, keyboard {(session.PassthrougKeyboardLayer != IntPtr.Zero ? "on" : "unavailable")}");
+        Console.WriteLine($"Passthrough layer: {(session.PassthroughProjectionLayer != IntPtr.Zero ? "on" : "unavailable")}, keyboard {(session.PassthroughKeyboardLayer != IntPtr.Zero ? "on" : "unavailable")}");
 
         var anchorUuid = Guid.Empty;
         session.SpatialAnchorCreated += (sender, e) => anchorUuid = ((SpatialEntityEventArgs)e).Uuid;

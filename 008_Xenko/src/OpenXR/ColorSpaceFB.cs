@@ -7,7 +7,7 @@ namespace Xenko.OpenXR;
 /// </summary>
 public enum ColorSpaceFB
 {
-    Unamanaged = 0,
+    Unmanaged = 0,
     Rec2020 = 1,
     Rec709 = 2,
     RiftCV1 = 3,

@@ -89,8 +89,8 @@ public struct HapticVibration
 [StructLayout(LayoutKind.Sequential)]
 public struct Rect3Df
 {
-    public Vector3 offset;
-    public Vector3 extent;
+    public Vector3 Offset;
+    public Vector3 Extent;
 }
 
 [StructLayout(LayoutKind.Sequential)]

@@ -20,19 +20,10 @@ public struct EventDataBuffer
     public StructureType Type;
     public nint Next;
 
-    public p EventData;
-
-
     /// <summary>
-    /// Size = 4000 reserves a 4000-byte inline payload after the header. Only the first byte is
-    /// declared, so reach the rest through its address.
+    /// The 4000-byte inline payload after the header.
     /// </summary>
-    [StructLayout(LayoutKind.Sequential, Size = 4000)]
-    [System.Runtime.CompilerServices.UnsafeValueType]
-    public struct p
-    {
-        public byte FixedElementField;
-    }
+    public unsafe fixed byte EventData[4000];
 }
 
 public struct EventDataDynamicObjectSetTrackedClassesResult

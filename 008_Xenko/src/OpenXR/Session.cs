@@ -71,15 +71,15 @@ namespace Xenko.OpenXR
 		[UnmanagedFunctionPointer(CallingConvention.Cdecl)]
 		private delegate Result xrDestroyTriangleMeshFB(IntPtr meshInstance);
 		[UnmanagedFunctionPointer(CallingConvention.Cdecl)]
-		private delegate Result xrDiscoverSpacesMETA(IntPtr session, ref SpaceDiscoveryInfo info, out IntPtr RequestId);
+		private delegate Result xrDiscoverSpacesMETA(IntPtr session, ref SpaceDiscoveryInfo info, out IntPtr requestId);
 		[UnmanagedFunctionPointer(CallingConvention.Cdecl)]
 		private delegate Result xrEnumerateDisplayRefreshRatesFB(IntPtr session, int capacity, out int count, float[] displayRefreshRates);
 		[UnmanagedFunctionPointer(CallingConvention.Cdecl)]
 		private unsafe delegate Result xrEnumerateSpaceSupportedComponentsFB(IntPtr space, ushort componentTypeCapacityInput, ref ushort componentTypeCapacityOutput, SpaceComponentType* componentTypes);
 		[UnmanagedFunctionPointer(CallingConvention.Cdecl)]
-		private delegate Result xrEraseSpacesMETA(IntPtr session, ref SpacesEraseInfo info, out IntPtr RequestId);
+		private delegate Result xrEraseSpacesMETA(IntPtr session, ref SpacesEraseInfo info, out IntPtr requestId);
 		[UnmanagedFunctionPointer(CallingConvention.Cdecl)]
-		private delegate Result xrGeometryInstanceSetTransformFB(IntPtr Instance, ref GeometryInstanceTransformFB transform);
+		private delegate Result xrGeometryInstanceSetTransformFB(IntPtr instance, ref GeometryInstanceTransformFB transform);
 		[UnmanagedFunctionPointer(CallingConvention.Cdecl)]
 		private delegate Result xrGetBodySkeletonFB(IntPtr bodyTracker, ref BodySkeletonFB skeleton);
 		[UnmanagedFunctionPointer(CallingConvention.Cdecl)]
@@ -145,11 +145,11 @@ namespace Xenko.OpenXR
 		[UnmanagedFunctionPointer(CallingConvention.Cdecl)]
 		private delegate Result xrResetBodyTrackingCalibrationMETA(IntPtr bodyTracker);
 		[UnmanagedFunctionPointer(CallingConvention.Cdecl)]
-		private delegate Result xrRetrieveSpaceDiscoveryResultsMETA(IntPtr session, IntPtr RequestId, ref SpaceDiscoveryResults Results);
+		private delegate Result xrRetrieveSpaceDiscoveryResultsMETA(IntPtr session, IntPtr requestId, ref SpaceDiscoveryResults results);
 		[UnmanagedFunctionPointer(CallingConvention.Cdecl)]
 		private delegate Result xrRetrieveSpaceQueryResultsFB(IntPtr session, IntPtr requestId, ref SpaceQueryResults results);
 		[UnmanagedFunctionPointer(CallingConvention.Cdecl)]
-		private delegate Result xrSaveSpacesMETA(IntPtr session, ref SpacesSaveInfo Info, out IntPtr RequestId);
+		private delegate Result xrSaveSpacesMETA(IntPtr session, ref SpacesSaveInfo info, out IntPtr requestId);
 		[UnmanagedFunctionPointer(CallingConvention.Cdecl)]
 		private delegate Result xrSetColorSpaceFB(IntPtr session, ColorSpaceFB colorSpace);
 		[UnmanagedFunctionPointer(CallingConvention.Cdecl)]
@@ -184,63 +184,63 @@ namespace Xenko.OpenXR
 		private bool _isUserPresent;
 		
 		[SuppressUnmanagedCodeSecurity]
-		[DllImport("libopenxr_loader", CallingConvention = CallingConvention.Cdecl)]
+		[DllImport(XR.LibName, CallingConvention = CallingConvention.Cdecl)]
 		private static extern Result xrDestroySession(IntPtr session);
 
 		[SuppressUnmanagedCodeSecurity]
-		[DllImport("libopenxr_loader", CallingConvention = CallingConvention.Cdecl)]
+		[DllImport(XR.LibName, CallingConvention = CallingConvention.Cdecl)]
 		private static extern Result xrBeginSession(IntPtr session, ref SessionBeginInfo beginInfo);
 
 		[SuppressUnmanagedCodeSecurity]
-		[DllImport("libopenxr_loader", CallingConvention = CallingConvention.Cdecl)]
+		[DllImport(XR.LibName, CallingConvention = CallingConvention.Cdecl)]
 		private static extern Result xrEndSession(IntPtr session);
 
 		[SuppressUnmanagedCodeSecurity]
-		[DllImport("libopenxr_loader", CallingConvention = CallingConvention.Cdecl)]
+		[DllImport(XR.LibName, CallingConvention = CallingConvention.Cdecl)]
 		private static unsafe extern Result xrEnumerateReferenceSpaces(IntPtr session, int capacity, out int count, ReferenceSpaceType* spaces);
 
 		[SuppressUnmanagedCodeSecurity]
-		[DllImport("libopenxr_loader", CallingConvention = CallingConvention.Cdecl)]
+		[DllImport(XR.LibName, CallingConvention = CallingConvention.Cdecl)]
 		private static extern Result xrCreateReferenceSpace(IntPtr session, ref ReferenceSpaceCreateInfo createInfo, out IntPtr space);
 
 		[SuppressUnmanagedCodeSecurity]
-		[DllImport("libopenxr_loader", CallingConvention = CallingConvention.Cdecl)]
+		[DllImport(XR.LibName, CallingConvention = CallingConvention.Cdecl)]
 		private static extern Result xrDestroySpace(IntPtr space);
 
 		[SuppressUnmanagedCodeSecurity]
-		[DllImport("libopenxr_loader", CallingConvention = CallingConvention.Cdecl)]
+		[DllImport(XR.LibName, CallingConvention = CallingConvention.Cdecl)]
 		private static extern Result xrWaitFrame(IntPtr session, IntPtr frameWaitInfo, ref FrameState frameState);
 
 		[SuppressUnmanagedCodeSecurity]
-		[DllImport("libopenxr_loader", CallingConvention = CallingConvention.Cdecl)]
+		[DllImport(XR.LibName, CallingConvention = CallingConvention.Cdecl)]
 		private static extern Result xrBeginFrame(IntPtr session, IntPtr frameBeginInfo);
 
 		[SuppressUnmanagedCodeSecurity]
-		[DllImport("libopenxr_loader", CallingConvention = CallingConvention.Cdecl)]
+		[DllImport(XR.LibName, CallingConvention = CallingConvention.Cdecl)]
 		private static extern Result xrEndFrame(IntPtr session, ref FrameEndInfo frameEndInfo);
 
 		[SuppressUnmanagedCodeSecurity]
-		[DllImport("libopenxr_loader", CallingConvention = CallingConvention.Cdecl)]
+		[DllImport(XR.LibName, CallingConvention = CallingConvention.Cdecl)]
 		private static extern Result xrLocateSpace(IntPtr space, IntPtr baseSpace, long time, ref SpaceLocation location);
 
 		[SuppressUnmanagedCodeSecurity]
-		[DllImport("libopenxr_loader", CallingConvention = CallingConvention.Cdecl)]
+		[DllImport(XR.LibName, CallingConvention = CallingConvention.Cdecl)]
 		private static extern unsafe Result xrLocateViews(IntPtr session, ref ViewLocateInfo viewLocateInfo, ref ViewState viewState, int capacity, out int count, View* views);
 
 		[SuppressUnmanagedCodeSecurity]
-		[DllImport("libopenxr_loader", CallingConvention = CallingConvention.Cdecl)]
+		[DllImport(XR.LibName, CallingConvention = CallingConvention.Cdecl)]
 		private static extern Result xrAttachSessionActionSets(IntPtr session, ref SessionActionSetsAttachInfo attachInfo);
 
 		[SuppressUnmanagedCodeSecurity]
-		[DllImport("libopenxr_loader", CallingConvention = CallingConvention.Cdecl)]
+		[DllImport(XR.LibName, CallingConvention = CallingConvention.Cdecl)]
 		private static extern Result xrSyncActions(IntPtr session, ref ActionsSyncInfo attachInfo);
 
 		[SuppressUnmanagedCodeSecurity]
-		[DllImport("libopenxr_loader", CallingConvention = CallingConvention.Cdecl)]
+		[DllImport(XR.LibName, CallingConvention = CallingConvention.Cdecl)]
 		private static extern Result xrApplyHapticFeedback(IntPtr session, ref HapticActionInfo hapticActionInfo, ref HapticVibration hapticFeedback);
 
 		[SuppressUnmanagedCodeSecurity]
-		[DllImport("libopenxr_loader", CallingConvention = CallingConvention.Cdecl)]
+		[DllImport(XR.LibName, CallingConvention = CallingConvention.Cdecl)]
 		private static extern Result xrGetReferenceSpaceBoundsRect(IntPtr session, ReferenceSpaceType referenceSpaceType, out Size2F bounds);
 
 		public void InitializeBodyTracking()
@@ -339,10 +339,10 @@ namespace Xenko.OpenXR
 
 				// The native call writes straight into _picoBodyJoints through this pin. The array
 				// is then read by index after the pin is released.
-				fixed (BodyJointLocation* _picoBodyJoints_ = _picoBodyJoints)
+				fixed (BodyJointLocation* picoBodyJointsPointer = _picoBodyJoints)
 				{
 					locations.JointCount = 24;
-					locations.JointLocations = _picoBodyJoints_;
+					locations.JointLocations = picoBodyJointsPointer;
 					success = _locateBodyJointsBD(_bodyTracker, ref info, ref locations).Succeeded();
 				}
 				
@@ -451,14 +451,14 @@ namespace Xenko.OpenXR
 				return false;
 			}
 			
-			var info2 = new BodyJointsLocateInfo
+			var locateInfo = new BodyJointsLocateInfo
 			{
 				Type = StructureType.BodyJointsLocateInfoFB,
 				Space = CurrentSpace,
 				Time = time,
 			};
 			
-			return _locateBodyJoints(_bodyTracker, ref info2, ref bodyJointLocations).Succeeded();
+			return _locateBodyJoints(_bodyTracker, ref locateInfo, ref bodyJointLocations).Succeeded();
 		}
 		
 		public bool TryGetBodySkeleton(ref BodySkeletonFB bodySkeleton, bool update)
@@ -766,9 +766,9 @@ namespace Xenko.OpenXR
 
 		public unsafe void GetControllerTrackingState(long displayTime, int index, out Tracking tracking)
 		{
-			var linV = SpaceVelocity.Default;
+			var velocity = SpaceVelocity.Default;
 			var handPoseState = SpaceLocation.Default;
-			handPoseState.Next = new IntPtr(&linV);
+			handPoseState.Next = new IntPtr(&velocity);
 
 			// Index 0 selects the left controller, and any other value selects the right.
 			xrLocateSpace(index == 0 ? LeftControllerSpace : RightControllerSpace, CurrentSpace, displayTime, ref handPoseState);
@@ -783,8 +783,8 @@ namespace Xenko.OpenXR
 				tracking.HeadPose.Pose = handPoseState.Pose;
 
 			tracking.LocationFlags = handPoseState.LocationFlags;
-			tracking.HeadPose.LinearVelocity = linV.LinearVelocity;
-			tracking.HeadPose.AngularVelocity = linV.AngularVelocity;
+			tracking.HeadPose.LinearVelocity = velocity.LinearVelocity;
+			tracking.HeadPose.AngularVelocity = velocity.AngularVelocity;
 		}
 
 		public void GetControllerInputState(int index, out InputStateTouch state)
@@ -1069,14 +1069,14 @@ namespace Xenko.OpenXR
 				eyeGazes.LeftGaze = new EyeGaze
 				{
 					GazePose = eyes.LeftEye.EyePose,
-					IsValid = (uint)eyes.LeftEye.EyeState != 0,
+					IsValid = eyes.LeftEye.EyeState != EyeState.Invalid,
 					GazeConfidence = 1,
 				};
 				
 				eyeGazes.RightGaze = new EyeGaze
 				{
 					GazePose = eyes.RightEye.EyePose,
-					IsValid = (uint)eyes.RightEye.EyeState != 0,
+					IsValid = eyes.RightEye.EyeState != EyeState.Invalid,
 					GazeConfidence = 1,
 				};
 
@@ -1134,10 +1134,10 @@ namespace Xenko.OpenXR
 					// the create call reads it.
 					FaceTrackingDataSource2[] requestedDataSources = [FaceTrackingDataSource2.Visual, FaceTrackingDataSource2.Audio];
 
-					fixed (FaceTrackingDataSource2* pRequestedDataSources_ = requestedDataSources)
+					fixed (FaceTrackingDataSource2* requestedDataSourcesPointer = requestedDataSources)
 					{
 						createInfo.RequestedDataSourceCount = requestedDataSources.Length;
-						createInfo.RequestedDataSources = pRequestedDataSources_;
+						createInfo.RequestedDataSources = requestedDataSourcesPointer;
                         _createFaceTracker2(NativePointer, ref createInfo, out _faceTracker).CheckError();
 					}
 				}
@@ -1409,8 +1409,8 @@ namespace Xenko.OpenXR
 		private bool _isPassthroughProjectedEnabled;
 		private bool _isPassthroughRunning;
 
-		public IntPtr PassthrougReconstructionLayer => _passthroughReconstructionLayer;
-		public IntPtr PassthrougKeyboardLayer => _passthroughKeyboardLayer;
+		public IntPtr PassthroughReconstructionLayer => _passthroughReconstructionLayer;
+		public IntPtr PassthroughKeyboardLayer => _passthroughKeyboardLayer;
 		public IntPtr PassthroughProjectionLayer => _passthroughProjectionLayer;
 
 		public bool IsPassthroughReconstructionEnabled
@@ -1680,21 +1680,21 @@ namespace Xenko.OpenXR
 		
 		public unsafe IntPtr CreateTriangleMesh(Vector3[] vertexBuffer, int[] indexBuffer)
 		{
-			fixed (Vector3* pVertexBuffer_ = vertexBuffer)
-			fixed (int* pIndexBuffer_ = indexBuffer)
+			fixed (Vector3* vertexPointer = vertexBuffer)
+			fixed (int* indexPointer = indexBuffer)
 			{
 				// int indices are reinterpreted as uint with the same bits, so a negative index
 				// becomes a very large unsigned one.
-				return CreateTriangleMesh(pVertexBuffer_, vertexBuffer.Length, (uint*)pIndexBuffer_, indexBuffer.Length);
+				return CreateTriangleMesh(vertexPointer, vertexBuffer.Length, (uint*)indexPointer, indexBuffer.Length);
 			}
 		}
 		
 		public unsafe IntPtr CreateTriangleMesh(Vector3[] vertexBuffer, uint[] indexBuffer)
 		{
-			fixed (Vector3* pVertexBuffer_ = vertexBuffer)
-			fixed (uint* pIndexBuffer_ = indexBuffer)
+			fixed (Vector3* vertexPointer = vertexBuffer)
+			fixed (uint* indexPointer = indexBuffer)
 			{
-				return CreateTriangleMesh(pVertexBuffer_, vertexBuffer.Length, pIndexBuffer_, indexBuffer.Length);
+				return CreateTriangleMesh(vertexPointer, vertexBuffer.Length, indexPointer, indexBuffer.Length);
 			}
 		}
 
@@ -2105,7 +2105,7 @@ namespace Xenko.OpenXR
 		public bool TryGetSpaceLabels(nint space, out string[] labels)
 		{
 			Result result = _getSpaceSemanticLabels(NativePointer, space, out var spaceLabels);
-			labels = spaceLabels.getLabels();
+			labels = spaceLabels.GetLabels();
 			return result == Result.Success;
 		}
 
@@ -2145,21 +2145,21 @@ namespace Xenko.OpenXR
 			return requestId;
 		}
 		
-		public nint RemoveSpatialAnchor(Guid Uuid)
+		public nint RemoveSpatialAnchor(Guid uuid)
 		{
-			var spatialPersistentAnchor = _spaces.FirstOrDefault(s => s.Uuid == Uuid);
+			var spatialPersistentAnchor = _spaces.FirstOrDefault(s => s.Uuid == uuid);
 
 			// Persistent anchors are removed by turning storage off, which erases them when the
 			// status change completes; its request id is returned. Other anchors have their space
 			// destroyed and leave the list at once, and zero is returned.
 			if (spatialPersistentAnchor.Persistent)
 			{
-				return SetAnchorPersistence(Uuid, false);
+				return SetAnchorPersistence(uuid, false);
 			}
 			else
 			{
 				xrDestroySpace(spatialPersistentAnchor.Space).CheckError();
-				_spaces.RemoveAll(s => s.Uuid == Uuid);
+				_spaces.RemoveAll(s => s.Uuid == uuid);
 				return IntPtr.Zero;
 			}
 		}
@@ -2171,9 +2171,9 @@ namespace Xenko.OpenXR
 			info.Space = CurrentSpace;
 			info.PoseInSpace = anchorPose;
 			
-			_createSpatialAnchor(NativePointer, ref info, out var requestID).CheckError();
+			_createSpatialAnchor(NativePointer, ref info, out var requestId).CheckError();
 			
-			return requestID;
+			return requestId;
 		}
 		
 		public nint SetAnchorPersistence(Guid uuid, bool persistent)
@@ -2248,7 +2248,7 @@ namespace Xenko.OpenXR
 			{
 				_getSpaceBoundingBox3D(NativePointer, anchorHandle, out var boundingBox3D);
 				
-				boxDimensions = boundingBox3D.extent;
+				boxDimensions = boundingBox3D.Extent;
 				
 				return true;
 			}

@@ -78,7 +78,7 @@ public struct SpaceLocation
 }
 
 /// <summary>
-/// Filter and excludeFilter point to any header-first filter struct, such as SpaceFilterUuid or
+/// Filter and ExcludeFilter point to any header-first filter struct, such as SpaceFilterUuid or
 /// SpaceFilterComponent. The pointed-to struct must stay pinned until the call returns.
 /// </summary>
 public struct SpaceQueryInfo
@@ -88,7 +88,7 @@ public struct SpaceQueryInfo
     public int MaxResultCount;
     public long Timeout;
     public unsafe SpaceFilterBaseHeader* Filter;
-    public unsafe SpaceFilterBaseHeader* excludeFilter;
+    public unsafe SpaceFilterBaseHeader* ExcludeFilter;
 
     public readonly static SpaceQueryInfo Default = new SpaceQueryInfo
     {

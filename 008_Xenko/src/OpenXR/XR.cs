@@ -13,7 +13,6 @@ namespace Xenko.OpenXR {
     /// Contains all OpenXR core functions and constants.
     /// </summary>
     [SuppressUnmanagedCodeSecurity]
-    [SuppressUnmanagedCodeSecurity]
     public static class XR {
         public static Platform Platform {
             get; private set;
@@ -23,7 +22,7 @@ namespace Xenko.OpenXR {
             get; private set;
         }
 
-        public static IntPtr FrameEndInfoLocaDimming {
+        public static IntPtr FrameEndInfoLocalDimming {
             get; private set;
         }
 

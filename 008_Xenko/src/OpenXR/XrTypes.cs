@@ -934,10 +934,10 @@ namespace Xenko.OpenXR
         public StructureType Type;
         public IntPtr Next;
         /// <summary>
-        /// Count of entries in requestedDataSources. Both must agree while the struct is chained.
+        /// Count of entries in RequestedDataSources. Both must agree while the struct is chained.
         /// </summary>
-        public int requestsDataSourceCount;
-        public unsafe HandTrackingDataSource* requestedDataSources;
+        public int RequestedDataSourceCount;
+        public unsafe HandTrackingDataSource* RequestedDataSources;
 
         public static readonly HandTrackingDataSourceInfoEXT Default = new HandTrackingDataSourceInfoEXT
         {
@@ -1244,7 +1244,7 @@ namespace Xenko.OpenXR
         public StructureType Type;
         public IntPtr Next;
         public uint VendorId;
-        private unsafe fixed sbyte modelNamePtr[64];
+        private unsafe fixed sbyte _modelName[64];
         public IntPtr ModelKey;
         public uint ModelVersion;
         public RenderModelFlagsFB Flags;
@@ -1261,7 +1261,7 @@ namespace Xenko.OpenXR
         {
             get
             {
-                fixed (sbyte* buf = modelNamePtr)
+                fixed (sbyte* buf = _modelName)
                 {
                     if ((IntPtr)buf == IntPtr.Zero)
                         return null;
@@ -1301,7 +1301,7 @@ namespace Xenko.OpenXR
         public StructureType Type;
         public IntPtr Next;
         public int BufferCapacityInput;
-        public int bufferCountOutput;
+        public int BufferCountOutput;
         public unsafe sbyte* Buffer;
 
         /// <summary>
@@ -1309,11 +1309,10 @@ namespace Xenko.OpenXR
         /// two entries. Empty text gives one empty entry, and the method does not look at
         /// bufferCountOutput.
         /// </summary>
-        public unsafe string[] getLabels()
+        public unsafe string[] GetLabels()
         {
-            string fullLables = new string(Buffer);
-            string[] splited = fullLables.Split(new char[] { ',' });
-            return splited;
+            string fullLabels = new string(Buffer);
+            return fullLabels.Split(new char[] { ',' });
         }
 
         public static readonly SemanticLabels Default = new SemanticLabels
@@ -1327,7 +1326,7 @@ namespace Xenko.OpenXR
     {
         public StructureType Type;
         public IntPtr Next;
-        public SemanticLabelsSupportFlags flags;
+        public SemanticLabelsSupportFlags Flags;
         public string RecognizedLabels;
 
         public static readonly SemanticLabelsSupportInfo Default = new SemanticLabelsSupportInfo

@@ -30,7 +30,7 @@ namespace Xenko.OpenXR
 			var frameEndInfo = new FrameEndInfo
 			{
 				Type = StructureType.FrameEndInfo,
-				Next = XR.FrameEndInfoLocaDimming,
+				Next = XR.FrameEndInfoLocalDimming,
 				DisplayTime = displayTime,
 				EnvironmentBlendMode = blendMode,
 				LayerCount = layerCount,
