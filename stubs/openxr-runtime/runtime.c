@@ -1,12 +1,12 @@
 /*
- * Stand-in OpenXR runtime: one simulated headset for the engine's OpenXR library (008_Xenko) on a
+ * Stand-in OpenXR runtime: one simulated headset for the engine's OpenXR library (Xenko.OpenXR) on a
  * machine without a headset. Debian's loader finds it through XR_RUNTIME_JSON
  * (stubs/openxr-runtime/cyverel_runtime.json). Head, controllers, hands and body move along a fixed
  * path computed from the time; face weights are neutral, gaze looks straight ahead, anchors and
  * spaces are kept in memory for the life of the process. The extensions named (comma separated) in
  * CYVEREL_XR_DISABLED_EXTENSIONS are left out: not listed, refused by xrCreateInstance, and their
  * functions answer XR_ERROR_FUNCTION_UNSUPPORTED.
- * Struct values and layouts that OpenXR does not publish follow 008_Xenko's StructureType.cs.
+ * Struct values and layouts that OpenXR does not publish follow Xenko.OpenXR's StructureType.cs.
  */
 #define XR_NO_PROTOTYPES
 #include <openxr/openxr.h>
