@@ -90,14 +90,14 @@ internal static class AudioHelper
     {
         AudioObjectPropertyAddress address = new AudioObjectPropertyAddress(selector, scope, AudioObjectPropertyElement.Master);
 
-        int size = 0;
+        int qualifierDataSize = 0;
 
         int dataSize = sizeof(int);
 
         int value = 0;
 
         // The qualifier size is 0 because no qualifier data is supplied.
-        if (AudioObjectGetPropertyData(AudioObjectSystemObject, ref address, size, IntPtr.Zero, ref dataSize, (IntPtr)(&value)) == 0)
+        if (AudioObjectGetPropertyData(AudioObjectSystemObject, ref address, qualifierDataSize, IntPtr.Zero, ref dataSize, (IntPtr)(&value)) == 0)
         {
             return value;
         }
@@ -213,7 +213,7 @@ internal static class AudioHelper
     }
 
     [DllImport("/System/Library/Frameworks/AudioUnit.framework/AudioUnit", EntryPoint = "AudioObjectGetPropertyDataSize")]
-    private static extern int AudioObjectGetPropertyDataSize(int objectID, ref AudioObjectPropertyAddress inAddress, int qualifierDataSize, nint qalifierData, out int dataSize);
+    private static extern int AudioObjectGetPropertyDataSize(int objectID, ref AudioObjectPropertyAddress inAddress, int qualifierDataSize, nint qualifierData, out int dataSize);
 
     [DllImport("/System/Library/Frameworks/AudioUnit.framework/AudioUnit", EntryPoint = "AudioObjectGetPropertyData")]
     private static extern int AudioObjectGetPropertyData(int objectID, ref AudioObjectPropertyAddress address, int qualifierDataSize, nint qualifierData, ref int dataSize, nint data);

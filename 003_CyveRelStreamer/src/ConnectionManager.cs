@@ -53,9 +53,9 @@ public static class ConnectionManager
         DataClient = new NetDataClient(NetHelper.GetLocalEndPoint(NetHelper.DataChannel));
         AudioClient = new NetAudioClient(NetHelper.GetLocalEndPoint(NetHelper.AudioChannel));
 
-        SettingsBase<SharedUserSettings>.Default.InitializeAsServer(MessagingClient);
-        SettingsBase<SharedStreamerSettings>.Default.InitializeAsServer(MessagingClient);
-        SettingsBase<SharedMobileSettings>.Default.InitializeAsServer(MessagingClient);
+        SharedUserSettings.Default.InitializeAsServer(MessagingClient);
+        SharedStreamerSettings.Default.InitializeAsServer(MessagingClient);
+        SharedMobileSettings.Default.InitializeAsServer(MessagingClient);
 
         MessagingClient.Message += OnMessage;
         foreach (var client in Clients)

@@ -137,9 +137,9 @@ internal class DynamicSettings : SettingsBase<DynamicSettings>
             int length = value.Length;
             // A MonitorCount of 0 is treated as unset. It defaults to the detected count, capped
             // by the headset limit, so 5 monitors with a limit of 4 gives 4.
-            if (SettingsBase<StreamerSettings>.Default.MonitorCount == 0)
+            if (StreamerSettings.Default.MonitorCount == 0)
             {
-                SettingsBase<StreamerSettings>.Default.MonitorCount = Math.Min(length, SettingsBase<SharedMobileSettings>.Default.HmdType.GetMaxMonitorCount());
+                StreamerSettings.Default.MonitorCount = Math.Min(length, SharedMobileSettings.Default.HmdType.GetMaxMonitorCount());
             }
 
             // Switching is offered only when there is more than one monitor.
@@ -375,42 +375,42 @@ internal class DynamicSettings : SettingsBase<DynamicSettings>
 
     private void RefreshScreenshotsFolder()
     {
-        string text = SettingsBase<StreamerSettings>.Default.ScreenshotsRootPath;
+        string path = StreamerSettings.Default.ScreenshotsRootPath;
         // Falls back to the desktop folder when the saved path is missing or gone. That fallback
         // is not written back to settings.
-        if (text == null || !Directory.Exists(text))
+        if (path == null || !Directory.Exists(path))
         {
-            text = Environment.GetFolderPath(Environment.SpecialFolder.Desktop);
+            path = Environment.GetFolderPath(Environment.SpecialFolder.Desktop);
         }
 
-        ScreenshotsRootPath = text;
+        ScreenshotsRootPath = path;
     }
 
     private void RefreshVideosFolders()
     {
         try
         {
-            string text = SettingsBase<StreamerSettings>.Default.VideosRootPath;
-            if (text == null || !Directory.Exists(text))
+            string path = StreamerSettings.Default.VideosRootPath;
+            if (path == null || !Directory.Exists(path))
             {
                 // Falls back to the Movies folder when the saved path is missing or no longer
                 // exists.
-                text = Environment.GetFolderPath(Environment.SpecialFolder.MyVideos);
+                path = Environment.GetFolderPath(Environment.SpecialFolder.MyVideos);
             }
 
             // Ensures a trailing separator, since the path is stored with one.
-            if (text != null && text[text.Length - 1] != Path.DirectorySeparatorChar)
+            if (path != null && path[path.Length - 1] != Path.DirectorySeparatorChar)
             {
-                text += Path.DirectorySeparatorChar;
+                path += Path.DirectorySeparatorChar;
             }
 
-            VideosRootPath = text;
-            if (text != null)
+            VideosRootPath = path;
+            if (path != null)
             {
                 // Writes the resolved path back to settings, so the fallback becomes the saved
                 // value.
-                SettingsBase<StreamerSettings>.Default.VideosRootPath = text;
-                VideoFolders = Directory.EnumerateDirectories(text).Where(delegate (string d)
+                StreamerSettings.Default.VideosRootPath = path;
+                VideoFolders = Directory.EnumerateDirectories(path).Where(delegate (string d)
                 {
                     FileAttributes attributes = File.GetAttributes(d);
                     // Keeps only subfolders that are reparse points, that is, symbolic links.

@@ -15,13 +15,13 @@ public interface IComputerRegistry {
     /// OperationContract of its own.
     /// </summary>
     [OperationContract(AsyncPattern = true)]
-    [DynamicDependency(System.Diagnostics.CodeAnalysis.DynamicallyAccessedMemberTypes.PublicMethods, typeof(IComputerRegistry))]
+    [DynamicDependency(DynamicallyAccessedMemberTypes.PublicMethods, typeof(IComputerRegistry))]
     IAsyncResult BeginGetComputers2(PlatformAccessToken accessToken, AsyncCallback callback, object state);
-    [DynamicDependency(System.Diagnostics.CodeAnalysis.DynamicallyAccessedMemberTypes.PublicMethods, typeof(IComputerRegistry))]
+    [DynamicDependency(DynamicallyAccessedMemberTypes.PublicMethods, typeof(IComputerRegistry))]
     Computer[] EndGetComputers2(IAsyncResult result);
 
     [OperationContract]
-    [DynamicDependency(System.Diagnostics.CodeAnalysis.DynamicallyAccessedMemberTypes.PublicMethods, typeof(IComputerRegistry))]
+    [DynamicDependency(DynamicallyAccessedMemberTypes.PublicMethods, typeof(IComputerRegistry))]
     RegistrationToken RegisterComputer5(PlatformAccessToken[] accessTokens, string id, string name, string description, OS os, System.Version version,
         NetworkAdapter[] privateAdapters, bool allowRemoteConnections, bool encryptLocalTraffic, bool encryptRemoteTraffic);
 
@@ -29,6 +29,6 @@ public interface IComputerRegistry {
     /// One-way: the caller gets no reply and no server fault, so unregistration failures go unseen.
     /// </summary>
     [OperationContract(IsOneWay = true)]
-    [DynamicDependency(System.Diagnostics.CodeAnalysis.DynamicallyAccessedMemberTypes.PublicMethods, typeof(IComputerRegistry))]
+    [DynamicDependency(DynamicallyAccessedMemberTypes.PublicMethods, typeof(IComputerRegistry))]
     void UnregisterComputer3(byte[] connectionID);
 }

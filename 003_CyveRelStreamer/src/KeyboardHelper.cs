@@ -315,7 +315,7 @@ public static class KeyboardHelper
 					_layout = layout;
 					// The settings write runs on the main queue with the captured layout, not a
 					// later value of _layout.
-					_keyDispatcher.DispatchAsync(() => SettingsBase<SharedStreamerSettings>.Default.InputLanguage = GetLayoutName(layout));
+					_keyDispatcher.DispatchAsync(() => SharedStreamerSettings.Default.InputLanguage = GetLayoutName(layout));
 				}
 				else
 				{

@@ -247,8 +247,7 @@ public static class MacHelper
 			infoPtr = IOServiceGetMatchingService(IntPtr.Zero, IOServiceMatching(Device));
 			if(infoPtr == IntPtr.Zero)
 			{
-				var guid = Guid.NewGuid();
-				return guid.ToString();
+				return Guid.NewGuid().ToString();
 			}
 			// The hardware UUID is preferred; the serial number is used only when the UUID
 			// property is missing.

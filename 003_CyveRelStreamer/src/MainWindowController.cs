@@ -59,9 +59,9 @@ public class MainWindowController : NSWindowController
         {
             DynamicSettings.Default.IsWindowVisible = true;
 
-            // Only tab index 2 lists video folders, so other tabs just mark them stale for a later
+            // Only the Media tab lists video folders, so other tabs just mark them stale for a later
             // refresh.
-            if (StreamerSettings.Default.SelectedTab == 2)
+            if (StreamerSettings.Default.SelectedTab == (byte)StreamerSelectedTab.Media)
             {
                 DynamicSettings.Default.RefreshVideoFoldersAsync().Forget();
             }

@@ -26,7 +26,7 @@ namespace CyveRel.Streamer
 
             if (!active && !_previousMouseState.Active)
             {
-                if ((int)state.ScrollY != 0)
+                if (state.ScrollY != 0)
                 {
                     PostMouseScroll(state.ScrollY);
                     state.Reset();
@@ -82,7 +82,7 @@ namespace CyveRel.Streamer
                 if (!anyDown)
                     PostMouseAction(CGEventType.MouseMoved, x, y, 1);
 
-                if ((int)state.ScrollY != 0)
+                if (state.ScrollY != 0)
                     PostMouseScroll(state.ScrollY);
 
                 state.Reset();

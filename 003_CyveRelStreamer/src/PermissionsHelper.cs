@@ -116,7 +116,7 @@ namespace CyveRel.Streamer
             return status == AVAuthorizationStatus.Authorized || status == AVAuthorizationStatus.NotDetermined;
         }
 
-        public static void RequestAudiCapture()
+        public static void RequestAudioCapture()
         {
             Process.Start(new ProcessStartInfo("/usr/bin/open", "\"x-apple.systempreferences:com.apple.preference.security?Privacy_Microphone\"")).Dispose();
         }

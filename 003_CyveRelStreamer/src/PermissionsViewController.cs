@@ -19,7 +19,7 @@ public class PermissionsViewController : NSViewController
     private Timer? _timer;
     private bool _screenCapture;
     private bool _audioCapture;
-    private bool _accessiblity;
+    private bool _accessibility;
 
     [Outlet]
     private NSButton btnAccessibility { get; set; }
@@ -79,13 +79,13 @@ public class PermissionsViewController : NSViewController
     {
         get
         {
-            return _accessiblity;
+            return _accessibility;
         }
         set
         {
-            if (value != _accessiblity)
+            if (value != _accessibility)
             {
-                _accessiblity = value;
+                _accessibility = value;
                 imgAccessibility.Image = (value ? _checkmarkImage : _disabledImage);
                 btnAccessibility.Hidden = value;
             }
@@ -134,7 +134,7 @@ public class PermissionsViewController : NSViewController
     [Action("OnAudioCaptureClick:")]
     private void OnAudioCaptureClick(NSObject sender)
     {
-        PermissionsHelper.RequestAudiCapture();
+        PermissionsHelper.RequestAudioCapture();
     }
 
     [Action("OnDismissClick:")]

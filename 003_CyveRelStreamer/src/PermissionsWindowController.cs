@@ -28,7 +28,7 @@ public class PermissionsWindowController : NSWindowController
 
     private void Center(NSWindow window)
     {
-        var windowSize = window.Frame;
+        var windowFrame = window.Frame;
 
         var currentWindow = NSApplication.SharedApplication.MainWindow;
         // Centers over the main window when it is visible, otherwise over the main screen.
@@ -37,10 +37,10 @@ public class PermissionsWindowController : NSWindowController
         var midX = currentRect.X + (currentRect.Width / 2);
         var midY = currentRect.Y + (currentRect.Height / 2);
 
-        var posX = midX - (windowSize.Width / 2);
+        var posX = midX - (windowFrame.Width / 2);
         // For example a 400x300 window over a screen rect at 0,0 sized 1440x900 gets origin
         // 520,300.
-        var posY = midY - (windowSize.Height / 2);
+        var posY = midY - (windowFrame.Height / 2);
 
         window.SetFrameOrigin(new CGPoint(posX, posY));
     }

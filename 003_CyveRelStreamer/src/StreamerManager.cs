@@ -51,16 +51,16 @@ internal static class StreamerManager
         ConnectionManager.Initialize();
         ConnectionManager.ConnectToServerAsync().Forget();
         _videoStreamer = new VideoStreamer();
-        SettingsBase<DynamicSettings>.Default.IsConnectedChanged += OnIsConnectedChanged;
-        SettingsBase<StreamerSettings>.Default.PreferredCodecChanged += OnPreferredCodecChanged;
-        SettingsBase<SharedStreamerSettings>.Default.StreamingSourceChanged += OnStreamingSourceChanged;
+        DynamicSettings.Default.IsConnectedChanged += OnIsConnectedChanged;
+        StreamerSettings.Default.PreferredCodecChanged += OnPreferredCodecChanged;
+        SharedStreamerSettings.Default.StreamingSourceChanged += OnStreamingSourceChanged;
     }
 
     public static void Shutdown()
     {
-        SettingsBase<DynamicSettings>.Default.IsConnectedChanged -= OnIsConnectedChanged;
-        SettingsBase<StreamerSettings>.Default.PreferredCodecChanged -= OnPreferredCodecChanged;
-        SettingsBase<SharedStreamerSettings>.Default.StreamingSourceChanged -= OnStreamingSourceChanged;
+        DynamicSettings.Default.IsConnectedChanged -= OnIsConnectedChanged;
+        StreamerSettings.Default.PreferredCodecChanged -= OnPreferredCodecChanged;
+        SharedStreamerSettings.Default.StreamingSourceChanged -= OnStreamingSourceChanged;
 
         ConnectionManager.Shutdown();
         // The handler is gone, so the session is ended here, and its loop finishes before the video
@@ -74,26 +74,26 @@ internal static class StreamerManager
 
     public static void Invoke(Action action)
     {
-        var d = _dispatcher;
-        if (d == null)
+        var dispatcher = _dispatcher;
+        if (dispatcher == null)
             return;
 
-        if (d.CheckAccess())
+        if (dispatcher.CheckAccess())
         {
             action();
         }
         else
         {
-            d.Invoke(action);
+            dispatcher.Invoke(action);
         }
     }
 
     public static TResult Invoke<TResult>(Func<TResult> func)
     {
-        var d = _dispatcher;
-        if (d != null && !d.CheckAccess())
+        var dispatcher = _dispatcher;
+        if (dispatcher != null && !dispatcher.CheckAccess())
         {
-            return d.Invoke(func);
+            return dispatcher.Invoke(func);
         }
 
         return func();
@@ -105,9 +105,9 @@ internal static class StreamerManager
     /// </summary>
     public static Task InvokeAsync(Action action)
     {
-        var d = _dispatcher;
-        if (d != null)
-            return d.InvokeAsync(action);
+        var dispatcher = _dispatcher;
+        if (dispatcher != null)
+            return dispatcher.InvokeAsync(action);
 
         action();
         return Task.CompletedTask;
@@ -115,9 +115,9 @@ internal static class StreamerManager
 
     public static Task<TResult> InvokeAsync<TResult>(Func<TResult> action)
     {
-        var d = _dispatcher;
-        if (d != null)
-            return d.InvokeAsync(action);
+        var dispatcher = _dispatcher;
+        if (dispatcher != null)
+            return dispatcher.InvokeAsync(action);
 
         return Task.FromResult(action());
     }
@@ -132,14 +132,14 @@ internal static class StreamerManager
     {
         lock (_updateLock)
         {
-            var streamingSource = SettingsBase<SharedStreamerSettings>.Default.StreamingSource;
+            var streamingSource = SharedStreamerSettings.Default.StreamingSource;
             try
             {
                 DisplaySettingsWatcher.Initialize();
                 // Virtual displays are capped at the connected headset's maximum. The setup runs
                 // while the dispatcher and audio are built, and is awaited before the desktop
                 // streamer needs it.
-                var initializeVirtualDisplayTask = VirtualDisplayHelper.InitializeAsync(Math.Min(SettingsBase<StreamerSettings>.Default.MonitorCount, SettingsBase<SharedMobileSettings>.Default.HmdType.GetMaxMonitorCount()));
+                var initializeVirtualDisplayTask = VirtualDisplayHelper.InitializeAsync(Math.Min(StreamerSettings.Default.MonitorCount, SharedMobileSettings.Default.HmdType.GetMaxMonitorCount()));
                 new Thread(ReceiveFrameData)
                 {
                     Name = "ReceivedFrameData Thread",
@@ -157,7 +157,7 @@ internal static class StreamerManager
                 while (_isRunning && _updateThread == Thread.CurrentThread)
                 {
                     _dispatcher.RunCallbacks();
-                    streamingSource = SettingsBase<SharedStreamerSettings>.Default.StreamingSource;
+                    streamingSource = SharedStreamerSettings.Default.StreamingSource;
                     if (streamingSource == StreamingSource.Desktop)
                     {
                         _desktopStreamer.Update();
@@ -166,7 +166,7 @@ internal static class StreamerManager
                         continue;
                     }
                     
-                    if ((streamingSource == StreamingSource.Video || streamingSource == StreamingSource.LocalVideo) && !SettingsBase<SharedMobileSettings>.Default.IsVideoPaused)
+                    if ((streamingSource == StreamingSource.Video || streamingSource == StreamingSource.LocalVideo) && !SharedMobileSettings.Default.IsVideoPaused)
                     {
                         _videoStreamer.Update();
                         continue;
@@ -177,8 +177,7 @@ internal static class StreamerManager
             }
             catch (Exception e)
             {
-                var source = "Error streaming " + streamingSource.ToString();
-                Logger.Error(e, source);
+                Logger.Error(e, "Error streaming " + streamingSource);
                 // Any failure in the loop ends the whole connection, so the headset is not left
                 // attached to a dead stream.
                 ConnectionManager.MessagingClient.Disconnect();
@@ -222,10 +221,10 @@ internal static class StreamerManager
                 return;
 
             var dataClient = ConnectionManager.DataClient;
-            var dynamicSettings = SettingsBase<DynamicSettings>.Default;
-            var streamerSettings = SettingsBase<StreamerSettings>.Default;
-            var sharedStreamerSettings = SettingsBase<SharedStreamerSettings>.Default;
-            var sharedUserSettings = SettingsBase<SharedUserSettings>.Default;
+            var dynamicSettings = DynamicSettings.Default;
+            var streamerSettings = StreamerSettings.Default;
+            var sharedStreamerSettings = SharedStreamerSettings.Default;
+            var sharedUserSettings = SharedUserSettings.Default;
 
             while (_isRunning && _updateThread == updateThread)
             {
@@ -246,9 +245,9 @@ internal static class StreamerManager
                     }
 
                     dynamicSettings.CursorVisible = !_frameData.InputState.IsPointerActive;
-                    // Latency is pushed only while the window is visible and tab 3 is selected.
+                    // Latency is pushed only while the window is visible and the About tab is selected.
                     // Frame latency in seconds is stored in ms, so 0.0125 gives 12.
-                    if (dynamicSettings.IsWindowVisible && streamerSettings.SelectedTab == 3)
+                    if (dynamicSettings.IsWindowVisible && streamerSettings.SelectedTab == (byte)StreamerSelectedTab.About)
                     {
                         dynamicSettings.Latency = (int)(_frameData.Latency * 1000);
                     }
@@ -269,7 +268,7 @@ internal static class StreamerManager
 
     private static void OnIsConnectedChanged(object sender, EventArgs e)
     {
-        if (SettingsBase<DynamicSettings>.Default.IsConnected)
+        if (DynamicSettings.Default.IsConnected)
         {
             CurrentProcess.PriorityClass = ProcessPriorityClass.High;
 
@@ -284,7 +283,7 @@ internal static class StreamerManager
 
             KeyboardHelper.Initialize();
 
-            SettingsBase<StreamerSettings>.Default.LastConnectDate = DateTime.UtcNow.Date;
+            StreamerSettings.Default.LastConnectDate = DateTime.UtcNow.Date;
         }
         else
         {
@@ -294,7 +293,7 @@ internal static class StreamerManager
             KeyboardHelper.Shutdown();
 
             CurrentProcess.PriorityClass = ProcessPriorityClass.Normal;
-            if (SettingsBase<StreamerSettings>.Default.LockComputer)
+            if (StreamerSettings.Default.LockComputer)
                 MacHelper.LockComputer();
         }
     }
@@ -311,7 +310,7 @@ internal static class StreamerManager
         if (!_isRunning)
             return;
 
-        if (SettingsBase<SharedStreamerSettings>.Default.StreamingSource == StreamingSource.Desktop)
+        if (SharedStreamerSettings.Default.StreamingSource == StreamingSource.Desktop)
         {
             // Releasing the streams makes the desktop streamer build new ones with the new codec.
             _desktopStreamer?.ReleaseStreams();
@@ -334,7 +333,7 @@ internal static class StreamerManager
 
     private static void OnStreamingSourceChanged(StreamingSource old)
     {
-        if (!SettingsBase<DynamicSettings>.Default.IsConnected)
+        if (!DynamicSettings.Default.IsConnected)
             return;
 
         _desktopStreamer?.ReleaseStreams();

@@ -417,7 +417,7 @@ namespace CyveRel.Streamer
                 {
                     _preferredCodec = value;
                     OnPropertyChanged(nameof(PreferredCodec));
-                    OnPreferredCodechanged(EventArgs.Empty);
+                    OnPreferredCodecChanged(EventArgs.Empty);
                 }
             }
         }
@@ -528,10 +528,10 @@ namespace CyveRel.Streamer
                 tokens.Add(new PlatformAccessToken(Platform.Google, _googleID));
             }
 
-            var vive = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+            var viveIDs = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
             if (!string.IsNullOrEmpty(_viveID))
             {
-                vive.Add(_viveID);
+                viveIDs.Add(_viveID);
                 tokens.Add(new PlatformAccessToken(Platform.Vive, _viveID));
             }
 
@@ -661,7 +661,7 @@ namespace CyveRel.Streamer
             ShowPairingRequestsChanged?.Invoke(this, e);
         }
 
-        protected virtual void OnPreferredCodechanged(EventArgs e)
+        protected virtual void OnPreferredCodecChanged(EventArgs e)
         {
             PreferredCodecChanged?.Invoke(this, e);
         }

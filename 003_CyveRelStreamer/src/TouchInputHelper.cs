@@ -13,7 +13,7 @@ namespace CyveRel.Streamer
         private static readonly Logger Logger = LogManager.GetLogger(nameof(TouchInputHelper));
 
         private const int DoubleClickTime = 1200;
-        private static readonly TimeSpan DoubleClickTimeSpan = TimeSpan.FromMilliseconds(1200);
+        private static readonly TimeSpan DoubleClickTimeSpan = TimeSpan.FromMilliseconds(DoubleClickTime);
         private const float ClickDistanceSquared = 32 * 32;
 
         private static readonly Stopwatch _stopwatch = Stopwatch.StartNew();

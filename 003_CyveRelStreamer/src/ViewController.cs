@@ -357,18 +357,18 @@ namespace CyveRel.Streamer
                 return;
 
             NSStoryboard storyboard = NSStoryboard.FromName("Main", null);
-            PermissionsWindowController pwc = (PermissionsWindowController)storyboard.InstantiateControllerWithIdentifier("PermissionsWindowController");
+            PermissionsWindowController windowController = (PermissionsWindowController)storyboard.InstantiateControllerWithIdentifier("PermissionsWindowController");
 
-            if (pwc is not null)
+            if (windowController is not null)
             {
                 // The current permission states are passed in so the window can show which
                 // permissions are still missing.
-                PermissionsViewController pvc = (PermissionsViewController)pwc.ContentViewController;
-                pvc.ScreenCapture = screenCapture;
-                pvc.AudioCapture = audioCapture;
-                pvc.Accessibility = accessibility;
+                PermissionsViewController viewController = (PermissionsViewController)windowController.ContentViewController;
+                viewController.ScreenCapture = screenCapture;
+                viewController.AudioCapture = audioCapture;
+                viewController.Accessibility = accessibility;
 
-                pwc.ShowModal();
+                windowController.ShowModal();
             }
         }
 
@@ -540,12 +540,12 @@ namespace CyveRel.Streamer
 
         partial void OnAboutClick(NSObject sender)
         {
-            StreamerSettings.Default.SelectedTab = 3;
+            StreamerSettings.Default.SelectedTab = (byte)StreamerSelectedTab.About;
         }
 
         partial void OnAccountsClick(NSObject sender)
         {
-            StreamerSettings.Default.SelectedTab = 0;
+            StreamerSettings.Default.SelectedTab = (byte)StreamerSelectedTab.Setup;
         }
 
         async partial void OnAddVideoFolderClick(NSObject sender)
@@ -657,7 +657,7 @@ namespace CyveRel.Streamer
                     alert.AddButton("Yes");
 
                     // No: 1000, Yes: 1001
-                    if (alert.RunModal() != 1001)
+                    if (alert.RunModal() != (int)NSAlertButtonReturn.Second)
                         return;
                 }
             }
@@ -699,7 +699,7 @@ namespace CyveRel.Streamer
                     alert.AddButton("No");
 
                     // Yes: 1000, No: 1001
-                    if (alert.RunModal() == 1000)
+                    if (alert.RunModal() == (int)NSAlertButtonReturn.First)
                         Process.Start("open", "https://www.streamerapp.example")?.Dispose();
                 }
             }
@@ -745,7 +745,7 @@ namespace CyveRel.Streamer
 
         partial void OnMediaClick(NSObject sender)
         {
-            StreamerSettings.Default.SelectedTab = 2;
+            StreamerSettings.Default.SelectedTab = (byte)StreamerSelectedTab.Media;
         }
 
         partial void OnMetaIDEnter(NSObject sender)
@@ -755,7 +755,7 @@ namespace CyveRel.Streamer
 
         partial void OnOptionsClick(NSObject sender)
         {
-            StreamerSettings.Default.SelectedTab = 1;
+            StreamerSettings.Default.SelectedTab = (byte)StreamerSelectedTab.Options;
         }
 
         partial void OnPasteUrlClick(NSObject sender)

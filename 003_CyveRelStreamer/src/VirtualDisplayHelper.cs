@@ -105,11 +105,11 @@ public static class VirtualDisplayHelper
     {
         // Passing a null buffer only fills in the count of active displays. Virtual displays
         // already created are included in that count.
-        CoreGraphics.CGGetActiveDisplayList(64, null, out var displayCount);
+        CoreGraphics.CGGetActiveDisplayList(CoreGraphics.MaxDisplays, null, out var displayCount);
         // Adds only the missing monitors. For example, with 3 requested and 1 attached, 2 virtual
         // displays are created. With 0 or fewer missing, nothing is reconfigured.
-        int num = monitorCount - displayCount;
-        if (num <= 0)
+        int missingCount = monitorCount - displayCount;
+        if (missingCount <= 0)
         {
             return Task.CompletedTask;
         }
@@ -118,7 +118,7 @@ public static class VirtualDisplayHelper
         // completion is not missed.
         Task task = DisplaySettingsWatcher.WaitForDesktopChangeAsync(DesktopChangeWaitTime);
         CoreGraphics.CGBeginDisplayConfiguration(out var pConfigRef);
-        for (int i = 0; i < num; i++)
+        for (int i = 0; i < missingCount; i++)
         {
             Add(pConfigRef);
         }
@@ -133,11 +133,11 @@ public static class VirtualDisplayHelper
     {
         // Drains the whole stack. Dispose errors are swallowed so that one failing display does
         // not stop the rest from being released.
-        while (_displays.TryPop(out VirtualDisplay result))
+        while (_displays.TryPop(out VirtualDisplay display))
         {
             try
             {
-                result.Dispose();
+                display.Dispose();
             }
             catch
             {
@@ -147,10 +147,10 @@ public static class VirtualDisplayHelper
 
     public static unsafe Task AddAsync()
     {
-        CoreGraphics.CGGetActiveDisplayList(64, null, out var displayCount);
+        CoreGraphics.CGGetActiveDisplayList(CoreGraphics.MaxDisplays, null, out var displayCount);
         // Does nothing once the active display count, physical and virtual together, reaches the
         // headset's maximum.
-        if (displayCount >= SettingsBase<SharedMobileSettings>.Default.HmdType.GetMaxMonitorCount())
+        if (displayCount >= SharedMobileSettings.Default.HmdType.GetMaxMonitorCount())
         {
             return Task.CompletedTask;
         }
@@ -167,9 +167,9 @@ public static class VirtualDisplayHelper
     /// </summary>
     public static void Remove()
     {
-        if (_displays.TryPop(out VirtualDisplay result))
+        if (_displays.TryPop(out VirtualDisplay display))
         {
-            result.Dispose();
+            display.Dispose();
         }
     }
 
@@ -177,20 +177,20 @@ public static class VirtualDisplayHelper
     {
         // One-based index for this display. It is also used in the queue name, the display name
         // and the serial number, so 2 existing displays give index 3 and serial 11003.
-        int num = _displays.Count + 1;
-        DispatchQueue.Attributes attr = new DispatchQueue.Attributes
+        int index = _displays.Count + 1;
+        DispatchQueue.Attributes attributes = new DispatchQueue.Attributes
         {
             Concurrent = false,
             QualityOfService = DispatchQualityOfService.UserInitiated,
             RelativePriority = -2
         };
-        DispatchQueue dispatchQueue = new DispatchQueue("DisplayQueue" + num, attr);
-        int num2 = 11000 + num;
-        CGVirtualDisplayDescriptor cGVirtualDisplayDescriptor = new CGVirtualDisplayDescriptor
+        DispatchQueue dispatchQueue = new DispatchQueue("DisplayQueue" + index, attributes);
+        int serialNumber = 11000 + index;
+        CGVirtualDisplayDescriptor descriptor = new CGVirtualDisplayDescriptor
         {
             VendorID = 11000,
-            SerialNum = num2,
-            Name = "CyveRel Monitor " + num,
+            SerialNum = serialNumber,
+            Name = $"{Name} {index}",
             MaxPixelsWide = MaxResolution.Width,
             MaxPixelsHigh = MaxResolution.Height,
             SizeInMillimeters = SizeInMillimeters,
@@ -202,18 +202,18 @@ public static class VirtualDisplayHelper
             {
                 // The extra SerialNumber property is set only on Big Sur or later. Otherwise only
                 // SerialNum is set.
-                cGVirtualDisplayDescriptor.SerialNumber = num2;
+                descriptor.SerialNumber = serialNumber;
             }
 
-            VirtualDisplay virtualDisplay = new VirtualDisplay(new CGVirtualDisplay(cGVirtualDisplayDescriptor), dispatchQueue);
-            CGVirtualDisplaySettings cGVirtualDisplaySettings = new CGVirtualDisplaySettings
+            VirtualDisplay virtualDisplay = new VirtualDisplay(new CGVirtualDisplay(descriptor), dispatchQueue);
+            CGVirtualDisplaySettings settings = new CGVirtualDisplaySettings
             {
                 Modes = _modes,
                 HiDPI = 0
             };
             try
             {
-                if (virtualDisplay.Display.ApplySettings(cGVirtualDisplaySettings))
+                if (virtualDisplay.Display.ApplySettings(settings))
                 {
                     // A master display of 0 takes this display out of any mirror set, so it joins
                     // the configuration as a separate, extended screen.
@@ -229,12 +229,12 @@ public static class VirtualDisplayHelper
             }
             finally
             {
-                ((IDisposable)cGVirtualDisplaySettings)?.Dispose();
+                settings.Dispose();
             }
         }
         finally
         {
-            ((IDisposable)cGVirtualDisplayDescriptor)?.Dispose();
+            descriptor.Dispose();
         }
     }
 }

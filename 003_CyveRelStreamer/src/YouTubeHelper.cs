@@ -126,19 +126,19 @@ namespace CyveRel.Streamer {
                 proc.WaitForExit();
                 if (proc.ExitCode == 0) {
                     _checkForUpdate = false;
-                    string strStandardOutput = standardOutput.ToString();
-                    var match = _mergedRegex.Match(strStandardOutput);
+                    string output = standardOutput.ToString();
+                    var match = _mergedRegex.Match(output);
                     bool alreadyDownloaded = false;
                     // Tries the merged name, then the destination line, then the
                     // already-downloaded line; if none match, the task faults.
                     if (!match.Success) {
-                        match = _downloadedRegex.Match(strStandardOutput);
+                        match = _downloadedRegex.Match(output);
                         if (!match.Success) {
-                            match = _alreadyDownloadedRegex.Match(strStandardOutput);
+                            match = _alreadyDownloadedRegex.Match(output);
                             if (match.Success) {
                                 alreadyDownloaded = true;
                             } else if (proc == _process) {
-                                _tcs.TrySetException(new ArgumentException($"File downloaded but couldn't parse the fileName.\nYour video was downloaded to {SettingsBase<DynamicSettings>.Default.VideosRootPath}"));
+                                _tcs.TrySetException(new ArgumentException($"File downloaded but couldn't parse the fileName.\nYour video was downloaded to {DynamicSettings.Default.VideosRootPath}"));
                             }
                         }
                     }

@@ -9,7 +9,7 @@ namespace CyveRel.Streamer;
 /// Raised per encoded frame; data points to native memory that the handler should copy before
 /// returning.
 /// </summary>
-public delegate void FrameEncodedEventHandler(long timestampUs, int frameIndex, IntPtr data, int dtaSize);
+public delegate void FrameEncodedEventHandler(long timestampUs, int frameIndex, IntPtr data, int dataSize);
 
 public struct x264_sei_t {
     public Int32 num_payloads;
