@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Runtime.InteropServices;
 using CyveRel.Interfaces;
 using Stride.Core.Mathematics;
@@ -242,6 +243,9 @@ public class OpenXRTests : IClassFixture<OpenXRSession>
             Assert.True(Session.TryGetAnchorBoundingBox(table, out var box));
             Assert.Equal(new Vector3(1.2f, 0.75f, 0.8f), box);
             Assert.False(Session.TryGetAnchorBoundingBox(created, out _));
+            var anchors = (List<SpatialAnchor>)typeof(Session).GetField("_spaces", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(Session);
+            Assert.True(Session.TryGetSpaceLabels(anchors.Single(a => a.Uuid == table).Space, out var labels));
+            Assert.Equal(new[] { "TABLE" }, labels);
 
             // An anchor that is not stored is destroyed and forgotten at once, even when the next
             // anchor takes over its handle.

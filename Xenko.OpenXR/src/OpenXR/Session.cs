@@ -111,7 +111,7 @@ namespace Xenko.OpenXR
 		[UnmanagedFunctionPointer(CallingConvention.Cdecl)]
 		private delegate Result xrGetSpaceRoomLayoutFB(IntPtr session, IntPtr space, out RoomLayout roomLayoutOutput);
 		[UnmanagedFunctionPointer(CallingConvention.Cdecl)]
-		private delegate Result xrGetSpaceSemanticLabelsFB(IntPtr session, IntPtr space, out SemanticLabels semanticLabelsOutput);
+		private delegate Result xrGetSpaceSemanticLabelsFB(IntPtr session, IntPtr space, ref SemanticLabels semanticLabelsOutput);
 		[UnmanagedFunctionPointer(CallingConvention.Cdecl)]
 		private delegate Result xrGetSpaceUuidFB(IntPtr space, out Guid uuid);
 		[UnmanagedFunctionPointer(CallingConvention.Cdecl)]
@@ -2102,11 +2102,22 @@ namespace Xenko.OpenXR
 			return false;
 		}
 		
-		public bool TryGetSpaceLabels(nint space, out string[] labels)
+		public unsafe bool TryGetSpaceLabels(nint space, out string[] labels)
 		{
-			Result result = _getSpaceSemanticLabels(NativePointer, space, out var spaceLabels);
-			labels = spaceLabels.GetLabels();
-			return result == Result.Success;
+			labels = null;
+			var spaceLabels = SemanticLabels.Default;
+			if (_getSpaceSemanticLabels(NativePointer, space, ref spaceLabels).Failed())
+				return false;
+			var buffer = new sbyte[spaceLabels.BufferCountOutput];
+			fixed (sbyte* pointer = buffer)
+			{
+				spaceLabels.BufferCapacityInput = buffer.Length;
+				spaceLabels.Buffer = pointer;
+				if (_getSpaceSemanticLabels(NativePointer, space, ref spaceLabels).Failed())
+					return false;
+				labels = spaceLabels.GetLabels();
+			}
+			return true;
 		}
 
 		public nint LocaliseSpace(IntPtr space)
