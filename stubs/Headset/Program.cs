@@ -110,7 +110,7 @@ void SendInput()
 
 Console.WriteLine("Commands: key NAME, lock caps|num|none, mouse DX DY, click [left|right|middle], drag DX DY, scroll N, touch X Y, mic on|off, set SETTING JSON, source Desktop|Video, switch, addmonitor, removemonitor, language, videos [FOLDER], thumbnails PATH, play PATH, seek SECONDS, stop, download URL, paste, screenshot, keyframe, quit");
 string? line;
-while ((line = Console.ReadLine()) != null && headset.Connected)
+while (headset.Connected && (line = Console.ReadLine()) != null)
 {
     var parts = line.Split(' ', 3, StringSplitOptions.RemoveEmptyEntries);
     if (parts.Length == 0)

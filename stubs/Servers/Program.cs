@@ -9,4 +9,4 @@ await using var servers = new CyveRel.Servers.Servers(Option("cert", "/usr/local
 };
 await servers.StartAsync();
 Console.WriteLine("Press Ctrl-C to stop.");
-await Task.Delay(Timeout.Infinite);
+await servers.WaitForShutdownAsync();

@@ -83,6 +83,11 @@ public sealed class Servers : IAsyncDisposable
         Write($"Servers up: registry and updates on https port {_httpsPort}, relay on ports {RelayPort}-{RelayPort + RelayPortCount - 1}, daemon pipe CyveRel.Daemon");
     }
 
+    /// <summary>
+    /// Completes once the web host has stopped, as it does on Ctrl-C or SIGTERM.
+    /// </summary>
+    public Task WaitForShutdownAsync() => _web!.WaitForShutdownAsync();
+
     private static byte[] Package => Encoding.ASCII.GetBytes("stand-in update package");
 
     private void Write(string line)
